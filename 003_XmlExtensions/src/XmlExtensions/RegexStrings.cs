@@ -13,11 +13,11 @@ namespace XmlExtensions
         {
             return
                 // Empty element <cat />
-                @"<(?# prefix)[A-Za-z0-9]*:?" + element + @"(?# empty element)\s.*?>" +
+                @"<(?# prefix)(?:[A-Za-z0-9]+:)?" + element + @"(?# empty element)\s.*?>" +
                 // Or element <cat>
-                "|<(?# prefix)[A-Za-z0-9]*:?" + element + ">" +
+                "|<(?# prefix)(?:[A-Za-z0-9]+:)?" + element + ">" +
                 // Or end element </cat>
-                "|</(?# prefix)[A-Za-z0-9]*:?" + element + ">";
+                "|</(?# prefix)(?:[A-Za-z0-9]+:)?" + element + ">";
         }
     }
 }

@@ -191,7 +191,11 @@ namespace XmlExtensions
             }
 
             int startOfLinePosition = text.LastIndexOf("\r\n", startPosition);
-            int padding = startPosition - startOfLinePosition;
+            if (startOfLinePosition < 0)
+            {
+                startOfLinePosition = text.LastIndexOf('\n', startPosition);
+            }
+            int padding = startOfLinePosition < 0 ? 0 : startPosition - startOfLinePosition;
 
             if (includePadding)
             {
@@ -267,7 +271,7 @@ namespace XmlExtensions
             sb.AppendFormat("//*[local-name()='{0}']", elementNames[0]);
             for (int i = 1; i <= elementNames.Length - 1; i++)
             {
-                var regex = new Regex(@"\*(\d)");
+                var regex = new Regex(@"\*(\d+)");
                 Match match = regex.Match(elementNames[i]);
                 if (match.Success) // In case you have something like "node/*3/foo, XPath does not support this, so we have to work around
                 {
@@ -301,7 +305,7 @@ namespace XmlExtensions
             List<Position> popsitions = GetCommentPositions(xml);
             foreach (Position pos in popsitions)
             {
-                if (position >= pos.Start && position <= pos.End)
+                if (position >= pos.Start && position < pos.End)
                 {
                     matchFound = true;
                     break;

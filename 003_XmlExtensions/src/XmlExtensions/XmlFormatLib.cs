@@ -166,12 +166,12 @@ namespace XmlExtensions
                                                          x => !padResult
                                                                   ? string.Empty
                                                                   : space.PadRight(x.ToString().Length, ' '));
-                if (removeXsi)
-                {
-                    replacementValue = replacementValue.Replace("xsi:", "");
-                }
-
                 outputString = outputString.Replace(match.ToString(), replacementValue);
+            }
+
+            if (removeXsi)
+            {
+                outputString = outputString.Replace("xsi:", "");
             }
 
             return outputString;

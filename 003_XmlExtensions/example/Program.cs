@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using XmlExtensions;
+
+namespace XmlExtensionsExample
+{
+    /// <summary>
+    /// Príklad knižnice XmlExtensions: vypíše XML súbor naformátovaný a potom s prvým výskytom elementu zakomentovaným.
+    /// Použitie: mono XmlExtensionsExample.exe subor.xml element
+    /// </summary>
+    internal static class Program
+    {
+        private static int Main(string[] args)
+        {
+            if (args.Length < 2)
+            {
+                Console.Error.WriteLine("Použitie: XmlExtensionsExample.exe <subor.xml> <element>");
+                return 1;
+            }
+
+            string xml = File.ReadAllText(args[0]);
+            if (!XmlFormatLib.IsXml(xml))
+            {
+                Console.Error.WriteLine("Súbor nie je platné XML.");
+                return 1;
+            }
+
+            string pretty = XmlFormatLib.PrettyXml(xml);
+            Console.WriteLine(pretty);
+            Console.WriteLine();
+
+            int start = pretty.IndexOf("<" + args[1], StringComparison.Ordinal);
+            if (start < 0 || !XmlElementPositions.ContainsElement(args[1], pretty))
+            {
+                Console.Error.WriteLine("Element '{0}' sa v súbore nenachádza.", args[1]);
+                return 1;
+            }
+
+            Position block = XmlElementPositions.GetElementBlockPosition(pretty, start, false);
+            Console.WriteLine(XmlFormatLib.CommentElements(pretty, block.Start, block.End));
+            return 0;
+        }
+    }
+}
