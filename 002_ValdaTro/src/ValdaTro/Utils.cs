@@ -55,7 +55,7 @@ namespace ValdaTro
 
             if (ccEnv.Equals("preprod"))
             {
-                String appConfigFile = $".\\nczi\\{ccEnv}\\app.config";
+                String appConfigFile = $"./nczi/{ccEnv}/app.config";
 
                 try
                 {
@@ -87,7 +87,7 @@ namespace ValdaTro
             string nczi_assets = Path.Combine(GetExecutingDirectoryName(), "nczi", ccEnv);
 
             // changed case when called from NcziGrpcClient and running in VS (nczi/prod/app.config is default)
-            String appConfigFile = (executingAssembly ? Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) : ".") + $"\\nczi\\{ccEnv}\\app.config";
+            String appConfigFile = (executingAssembly ? Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) : ".") + $"/nczi/{ccEnv}/app.config";
 
             try
             {
