@@ -117,6 +117,8 @@ namespace GalsaNia.Firewall
         public async Task<SetupOutcome> ApplyFixAsync(CancellationToken ct)
         {
             var outcome = await _setup.ApplyResetAsync(ct).ConfigureAwait(false);
+            if (outcome.Reason != SetupReason.Ok)
+                _log.Warn("fw-setup failed: {0} (exit {1}) {2}", outcome.Reason, outcome.ExitCode, outcome.RawStderrTail);
 
             try
             {

@@ -3,6 +3,7 @@ using NLog;
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -112,6 +113,12 @@ namespace GalsaNia.Firewall
                         if (outcome.Reason == SetupReason.Ok) outcome.Reason = SetupReason.JsonParseFailed;
                     }
                 }
+
+                // errors[] says what failed; the elevated run has no stderr to show.
+                var errors = outcome.Json?.Errors;
+                if (outcome.Reason != SetupReason.Ok && errors != null && errors.Count > 0)
+                    outcome.RawStderrTail = string.Join(Environment.NewLine,
+                        errors.Select(e => string.IsNullOrEmpty(e.Rule) ? e.Message : e.Rule + ": " + e.Message));
 
                 if (outcome.Reason == SetupReason.ProcessFailed && string.IsNullOrEmpty(outcome.RawStderrTail))
                     outcome.RawStderrTail = $"talvatix-cmd exit code {exit}";

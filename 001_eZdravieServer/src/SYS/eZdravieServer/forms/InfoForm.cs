@@ -779,7 +779,7 @@ namespace eZdravieServer
 
             try
             {
-                GalsaNia.Firewall.SetupOutcome result = await monitor.ApplyFixAsync();
+                GalsaNia.Firewall.SetupOutcome result = await monitor.ApplyFixAsync(CancellationToken.None);
                 if (result.UserCancelledUac)
                 {
                     if (!IsDisposed)
@@ -788,7 +788,7 @@ namespace eZdravieServer
                             MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
-                if (result.Reason != ValdaTro.Firewall.FirewallSetupFailReason.None)
+                if (result.Reason != GalsaNia.Firewall.SetupReason.Ok)
                 {
                     if (!IsDisposed)
                         MessageBox.Show(this, string.Format(eZdravieServer.Resources.Strings.FwFix_Failed_Format, result.Reason),
@@ -800,7 +800,7 @@ namespace eZdravieServer
                 // Restart the HTTPS listener, refresh the firewall state and offer
                 // an app restart if the HTTP REST listener is not running.
                 await Task.Run(() => SysTrayApp.RestartHttpsListener());
-                await monitor.RefreshAsync();
+                await monitor.RefreshAsync(CancellationToken.None);
                 if (!IsDisposed && !SysTrayApp.IsLocalPortListening(59152, 200))
                 {
                     // HTTP REST listener down → offer restart so the rest-server picks up the new firewall state.

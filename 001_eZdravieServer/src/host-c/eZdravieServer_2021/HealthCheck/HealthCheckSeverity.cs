@@ -1,0 +1,11 @@
+namespace eZdravieServer.HealthCheck
+{
+    // Ordered: a higher value is a worse state (HealthCheckResult.Worst compares with >).
+    public enum HealthCheckSeverity
+    {
+        Ok,
+        Info,
+        Warn,
+        Error,
+    }
+}
