@@ -16,7 +16,7 @@ namespace Tests.Firewall
             Assert.Matches("<span class='warn'>HPRO nen(á|&#225;)jden(á|&#225;)</span>; <span class='warn'>Timeout</span> &lt;b&gt;$", html);
         }
 
-        [Fact(Skip = "Strings.resx is not embedded yet (resources issue)")]
+        [Fact]
         public void FirewallStatusFormatter_SeverityAndTextPerRecommendation()
         {
             Assert.Equal((HealthCheckSeverity.Info, Strings.Firewall_Pending), Show(null));
