@@ -18,7 +18,11 @@ namespace eZdravieServer
         /// <summary>PFX exists but the certificate has expired.</summary>
         Expired,
         /// <summary>PFX exists but cannot be loaded (wrong password, file corrupted, etc.).</summary>
-        Unloadable
+        Unloadable,
+        /// <summary>Certificate is fine, but the HTTPS listener did not bind.</summary>
+        ListenerBindFailed,
+        /// <summary>No Talvatix server is logged in and no certificate is stored: HTTPS is intentionally off.</summary>
+        NoServers
     }
 
     /// <summary>

@@ -19,6 +19,7 @@ using LazyCache;
 using System.Runtime.Caching;
 
 using Grpc.Core;
+using Grpc.Core.Interceptors;
 using System.CodeDom;
 using System.ComponentModel;
 using System.Security.Cryptography;
@@ -669,15 +670,16 @@ namespace ValdaTro
             proc?.WaitForExit();
         }
 
-        public static object StartGrpcServer(NcziCryptoImpl cryptoImpl, NcziExchangeImpl exchangeImpl, NcziDiagImpl diagImpl, int serverPort)
+        public static object StartGrpcServer(NcziCryptoImpl cryptoImpl, NcziExchangeImpl exchangeImpl, NcziDiagImpl diagImpl, int serverPort, params Interceptor[] interceptors)
         {
             Server server = new Server();
 
-            server.Services.Add(NcziCrypto.BindService(cryptoImpl));
-            server.Services.Add(NcziExchange.BindService(exchangeImpl));
-            server.Services.Add(NcziDiag.BindService(diagImpl));
+            server.Services.Add(NcziCrypto.BindService(cryptoImpl).Intercept(interceptors));
+            server.Services.Add(NcziExchange.BindService(exchangeImpl).Intercept(interceptors));
+            server.Services.Add(NcziDiag.BindService(diagImpl).Intercept(interceptors));
 
-            server.Ports.Add(new ServerPort("localhost", serverPort, ServerCredentials.Insecure));
+            // All interfaces: the Talvatix Server reaches gRPC over the LAN (mDNS advertises this port); MdAuthInterceptor checks it.
+            server.Ports.Add(new ServerPort("0.0.0.0", serverPort, ServerCredentials.Insecure));
 
             server.Start();
 

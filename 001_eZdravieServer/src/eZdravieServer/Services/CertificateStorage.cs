@@ -137,6 +137,15 @@ namespace eZdravieServer
         {
             if (!HasCertificate())
             {
+                // Without a logged-in Talvatix server HTTPS is off on purpose (the cert comes with pairing).
+                if (!TalvatixMdAuthManager.Instance.IsConnected)
+                {
+                    return new HttpsCertInfo
+                    {
+                        Status = HttpsCertStatus.NoServers,
+                        Detail = "Žiadny Talvatix server nie je prihlásený."
+                    };
+                }
                 return new HttpsCertInfo
                 {
                     Status = HttpsCertStatus.NoCert,
