@@ -39,6 +39,7 @@ namespace Servers
         }
 
         public void Add(IStandIn handler) => _handlers.Add(handler);
+        public IReadOnlyList<IStandIn> Handlers => _handlers;
 
         private void Loop()
         {

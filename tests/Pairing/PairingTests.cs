@@ -1,0 +1,187 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using eZdravieServer;
+using Grpc.Core;
+using Grpc.Core.Testing;
+using Servers;
+using Xunit;
+
+namespace Tests.Pairing
+{
+    /// <summary>Talvatix stand-in on a free port (TLS front on port+1); user folders redirected to a temp folder.</summary>
+    public sealed class PairingFixture : IDisposable
+    {
+        public StandInHost Host { get; }
+        public string Url => Host.BaseUrl + "/talvatix";
+        public string TlsUrl => "https://127.0.0.1:" + (Host.Port + 1) + "/talvatix";
+        public TalvatixServer Talvatix => Host.Handlers.OfType<TalvatixServer>().Single();
+
+        public PairingFixture()
+        {
+            // Mono: LocalApplicationData (certificate) and ApplicationData (DPAPI keys) follow XDG. The user settings
+            // (MdServers) stay in the test host's own user.config; Dispose leaves them empty.
+            string home = Path.Combine(Path.GetTempPath(), "ezs-pairing-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
+            TalvatixMdAuthManager.AuditSaveDelay = TimeSpan.FromMilliseconds(200);
+            Host = Servers.Program.Start(FreePortPair(), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
+        }
+
+        private static int FreePortPair()
+        {
+            while (true)
+            {
+                var l = new TcpListener(IPAddress.Loopback, 0);
+                l.Start();
+                int port = ((IPEndPoint)l.LocalEndpoint).Port;
+                l.Stop();
+                try { var next = new TcpListener(IPAddress.Loopback, port + 1); next.Start(); next.Stop(); return port; }
+                catch (SocketException) { }
+            }
+        }
+
+        public void Dispose()
+        {
+            TalvatixMdAuthManager.Instance.LogoutAllAsync().Wait();
+            Host.Dispose();
+        }
+    }
+
+    [CollectionDefinition("Pairing")]
+    public class PairingCollection : ICollectionFixture<PairingFixture> { }
+
+    [Collection("Pairing")]
+    public class PairingTests
+    {
+        private readonly PairingFixture _f;
+        private static TalvatixMdAuthManager Manager => TalvatixMdAuthManager.Instance;
+
+        public PairingTests(PairingFixture f)
+        {
+            _f = f;
+            Manager.LogoutAllAsync().Wait();
+            CertificateStorage.DeleteAll();
+        }
+
+        [Fact]
+        public async Task LoginIssued_StoresCertificateBeforeChange_ThenLogout()
+        {
+            bool certAtChange = false;
+            EventHandler onChange = (s, e) => certAtChange |= CertificateStorage.HasCertificate();
+            Manager.ConnectionChanged += onChange;
+            try { await Manager.LoginAsync(_f.Url, "lekar", "heslo123"); }
+            finally { Manager.ConnectionChanged -= onChange; }
+
+            var conn = Assert.Single(Manager.Connections);
+            Assert.Equal(MdMode.Issued, conn.Mode);
+            Assert.Equal("Talvatix Server (stand-in) (lekar)", conn.Name);
+            Assert.Equal("127.0.0.1", conn.SourceAddress);
+            Assert.Same(conn, Manager.FindByApiKey(conn.ApiKey));
+            Assert.Null(Manager.FindByApiKey("neznamy"));
+            Assert.True(certAtChange);
+            using (var info = CertificateStorage.GetHttpsCertInfo())
+                Assert.Equal(HttpsCertStatus.Ready, info.Status);
+
+            await Manager.LogoutAsync(conn.Id);
+            Assert.Empty(Manager.Connections);
+            Assert.False(Manager.HasAny);
+            Assert.Null(Manager.FindByApiKey(conn.ApiKey));
+        }
+
+        [Fact]
+        public async Task LoginPinned_RecordsServerFingerprint_WithoutCertificate()
+        {
+            await Assert.ThrowsAsync<TalvatixMdAuthException>(() => Manager.AddPinnedTalvatixAsync(_f.Url, "lekar", "heslo123"));
+
+            await Manager.AddPinnedTalvatixAsync(_f.TlsUrl, "sestra", "sestra456");
+
+            var conn = Assert.Single(Manager.Connections);
+            Assert.Equal(MdMode.Pinned, conn.Mode);
+            Assert.Matches("^([0-9A-F]{2}:){31}[0-9A-F]{2}$", conn.PinnedCertFingerprint);
+            using (var info = CertificateStorage.GetHttpsCertInfo())
+                Assert.Equal(HttpsCertStatus.NoCert, info.Status);
+        }
+
+        [Fact]
+        public async Task WrongPassword_ThrowsServerMessage()
+        {
+            var ex = await Assert.ThrowsAsync<TalvatixMdAuthException>(() => Manager.LoginAsync(_f.Url, "lekar", "zle"));
+            Assert.Equal("Nesprávne meno alebo heslo.", ex.Message);
+            Assert.False(Manager.HasAny);
+        }
+
+        [Fact]
+        public async Task RecordCall_CountsAndPersists()
+        {
+            await Manager.LoginAsync(_f.Url, "lekar", "heslo123");
+            var conn = Manager.Connections.Single();
+            Manager.RecordCall(conn.Id, "10.0.0.7");
+            Manager.RecordCall(conn.Id, "10.0.0.8");
+            Assert.Equal(2, conn.CallCount);
+            Assert.Equal("10.0.0.8", conn.LastSeenIp);
+
+            Thread.Sleep(1000);
+            eZdravieServer.Properties.Settings.Default.Reload();
+            var reloaded = new TalvatixMdAuthManager();
+            var saved = reloaded.FindByApiKey(conn.ApiKey);
+            Assert.NotNull(saved);
+            Assert.Equal(2, saved.CallCount);
+            Assert.DoesNotContain(conn.ApiKey, eZdravieServer.Properties.Settings.Default.MdServers);
+        }
+
+        [Fact]
+        public async Task MdAuthInterceptor_Rules()
+        {
+            Assert.True(Allowed("ipv4:10.0.0.5:5000", null));           // no connection → open
+
+            await Manager.LoginAsync(_f.Url, "lekar", "heslo123");
+            string key = Manager.Connections.Single().ApiKey;
+            Assert.True(Allowed("ipv4:127.0.0.1:5000", null));
+            Assert.True(Allowed("ipv6:[::1]:5000", null));
+            Assert.True(Allowed("ipv4:10.0.0.5:5000", "Bearer " + key));
+            Assert.False(Allowed("ipv4:10.0.0.5:5000", "Bearer neznamy"));
+            Assert.False(Allowed("ipv4:10.0.0.5:5000", null));
+        }
+
+        private static bool Allowed(string peer, string authorization)
+        {
+            var headers = new Metadata();
+            if (authorization != null) headers.Add("authorization", authorization);
+            var ctx = TestServerCallContext.Create("/NcziCrypto/Test", "localhost", DateTime.MaxValue, headers,
+                CancellationToken.None, peer, null, null, m => Task.CompletedTask, () => null, o => { });
+            try
+            {
+                new MdAuthInterceptor().UnaryServerHandler<string, string>("x", ctx, (r, c) => Task.FromResult("ok")).GetAwaiter().GetResult();
+                return true;
+            }
+            catch (RpcException ex) when (ex.StatusCode == StatusCode.PermissionDenied)
+            {
+                return false;
+            }
+        }
+
+        [Fact]
+        public void CertificateStorage_Statuses()
+        {
+            using (var info = CertificateStorage.GetHttpsCertInfo())
+                Assert.Equal(HttpsCertStatus.NoServers, info.Status);
+
+            string host = Environment.MachineName + ".local";
+            CertificateStorage.SavePfx(_f.Talvatix.IssuePfx(host, DateTime.UtcNow.AddDays(-1), "pw"), "pw");
+            using (var info = CertificateStorage.GetHttpsCertInfo())
+                Assert.Equal(HttpsCertStatus.Expired, info.Status);
+
+            CertificateStorage.SavePfx(_f.Talvatix.IssuePfx("iny-pocitac.local", DateTime.UtcNow.AddYears(1), "pw"), "pw");
+            using (var info = CertificateStorage.GetHttpsCertInfo())
+            {
+                Assert.Equal(HttpsCertStatus.Degraded, info.Status);
+                Assert.Contains(host, info.Detail);
+            }
+        }
+    }
+}
