@@ -54,6 +54,7 @@ namespace Servers
             _tls = new TcpListener(IPAddress.Loopback, TlsPort);
             _tls.Start();
             new Thread(AcceptTls) { IsBackground = true, Name = "TalvatixTls" }.Start();
+            Console.WriteLine("talvatix: {0}{1} (TLS: https://127.0.0.1:{2}{1})", host.BaseUrl, Prefix, TlsPort);
         }
 
         public void Handle(HttpListenerContext ctx, string path)
