@@ -39,6 +39,7 @@ namespace Servers
         }
 
         public void Add(IStandIn handler) => _handlers.Add(handler);
+        public IReadOnlyList<IStandIn> Handlers => _handlers;
 
         private void Loop()
         {
@@ -100,6 +101,7 @@ namespace Servers
         public static StandInHost Start(int port, string dataDir)
         {
             var host = new StandInHost(port, dataDir);
+            host.Add(new TalvatixServer(host));
             return host;
         }
 
