@@ -89,7 +89,8 @@ namespace ValdaTro
                 case TimeFilterOption.Today: return "Dnes";
                 case TimeFilterOption.SinceYesterday: return "Od včera";
                 case TimeFilterOption.LastWeek: return "Posledný týždeň";
-                case TimeFilterOption.LastMonth: return "Posledný mesiac";
+                case TimeFilterOption.OneMonth: return "Posledný mesiac";
+                case TimeFilterOption.TwoYears: return "Posledné 2 roky";
                 case TimeFilterOption.All: return "Všetko";
                 default: return option.ToString();
             }
@@ -108,7 +109,8 @@ namespace ValdaTro
                 case TimeFilterOption.Today: return now.Date;
                 case TimeFilterOption.SinceYesterday: return now.Date.AddDays(-1);
                 case TimeFilterOption.LastWeek: return now.AddDays(-7);
-                case TimeFilterOption.LastMonth: return now.AddMonths(-1);
+                case TimeFilterOption.OneMonth: return now.AddMonths(-1);
+                case TimeFilterOption.TwoYears: return now.AddYears(-2);
                 case TimeFilterOption.All: return DateTime.MinValue;
                 default: return DateTime.MinValue;
             }
