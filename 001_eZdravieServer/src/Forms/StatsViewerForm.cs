@@ -13,7 +13,7 @@ namespace eZdravieServer
     {
         private List<StatsRecord> _allRecords = new List<StatsRecord>();
         private StatsParser _parser = new StatsParser();
-        private StatsTimeFilter _currentTimeFilter = StatsTimeFilter.Days7;
+        private StatsTimeFilter _currentTimeFilter = StatsTimeFilter.Last7Days;
         private string _currentServiceFilter = null;
         private StatsMetricType _currentMetric = StatsMetricType.Duration;
         private bool _webViewReady = false;
@@ -177,7 +177,7 @@ namespace eZdravieServer
         {
             // Get time filter
             var timeFilter = cmbTimeFilter.SelectedItem as FilterItem<StatsTimeFilter>;
-            _currentTimeFilter = timeFilter?.Value ?? StatsTimeFilter.Days7;
+            _currentTimeFilter = timeFilter?.Value ?? StatsTimeFilter.Last7Days;
 
             // Get service filter
             var serviceFilter = cmbServiceFilter.SelectedItem as FilterItem<string>;

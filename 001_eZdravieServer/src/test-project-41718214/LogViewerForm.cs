@@ -456,7 +456,7 @@ namespace eZdravieServer
                     // Chybové sekcie sú už v HTML otvorené, len načítame ich obsah
                     foreach (var fileInfo in errorFiles)
                     {
-                        string safeFileName = fileInfo.FileName.Replace(".", "_");
+                        string safeFileName = fileInfo.FileName.Replace(".", "-");
                         LoadFileFromBrowser(safeFileName);
                     }
                 };
@@ -680,8 +680,8 @@ function getLastError() {
                 string headerClass = fileInfo.IsError ? "accordion-header error expanded" : "accordion-header";
                 string contentClass = fileInfo.IsError ? "accordion-content visible loading" : "accordion-content";
                 string arrow = fileInfo.IsError ? "▼" : "►";
-                // Bezpečné ID (bodky → podtržítka)
-                string safeId = fileInfo.FileName.Replace(".", "_");
+                // Bezpečné ID (bodky → pomlčky)
+                string safeId = fileInfo.FileName.Replace(".", "-");
 
                 html.Append($@"<div class='accordion'>
 <div class='{headerClass}' id='header-{safeId}' onclick=""toggleSection('{safeId}')"">
@@ -761,7 +761,7 @@ function getLastError() {
                     return; // Volanie ešte nie je načítané
                 }
 
-                string fileName = safeFileName.Replace("_", ".");
+                string fileName = safeFileName.Replace("-", ".");
                 logger.Debug("Konvertovaný názov súboru: " + fileName);
 
                 // Kontrola cache
