@@ -164,7 +164,7 @@ namespace ValdaTro {
 			try {
 				_logger.Debug("call CreateEsid for {0}", request.IdZdravotnehoPracovnika);
 
-				Esid = await SafeCreateEsid(request.IdZdravotnehoPracovnika, token);
+				Esid = await SafeCreateEsid(request.IdZdravotnehoPracovnika, token, request.EHtalkMessage?.Buffer.ToStringUtf8());
 			} catch (Exception e) {
 				_logger.Error(e);
 				throw new RpcException(new Status(StatusCode.Cancelled, e.Message));
@@ -279,6 +279,9 @@ namespace ValdaTro {
 		}
 		public override Task<MessageIdResponse> generateMessageId(Empty request, ServerCallContext context) {
 			return Task.FromResult(new MessageIdResponse { Id =  Guid.NewGuid().ToString("D") });
+		}
+		public override Task<MessageIdResponse> generateId(GenerateIdRequest request, ServerCallContext context) {
+			return Task.FromResult(new MessageIdResponse { Id = request.Day > 0 ? Tools.GenId(request.Day) : Tools.GenId() });
 		}
 
 		public override Task<IdPacientaResponse> ExtractPatientIdentifierFromEsid(Document request, ServerCallContext context) {
