@@ -99,7 +99,7 @@ namespace SimulatedCards
 
         private CardKeys(CardEntry card)
         {
-            var rsa = new RSACryptoServiceProvider(2048);
+            var rsa = new RSACryptoServiceProvider(1024); // simulácii stačí; 2048 bitov sa pod Mono generuje sekundy
             Key = rsa;
             Subject = string.Format("CN={0} {1}, OU={1}, OU=Zdravotnicky pracovnik, O=NCZI, C=SK", card.Name, card.Id);
             var from = card.ValidFrom ?? DateTime.Today.AddYears(-1);
