@@ -63,18 +63,18 @@ namespace App.Metrics.Formatters.Graphite
             var unix = new DateTimeOffset(ts).ToUnixTimeSeconds();
             foreach (var context in data.Contexts)
             {
-                foreach (var c in context.Counters) yield return Line(context.Context, c.Name, c.Tags, "count", c.Value.Count, unix);
-                foreach (var g in context.Gauges) yield return Line(context.Context, g.Name, g.Tags, "value", g.Value, unix);
-                foreach (var m in context.Meters) yield return Line(context.Context, m.Name, m.Tags, "count", m.Value.Count, unix);
+                foreach (var c in context.Counters) yield return Line(context.Context, c.MultidimensionalName, c.Tags, "count", c.Value.Count, unix);
+                foreach (var g in context.Gauges) yield return Line(context.Context, g.MultidimensionalName, g.Tags, "value", g.Value, unix);
+                foreach (var m in context.Meters) yield return Line(context.Context, m.MultidimensionalName, m.Tags, "count", m.Value.Count, unix);
                 foreach (var h in context.Histograms)
                 {
-                    yield return Line(context.Context, h.Name, h.Tags, "count", h.Value.Count, unix);
-                    yield return Line(context.Context, h.Name, h.Tags, "mean", h.Value.Mean, unix);
+                    yield return Line(context.Context, h.MultidimensionalName, h.Tags, "count", h.Value.Count, unix);
+                    yield return Line(context.Context, h.MultidimensionalName, h.Tags, "mean", h.Value.Mean, unix);
                 }
                 foreach (var t in context.Timers)
                 {
-                    yield return Line(context.Context, t.Name, t.Tags, "count", t.Value.Histogram.Count, unix);
-                    yield return Line(context.Context, t.Name, t.Tags, "mean", t.Value.Histogram.Mean, unix);
+                    yield return Line(context.Context, t.MultidimensionalName, t.Tags, "count", t.Value.Histogram.Count, unix);
+                    yield return Line(context.Context, t.MultidimensionalName, t.Tags, "mean", t.Value.Histogram.Mean, unix);
                 }
             }
         }
