@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using AutoItX3Lib;
 using EmbedIO;
-using EmbedIO.WebSockets;
 using Grpc.Core;
 using Microsoft.Win32;
 using Newtonsoft.Json;

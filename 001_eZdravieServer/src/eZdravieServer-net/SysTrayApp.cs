@@ -19,7 +19,6 @@ using Microsoft.Win32;
 using AutoUpdaterDotNET;
 using ValdaTro;
 using Newtonsoft.Json;
-using ValdaTro.Server;
 using Grpc.Core;
 using Timer = System.Windows.Forms.Timer;
 using eZdravieServer.Properties;

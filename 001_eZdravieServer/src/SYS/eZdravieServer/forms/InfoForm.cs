@@ -1,4 +1,3 @@
-using eZdravieServer.Utils;
 using NLog;
 using ValdaTro;
 using System;

@@ -6,9 +6,7 @@ using System.Security.Cryptography;
 using System.Timers;
 using System.Windows.Forms;    // For System Tray Icon and WinForms
 using AutoUpdaterDotNET;
-using OtvorenéZdravie;
 using EmbedIO;
-using EmbedIO.Actions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
