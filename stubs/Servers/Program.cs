@@ -100,6 +100,7 @@ namespace Servers
         public static StandInHost Start(int port, string dataDir)
         {
             var host = new StandInHost(port, dataDir);
+            host.Add(new NcziServer(host));
             return host;
         }
 
