@@ -134,13 +134,14 @@ namespace ValdaTro {
 			bool error = true;
 			try {
 				hpro = _crypto.SafeGetHealthProfessionalIdentifier();
-				if (identity == null) identity = new Identity { IdZPr = hpro ?? "" };
+				if (identity == null) identity = new Identity();
+				string idZPr = identity.IdZPr != "" ? identity.IdZPr : hpro ?? "";
 				var token = _crypto.token;
 				var message = new XElement("NcziRequest",
 					new XAttribute("service", service),
 					new XAttribute("messageId", idMsg),
 					new XElement("Identity",
-						new XAttribute("idZPr", identity.IdZPr), new XAttribute("idOUPzs", identity.IdOUPzs),
+						new XAttribute("idZPr", idZPr), new XAttribute("idOUPzs", identity.IdOUPzs),
 						new XAttribute("idSpec", identity.IdSpec), new XAttribute("spec", identity.Spec)),
 					new XElement("Token",
 						new XAttribute("id", token.Id),
@@ -153,7 +154,7 @@ namespace ValdaTro {
 					if (!presence.IsPresent) throw new Exception("Prítomnosť pacienta nebola potvrdená.");
 					message.Add(new XElement("PotvrdeniePritomnosti", presence.XmlConfirmation));
 				}
-				message.Add(new XElement("Content", await FillPlaceholdersAsync(content, identity.IdZPr != "" ? identity.IdZPr : hpro, idPatient, token)));
+				message.Add(new XElement("Content", await FillPlaceholdersAsync(content, idZPr, idPatient, token)));
 				timings.Add("prepare=" + sw.ElapsedMilliseconds);
 
 				files.RequestMessage = message.ToString();
