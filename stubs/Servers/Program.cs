@@ -39,6 +39,7 @@ namespace Servers
         }
 
         public void Add(IStandIn handler) => _handlers.Add(handler);
+        public IReadOnlyList<IStandIn> Handlers => _handlers;
 
         private void Loop()
         {
@@ -101,6 +102,7 @@ namespace Servers
         {
             var host = new StandInHost(port, dataDir);
             host.Add(new NcziServer(host));
+            host.Add(new TalvatixServer(host));
             return host;
         }
 
