@@ -34,7 +34,7 @@ namespace eZdravieServer
         public static NcziCryptoImpl cryptoImpl;
         public static NcziExchangeImpl exchangeImpl;
         public static NcziDiagImpl diagImpl;
-        public static SmartCardMonitoring.SmartCardMonitorService smartCardMonitor = null;
+        public static ValdaTro.SmartCardMonitoring.SmartCardMonitorService smartCardMonitor = null;
 
         public static FirewallMonitor FirewallMonitor = null;
         public static HealthCheckMonitor HealthCheckMonitor = null;
@@ -50,6 +50,7 @@ namespace eZdravieServer
         private const string AUTOUDATE_URL = "https://www.vendor.example/api/versions";
 
         private WebServer _httpsServer; // HTTPS REST server; null while torn down
+        private WebServer _httpServer;
         private string _wwwrootPath;
 
         private const int DefaultGrpcPort = 50051;
@@ -269,6 +270,7 @@ namespace eZdravieServer
                 var webServer = CreateWebServer(new WebServerOptions()
                     .WithUrlPrefix(usePublicListener)
                     .WithMode(httpListenerMode), _wwwrootPath);
+                _httpServer = webServer;
                 webServer.RunAsync();   // must be RunAsync
 
                 // Verify the HTTP listener actually bound before claiming success — see the

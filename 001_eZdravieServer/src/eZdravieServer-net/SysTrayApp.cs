@@ -52,7 +52,7 @@ namespace eZdravieServer
         {
             var executingAssembly = Assembly.GetExecutingAssembly();
             var registryKey =
-                Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+                Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
             if (enable)
             {
                 var argumentsList = new List<string>();
@@ -235,6 +235,7 @@ namespace eZdravieServer
         public SysTrayApp()
         {
             TrayInstance = this;
+            ShowInTaskbar = false;
 
             FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
             string version = versionInfo.FileVersion;
@@ -502,7 +503,6 @@ namespace eZdravieServer
         {
             Application.ApplicationExit += OnApplicationExit;
             Visible = false;
-            ShowInTaskbar = false;
 
             if (useAutoUpdater)
             {
