@@ -49,7 +49,7 @@ namespace eZdravieServer
 {
                 using (Metrics.M.Measure.Timer.Time(MetricsRegistry.App.QueryCsLekar))
                 {
-                var request = (HttpWebRequest)WebRequest.Create("https://kb.example/kb/cs/lekar?jruzLekar=" + IdZdravotnehoPracovnika);
+                var request = (HttpWebRequest)WebRequest.Create((ConfigurationManager.AppSettings["doctorLookupUrl"] ?? "https://kb.example/kb/cs/lekar") + "?jruzLekar=" + IdZdravotnehoPracovnika);
 
                 using (System.Net.WebResponse response = await request.GetResponseAsync())
                 {

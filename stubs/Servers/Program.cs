@@ -102,6 +102,11 @@ namespace Servers
         {
             var host = new StandInHost(port, dataDir);
             host.Add(new TalvatixServer(host));
+            host.Add(new SupportUploadServer(host));
+            host.Add(new DiagServer(host));
+            host.Add(new DoctorLookupServer(host));
+            host.Add(new UpdateFeedServer(host));
+            host.Add(new MetricsServer(host));
             return host;
         }
 

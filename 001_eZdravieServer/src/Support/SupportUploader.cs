@@ -25,7 +25,7 @@ namespace eZdravieServer
 
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
-        private const string ApiBaseUrl = "https://support-upload.example";
+        internal static readonly string ApiBaseUrl = System.Configuration.ConfigurationManager.AppSettings["supportUploadUrl"] ?? "https://support-upload.example";
         private const int MaxRetries = 3;
 
         [DllImport("kernel32", SetLastError = true)]
