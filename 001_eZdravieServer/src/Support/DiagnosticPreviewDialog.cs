@@ -22,7 +22,7 @@ namespace eZdravieServer
         private readonly Button _btnClose;
         private bool _contentReady;
 
-        public DiagnosticPreviewDialog(string html)
+        public DiagnosticPreviewDialog(string html = "")
         {
             _html = html ?? "";
             _contentReady = !string.IsNullOrEmpty(html);

@@ -31,6 +31,9 @@ namespace ValdaTro {
 		private readonly NcziCryptoImpl _crypto;
 		// pacienti, pri ktorých sa vyžaduje potvrdenie prítomnosti: idPatient → text výzvy na PIN
 		private readonly ConcurrentDictionary<string, string> _requirePresence = new ConcurrentDictionary<string, string>();
+		// spôsob potvrdenia prítomnosti z menu tray: 0 = PPP, 1 = eID, 100 = PIN z karty; bez PIN-u = len vloženie karty
+		public int PresenceConfirmation = 100;
+		public bool PresenceWithoutPin;
 
 		public NcziExchangeImpl(NcziCryptoImpl cryptoImpl) {
 			_crypto = cryptoImpl;
@@ -149,10 +152,10 @@ namespace ValdaTro {
 						new XAttribute("validTo", token.ValidTo.ToUniversalTime().ToString("o"))));
 				if (!string.IsNullOrEmpty(idPatient) && _requirePresence.TryGetValue(idPatient, out string pinMsg)) {
 					var presence = await _crypto.GetPatientPresenceConfirmation(new GetPatientPresenceConfirmationRequest {
-						RequirePin = !string.IsNullOrEmpty(pinMsg), Chalenge = pinMsg
+						RequirePin = !PresenceWithoutPin && !string.IsNullOrEmpty(pinMsg), Chalenge = pinMsg
 					}, null);
 					if (!presence.IsPresent) throw new Exception("Prítomnosť pacienta nebola potvrdená.");
-					message.Add(new XElement("PotvrdeniePritomnosti", presence.XmlConfirmation));
+					message.Add(new XElement("PotvrdeniePritomnosti", new XAttribute("typ", PresenceConfirmation == 0 ? "PPP" : PresenceConfirmation == 1 ? "EID" : "KARTA"), presence.XmlConfirmation));
 				}
 				message.Add(new XElement("Content", await FillPlaceholdersAsync(content, idZPr, idPatient, token)));
 				timings.Add("prepare=" + sw.ElapsedMilliseconds);
