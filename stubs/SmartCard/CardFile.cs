@@ -69,7 +69,10 @@ namespace SimulatedCards
         {
             var path = Environment.GetEnvironmentVariable(EnvironmentVariable);
             if (string.IsNullOrEmpty(path) || !File.Exists(path)) return new List<ReaderEntry>();
-            var content = JsonConvert.DeserializeObject<CardFileContent>(File.ReadAllText(path));
+            string text;
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                text = reader.ReadToEnd();
+            var content = JsonConvert.DeserializeObject<CardFileContent>(text);
             return content?.Readers?.Where(r => !string.IsNullOrEmpty(r.Name)).ToList() ?? new List<ReaderEntry>();
         }
 

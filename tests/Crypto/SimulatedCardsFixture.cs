@@ -50,7 +50,11 @@ namespace Tests.Crypto
                 "{ \"name\": \"" + EidReader + "\", \"card\": " + (eid ? EidCard : "null") + " }" +
                 (extraReader ? ", { \"name\": \"Generic USB Smart Card Reader 02 00\" }" : "") +
                 "] }";
-            File.WriteAllText(Path.Combine(_folder, "cards.json"), json);
+            // zapisuje sa vedľa a potom nahradí naraz, ako editor: monitor nikdy nečíta napoly zapísaný súbor
+            string path = Path.Combine(_folder, "cards.json");
+            File.WriteAllText(path + ".tmp", json);
+            if (File.Exists(path)) File.Replace(path + ".tmp", path, null);
+            else File.Move(path + ".tmp", path);
         }
 
         public void Dispose()
