@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using eZdravieServer;
+using EmbedIO;
 using Grpc.Core;
 using Grpc.Core.Testing;
 using Servers;
@@ -146,6 +147,45 @@ namespace Tests.Pairing
             Assert.True(Allowed("ipv4:10.0.0.5:5000", "Bearer " + key));
             Assert.False(Allowed("ipv4:10.0.0.5:5000", "Bearer neznamy"));
             Assert.False(Allowed("ipv4:10.0.0.5:5000", null));
+        }
+
+        [Fact]
+        public async Task RestAuthModule_Rules()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            using (var server = new WebServer(new WebServerOptions().WithUrlPrefix("http://127.0.0.1:" + port + "/"))
+                .WithModule(new RestAuthModule("/")))
+            {
+                _ = server.RunAsync();
+                // 403 = odmietnuté modulom, 404 = prešlo ďalej (žiadny kontrolér); 127.0.0.2 je "vzdialený" klient
+                int Status(string path, string from, string authorization)
+                {
+                    using (var client = new TcpClient(new IPEndPoint(IPAddress.Parse(from), 0)))
+                    {
+                        client.Connect(IPAddress.Loopback, port);
+                        var stream = client.GetStream();
+                        var request = "GET " + path + " HTTP/1.1\r\nHost: x\r\n" + (authorization == null ? "" : "Authorization: " + authorization + "\r\n") + "\r\n";
+                        var bytes = System.Text.Encoding.ASCII.GetBytes(request);
+                        stream.Write(bytes, 0, bytes.Length);
+                        var line = new StreamReader(stream).ReadLine();
+                        return int.Parse(line.Split(' ')[1]);
+                    }
+                }
+
+                Assert.Equal(404, Status("/api/v1/crypto/x", "127.0.0.2", null));        // nikto prihlásený → otvorené
+                await Manager.LoginAsync(_f.Url, "lekar", "heslo123");
+                var conn = Manager.Connections.Single();
+                Assert.Equal(404, Status("/api/v1/crypto/x", "127.0.0.1", null));        // localhost
+                Assert.Equal(404, Status("/api/v1/diag/state", "127.0.0.2", null));      // diag vždy
+                Assert.Equal(404, Status("/debug/x", "127.0.0.2", null));                // mimo /api/
+                Assert.Equal(403, Status("/api/v1/crypto/x", "127.0.0.2", null));
+                Assert.Equal(403, Status("/api/v1/crypto/x", "127.0.0.2", "Bearer neznamy"));
+                Assert.Equal(404, Status("/api/v1/crypto/x", "127.0.0.2", "bearer " + conn.ApiKey));
+                Assert.Equal(1, conn.CallCount);
+            }
         }
 
         private static bool Allowed(string peer, string authorization)
