@@ -112,8 +112,7 @@ namespace Servers
             {
                 case "DajPacientskySumarKontaktneUdaje_v4":
                     var kontakt = Part(patient, "kontaktneUdaje", "DajPacientskySumarKontaktneUdaje_Response");
-                    kontakt.Add(new XElement("ZdravotnePoistenie",
-                        new XElement("IdZP", (string)patient["zp"]["IdZP"]), new XElement("PlatnostOd", (string)patient["zp"]["PlatnostOd"])));
+                    kontakt.Add(JsonConvert.DeserializeXNode(patient["zp"].ToString(), "ZdravotnePoistenie").Root);
                     return Ok(kontakt);
                 case "DajPacientskySumarEDS_v2":
                     return Ok(Part(patient, "eds", "DajPacientskySumarEDS_Response"));

@@ -18,7 +18,7 @@ namespace Tests.Exchange
     /// NCZI stand-in na voľnom porte (EZDRAVIE_NCZI_ESB_URL/IAM_URL), simulovaná karta HPRO a eID (EZS_SIMULATED_CARDS),
     /// %APPDATA% v dočasnom priečinku (Mono: XDG_CONFIG_HOME) a služby na gRPC serveri z Utils.StartGrpcServer.
     /// </summary>
-    public sealed class ExchangeFixture : IDisposable
+    public class ExchangeFixture : IDisposable
     {
         public const string HproId = "10234567";
         public const string JruzId = "1000123456";
@@ -38,21 +38,24 @@ namespace Tests.Exchange
         public string StandInUrl => _host.BaseUrl;
         public Identity Identity { get; } = new Identity { IdZPr = HproId, IdOUPzs = "P12345678901", IdSpec = "020", Spec = "všeobecné lekárstvo" };
 
-        public ExchangeFixture()
+        public ExchangeFixture() : this(FreePort()) { }
+
+        /// <summary>Stand-iny na danom porte (napr. tom, na ktorý ukazujú appSettings testov).</summary>
+        protected ExchangeFixture(int port)
         {
             Directory.CreateDirectory(_folder);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_folder, "config"));
             Environment.SetEnvironmentVariable("EZS_SIMULATED_CARDS", Path.Combine(_folder, "cards.json"));
             InsertEid(true);
-            _host = Servers.Program.Start(FreePort(), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
+            _host = Servers.Program.Start(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
             Environment.SetEnvironmentVariable("EZDRAVIE_NCZI_ESB_URL", _host.BaseUrl + "/nczi/esb");
             Environment.SetEnvironmentVariable("EZDRAVIE_NCZI_IAM_URL", _host.BaseUrl + "/nczi/iam");
 
             var crypto = new NcziCryptoImpl();
             Exchange = new NcziExchangeImpl(crypto);
-            int port = FreePort();
-            _server = Utils.StartGrpcServer(crypto, Exchange, new NcziDiagImpl(), port);
-            _channel = new Channel("127.0.0.1", port, ChannelCredentials.Insecure);
+            int grpcPort = FreePort();
+            _server = Utils.StartGrpcServer(crypto, Exchange, new NcziDiagImpl(), grpcPort);
+            _channel = new Channel("127.0.0.1", grpcPort, ChannelCredentials.Insecure);
             Client = new NcziExchange.NcziExchangeClient(_channel);
             Diag = new NcziDiag.NcziDiagClient(_channel);
         }
@@ -69,7 +72,7 @@ namespace Tests.Exchange
             return port;
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             _channel.ShutdownAsync().Wait();
             Utils.StopGrpcServer(_server);

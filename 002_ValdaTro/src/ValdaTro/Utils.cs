@@ -452,7 +452,7 @@ namespace ValdaTro
 
             using (RegistryKey storesRegistryKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\SystemCertificates", false))
             {
-                var storesNames = storesRegistryKey.GetSubKeyNames();
+                var storesNames = storesRegistryKey?.GetSubKeyNames() ?? new string[0];
                 Array.Resize(ref storesNames, storesNames.Length + 1);
                 storesNames[storesNames.Length - 1] = @"My";
 

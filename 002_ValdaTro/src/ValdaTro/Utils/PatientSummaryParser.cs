@@ -66,7 +66,7 @@ namespace ValdaTro
             if (node == null) return "";
             try
             {
-                var child = node.SelectSingleNode($".//*[local-name()='{localName}']");
+                var child = node.SelectSingleNode($".//*[local-name()='{localName}'] | .//@*[local-name()='{localName}']");
                 return child?.InnerText?.Trim() ?? "";
             }
             catch (Exception ex)
@@ -99,7 +99,8 @@ namespace ValdaTro
                 var nameNode = child.SelectSingleNode(".//*[local-name()='Name']")
                             ?? child.SelectSingleNode(".//*[local-name()='displayName']")
                             ?? child.SelectSingleNode(".//*[local-name()='Nazov']")
-                            ?? child.SelectSingleNode(".//*[local-name()='name']");
+                            ?? child.SelectSingleNode(".//*[local-name()='name']")
+                            ?? child.Attributes?["displayName"];
                 if (nameNode != null)
                     return nameNode.InnerText?.Trim() ?? "";
 
@@ -196,6 +197,7 @@ namespace ValdaTro
                     data.ZmluvnyLekar = new ZmluvnyLekar
                     {
                         IdZPr = GetLocalNodeValue(zlNode, "IdZPr"),
+                        Meno = GetLocalNodeValue(zlNode, "Meno"),
                         PlatnostOd = GetLocalNodeValue(zlNode, "PlatnostOd"),
                         PlatnostDo = GetLocalNodeValue(zlNode, "PlatnostDo")
                     };
@@ -208,6 +210,7 @@ namespace ValdaTro
                     data.Poistenie = new ZdravotnePoistenie
                     {
                         KodPoistovne = GetLocalNodeValue(poistenieNode, "IdZP"),
+                        NazovPoistovne = FirstNonEmpty(GetLocalNodeValue(poistenieNode, "NazovZP"), null),
                         PlatnostOd = GetLocalNodeValue(poistenieNode, "PlatnostOd"),
                         PlatnostDo = GetLocalNodeValue(poistenieNode, "PlatnostDo")
                     };

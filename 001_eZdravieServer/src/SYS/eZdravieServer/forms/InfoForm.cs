@@ -260,11 +260,11 @@ namespace eZdravieServer
             string smartCardManager = fastMode ? fastModeStr :
               SysTrayApp.diagImpl.GetSmartCardInfo();
             string ccVersion = ValdaTro.Utils.getCryptocontrollerVersion();
-            string osZmeny = ValdaTro.Utils.IsProcessElevated() ? "áno" : "nie";
+            string osZmeny = "neznáme"; try { osZmeny = ValdaTro.Utils.IsProcessElevated() ? "áno" : "nie"; } catch { }
             string jeAdmin = ValdaTro.Utils.IsAdministrator() ? "áno" : "nie";
             string envName = SysTrayApp.cmdOptions.EnvironmentName;
             string bits = Environment.Is64BitOperatingSystem ? "64" : "32";
-            object osName = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem").Get().Cast<ManagementObject>().Select(x => x.GetPropertyValue("Caption")).FirstOrDefault();
+            object osName = null; try { osName = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem").Get().Cast<ManagementObject>().Select(x => x.GetPropertyValue("Caption")).FirstOrDefault(); } catch { }
             osName = osName != null ? osName.ToString() : "neznáme";
 
             OperatingSystem osInfo = Environment.OSVersion;
@@ -290,7 +290,7 @@ namespace eZdravieServer
 
             string autorun = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
               @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", false
-            ).GetValue(Assembly.GetExecutingAssembly().GetName().Name, "nie").ToString();
+            )?.GetValue(Assembly.GetExecutingAssembly().GetName().Name, "nie").ToString() ?? "nie";
 
             string autoUnpin = "nie";
             if (SysTrayApp.enableUnpin)
@@ -709,6 +709,7 @@ namespace eZdravieServer
                     else
                     {
                         // User cancelled - reload normal info
+                        _ezRc = null;
                         SetHtmlResult(loadingBasicData);
                         backgroundWorker.RunWorkerAsync(false);
                     }
@@ -1495,7 +1496,7 @@ namespace eZdravieServer
 
         private string RenderConfigurationSection()
         {
-            string osZmeny = ValdaTro.Utils.IsProcessElevated() ? "áno" : "nie";
+            string osZmeny = "neznáme"; try { osZmeny = ValdaTro.Utils.IsProcessElevated() ? "áno" : "nie"; } catch { }
             string jeAdmin = ValdaTro.Utils.IsAdministrator() ? "áno" : "nie";
             string bits = Environment.Is64BitOperatingSystem ? "64" : "32";
             string osName = "neznáme";

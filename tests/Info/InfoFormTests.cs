@@ -1,0 +1,219 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using eZdravieServer;
+using eZdravieServer.HealthCheck;
+using eZdravieServer.Resources;
+using Tests.Exchange;
+using Tests.Support;
+using ValdaTro;
+using Xunit;
+
+namespace Tests.Info
+{
+    /// <summary>
+    /// Stand-iny na porte z appSettings testov, simulovaná karta HPRO a eID a statické služby SysTrayApp nastavené
+    /// ako v RunWithOptions/ServerRunAsync (kontroly stavu sú tie programu).
+    /// </summary>
+    public sealed class InfoFormFixture : ExchangeFixture
+    {
+        public InfoFormFixture() : base(SupportFixture.Port)
+        {
+            SysTrayApp.cmdOptions = new Options { EnvironmentName = "preprod" };
+            Metrics.Init(false);
+            SysTrayApp.cryptoImpl = new NcziCryptoImpl();
+            SysTrayApp.exchangeImpl = new NcziExchangeImpl(SysTrayApp.cryptoImpl);
+            SysTrayApp.diagImpl = new NcziDiagImpl();
+            SysTrayApp.smartCardMonitor = new ValdaTro.SmartCardMonitoring.SmartCardMonitorService();
+            SysTrayApp.smartCardMonitor.Start();
+            var probes = typeof(SysTrayApp).GetMethod("HealthProbes", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(FormatterServices.GetUninitializedObject(typeof(SysTrayApp)), null);
+            SysTrayApp.HealthCheckMonitor = new HealthCheckMonitor(new HealthCheckRegistry((IEnumerable<Func<CancellationToken, Task<HealthCheckResult>>>)probes));
+            SysTrayApp.HealthCheckMonitor.Start();
+        }
+
+        public override void Dispose()
+        {
+            SysTrayApp.HealthCheckMonitor.Dispose();
+            SysTrayApp.smartCardMonitor.Dispose();
+            SysTrayApp.HealthCheckMonitor = null;
+            SysTrayApp.smartCardMonitor = null;
+            base.Dispose();
+        }
+    }
+
+    [CollectionDefinition("InfoForm")]
+    public class InfoFormCollection : ICollectionFixture<InfoFormFixture> { }
+
+    /// <summary>
+    /// Úlohy okna Informácie. WebBrowser pod Mono nič nezobrazí a nevyvolá Navigating: kontroluje sa HTML, ktoré okno
+    /// zostaví, a obsluhy, ktoré naviaže; modálne dialógy obsluhuje časovač ako používateľ.
+    /// </summary>
+    [Collection("InfoForm")]
+    public class InfoFormTests
+    {
+        private readonly InfoFormFixture _f;
+
+        public InfoFormTests(InfoFormFixture f)
+        {
+            _f = f;
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        }
+
+        private static object Private(object o, string name, params object[] args)
+        {
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
+            var method = o.GetType().GetMethod(name, flags);
+            return method != null ? method.Invoke(o, args) : o.GetType().GetField(name, flags).GetValue(o);
+        }
+
+        private static T Run<T>(Task<T> task)
+        {
+            Pump(() => task.IsCompleted);
+            return task.Result;
+        }
+
+        private static void Pump(Func<bool> done, int timeoutMs = 30000)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.True(sw.ElapsedMilliseconds < timeoutMs, "timeout");
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
+        /// <summary>Keď sa otvorí modálne okno, ktoré spĺňa <paramref name="which"/>, obslúži ho ako používateľ.</summary>
+        private static void OnDialog(Func<Form, bool> which, Action<Form> answer)
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                var dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && which(f));
+                if (dlg == null) return;
+                timer.Dispose();
+                answer(dlg);
+            };
+            timer.Start();
+        }
+
+        private static void OnDialog<T>(Action<T> answer) where T : Form => OnDialog(f => f is T, f => answer((T)f));
+
+        /// <summary>Text správy MessageBox-u (Mono: MessageBoxForm), ktorú potom zavrie tlačidlom <paramref name="result"/>.</summary>
+        private static void OnMessageBox(Action<string> seen, DialogResult result = DialogResult.OK) =>
+            OnDialog(f => f.GetType().Name == "MessageBoxForm", f =>
+            {
+                seen((string)f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f));
+                f.DialogResult = result;
+            });
+
+        /// <summary>Spustí úlohu pacienta a vráti HTML, ktoré background worker okna odovzdá na zobrazenie.</summary>
+        private static string Patient(InfoForm form, Action start)
+        {
+            var worker = (System.ComponentModel.BackgroundWorker)Private(form, "backgroundWorker");
+            string html = null;
+            System.ComponentModel.RunWorkerCompletedEventHandler done = (s, e) => html = (string)e.Result;
+            worker.RunWorkerCompleted += done;
+            start();
+            Pump(() => html != null);
+            worker.RunWorkerCompleted -= done;
+            return html;
+        }
+
+        private static void Action(InfoForm form, string text) =>
+            ((ContextMenuStrip)Private(form, "ctxActions")).Items.Cast<ToolStripItem>().Single(i => i.Text == text).PerformClick();
+
+        /// <summary>Ako InfoForm otvára SysTrayApp.OnInfo.</summary>
+        private static InfoForm Open()
+        {
+            var form = new InfoForm(null);
+            form.Show();
+            return form;
+        }
+
+        [Fact]
+        public void Sections_RenderFromLiveData_HeaderShowsHproAndWorstStatus()
+        {
+            using (var form = Open())
+            {
+                Pump(() => SysTrayApp.HealthCheckMonitor.LastResults != null && ((Label)Private(form, "lblStatusPill")).Text != "");
+                var worst = HealthCheckResult.Worst(SysTrayApp.HealthCheckMonitor.LastResults);
+                Assert.Equal(string.Format(eZdravieServer.Resources.Strings.Menu_Hpro_Format, ExchangeFixture.HproId), ((Label)Private(form, "lblHpro")).Text);
+
+                string[] html =
+                {
+                    Run((Task<string>)Private(form, "RenderOverviewSectionAsync")),
+                    Run((Task<string>)Private(form, "RenderConnectivitySectionAsync")),
+                    Run((Task<string>)Private(form, "RenderCardIdentitySectionAsync")),
+                    (string)Private(form, "RenderConfigurationSection"),
+                    (string)Private(form, "RenderCertificatesSection"),
+                    (string)Private(form, "RenderDiscoveredServersSection"),
+                    (string)Private(form, "RenderTalvatixServersSection"),
+                };
+                Assert.Equal(worst == HealthCheckSeverity.Error ? Strings.Info_Status_Error : worst == HealthCheckSeverity.Warn ? Strings.Info_Status_Warn : Strings.Info_Status_Ok,
+                    ((Label)Private(form, "lblStatusPill")).Text);
+                Assert.Contains("online: True, IAM: True, ESB: True", html[0]);
+                Assert.Contains("ezs://firewall-diag", html[1]);
+                Assert.Contains("<td>preprod</td>", html[1]);
+                Assert.Contains("<td>" + ExchangeFixture.HproId + "</td>", html[2]);
+                Assert.Contains("00 00: karta HPRO", html[2]);
+                Assert.Contains("supportUploadUrl = http://127.0.0.1:47210/support", html[3]);
+                Assert.Contains("nezn&#225;me", html[3]); // advapi32 a WMI tu nie sú
+                Assert.StartsWith("<section><h2>Certifik", html[4]);
+                Assert.DoesNotContain("chyba", html[4]);
+                Assert.Contains("<span style='color:gray'>nepripojené</span>", html[5]);
+                Assert.Contains("ezs://md-login", html[6]);
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void PatientFunctions_EidRead_RcLookup_Consent_Summary()
+        {
+            using (var form = Open())
+            {
+                // eID karta pacienta + poisťovňa z NCZI
+                string eid = Patient(form, () => Action(form, Strings.Info_Action_PatientConsentRc));
+                Assert.Contains("<td>" + ExchangeFixture.JruzId + "</td>", eid);
+                Assert.Contains("<td>0051234567</td>", eid);
+                Assert.Contains("<td>9012345678</td>", eid);
+                Assert.Contains("25 Všeobecná zdravotná poisťovňa", eid);
+
+                // RČ → JRUZ ID, overenie RČ, poisťovňa; tlačidlo stránky načíta sumár
+                OnDialog(f => f.Text == "eZdravie Pacient", f => { f.Controls.OfType<TextBox>().Single().Text = "800101/1234"; ((Button)f.AcceptButton).PerformClick(); });
+                string rc = Patient(form, () => Private(form, "btPacient_Click", form, EventArgs.Empty));
+                Assert.Contains("800101/1234 ✓", rc);
+                Assert.Contains("window.external.LoadSumar('" + ExchangeFixture.JruzId + "')", rc);
+                string sumar = Patient(form, () => ((InfoFormScriptingObject)((WebBrowser)Private(form, "htmlInfo")).ObjectForScripting).LoadSumar(ExchangeFixture.JruzId));
+                Assert.Contains("Ján Pacient", WebUtility.HtmlDecode(sumar));
+
+                // súhlas: SuhlasForm → ZapisSuhlasOsobyPrePZS; zrušený dialóg načíta základné údaje
+                OnDialog<SuhlasForm>(f => { f.Controls.OfType<CheckedListBox>().Single().SetItemChecked(0, true); ((Button)f.AcceptButton).PerformClick(); });
+                string consent = Patient(form, () => Action(form, Strings.Info_Action_PatientConsentEid));
+                Assert.Contains("Súhlas pacienta bol úspešne zapísaný", consent);
+                Assert.Contains("PacientskySumar", consent);
+                OnDialog<SuhlasForm>(f => ((Button)f.CancelButton).PerformClick());
+                string cancelled = Patient(form, () => Action(form, Strings.Info_Action_PatientConsentEid));
+                Assert.Contains("Čas protokolu", cancelled);
+
+                // sumár z eID karty, uložený pod stromom volaní
+                string fromEid = WebUtility.HtmlDecode(Patient(form, () => Action(form, Strings.Info_Action_PatientSummary)));
+                foreach (var shown in new[] { "Všeobecná zdravotná poisťovňa", "MUDr. Ján Novák", "ženatý", "Implantát: Kardiostimulátor" })
+                    Assert.Contains(shown, fromEid);
+                var saved = System.IO.Directory.GetDirectories(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                    "TalvatixEZdravie", "calls", DateTime.Now.ToString("yyyy-MM"), DateTime.Now.ToString("dd")), "sumar_*_8001011234");
+                Assert.Equal(new[] { "eds.xml", "kontaktne_udaje.xml", "sumar.html", "sumar.xml" },
+                    System.IO.Directory.GetFiles(saved.Last()).Select(System.IO.Path.GetFileName).OrderBy(n => n));
+                form.Close();
+            }
+        }
+    }
+}
