@@ -144,8 +144,8 @@ namespace Tests.Info
         {
             using (var form = Open())
             {
-                Pump(() => SysTrayApp.HealthCheckMonitor.LastResults != null && ((Label)Private(form, "lblStatusPill")).Text != "");
-                var worst = HealthCheckResult.Worst(SysTrayApp.HealthCheckMonitor.LastResults);
+                var refresh = SysTrayApp.HealthCheckMonitor.RefreshNowAsync();
+                Pump(() => refresh.IsCompleted);
                 Assert.Equal(string.Format(eZdravieServer.Resources.Strings.Menu_Hpro_Format, ExchangeFixture.HproId), ((Label)Private(form, "lblHpro")).Text);
 
                 string[] html =
@@ -158,6 +158,7 @@ namespace Tests.Info
                     (string)Private(form, "RenderDiscoveredServersSection"),
                     (string)Private(form, "RenderTalvatixServersSection"),
                 };
+                var worst = HealthCheckResult.Worst(SysTrayApp.HealthCheckMonitor.LastResults);
                 Assert.Equal(worst == HealthCheckSeverity.Error ? Strings.Info_Status_Error : worst == HealthCheckSeverity.Warn ? Strings.Info_Status_Warn : Strings.Info_Status_Ok,
                     ((Label)Private(form, "lblStatusPill")).Text);
                 Assert.Contains("online: True, IAM: True, ESB: True", html[0]);
