@@ -36,6 +36,7 @@ namespace Tests.Exchange
         public NcziExchange.NcziExchangeClient Client { get; }
         public NcziDiag.NcziDiagClient Diag { get; }
         public string StandInUrl => _host.BaseUrl;
+        public StandInHost Host => _host;
         public Identity Identity { get; } = new Identity { IdZPr = HproId, IdOUPzs = "P12345678901", IdSpec = "020", Spec = "všeobecné lekárstvo" };
 
         public ExchangeFixture() : this(FreePort()) { }

@@ -76,8 +76,14 @@ namespace Tests.Info
 
         private static T Run<T>(Task<T> task)
         {
-            Pump(() => task.IsCompleted);
+            Run((Task)task);
             return task.Result;
+        }
+
+        private static void Run(Task task)
+        {
+            Pump(() => task.IsCompleted);
+            task.GetAwaiter().GetResult();
         }
 
         private static void Pump(Func<bool> done, int timeoutMs = 30000)
@@ -216,5 +222,88 @@ namespace Tests.Info
                 form.Close();
             }
         }
+
+        [Fact]
+        public void Pin_EnteredForSessionOrPersisted_ShownWithCardId_Forgotten()
+        {
+            string hpro = ExchangeFixture.HproId;
+            Func<string> persisted = () => (string)Microsoft.Win32.Registry.CurrentUser.OpenSubKey(SysTrayApp.registryPathSc)?.GetValue(hpro);
+            Action<string, bool> enter = (pin, persist) => OnDialog<eZdravieServer.Ui.PinEntryDialog>(d =>
+            {
+                foreach (var box in d.Controls.OfType<TextBox>()) box.Text = pin;
+                d.Controls.OfType<RadioButton>().ElementAt(persist ? 1 : 0).Checked = true;
+                ((Button)d.AcceptButton).PerformClick();
+            });
+            using (var form = Open())
+            {
+                // Ctrl+Shift+Akcie
+                enter("246810", false);
+                Run((Task)Private(form, "ShowPinEntryDialogAsync"));
+                Assert.Equal("246810", SysTrayApp.cryptoImpl.getKnownPin(hpro));
+                Assert.Null(persisted());
+
+                enter("135791", true);
+                Run((Task)Private(form, "ShowPinEntryDialogAsync"));
+                Assert.Equal("135791", PinProtection.Unprotect(persisted()));
+
+                // "Zobraz uložený PIN" sa pýta ID karty HPRO
+                string shown = null;
+                OnDialog<eZdravieServer.Ui.CardIdPromptDialog>(d => { d.Controls.OfType<TextBox>().Single().Text = hpro; ((Button)d.AcceptButton).PerformClick(); });
+                OnMessageBox(text => shown = text);
+                Private(form, "BuildActionsMenu");
+                Action(form, "Zobraz uložený PIN");
+                Assert.Equal("Uložený PIN: 135791", shown);
+
+                OnMessageBox(text => shown = text);
+                Action(form, "Zabudnúť uložený PIN");
+                Pump(() => shown == "Trvalo uložený PIN bol zmazaný.");
+                Assert.Null(persisted());
+                Assert.Equal("135791", SysTrayApp.cryptoImpl.getKnownPin(hpro));
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void Protocol_SentToSupportWithReference_PreviewSavedToFile()
+        {
+            var store = _f.Host.Handlers.OfType<Servers.SupportUploadServer>().Single().StoreDir;
+            using (var form = Open())
+            {
+                // súhlas, NCZI diagnostika áno, protokol → SupportUploader → stand-in ho dešifruje a uloží
+                var button = (Button)Private(form, "btnSendBundle");
+                string text = button.Text;
+                OnDialog<eZdravieServer.Ui.ConsentDialog>(d => d.Controls.OfType<Button>().Single(b => b.DialogResult == DialogResult.Yes).PerformClick());
+                OnMessageBox(_ => { }, DialogResult.Yes);
+                Private(form, "BtnSendBundle_Click", button, EventArgs.Empty);
+                Pump(() => button.Text != text && button.Text != Strings.Info_Btn_SendBundle_Working);
+                string reference = button.Text.Substring(button.Text.IndexOf("EZS-"));
+                Assert.Equal(string.Format(Strings.Info_Btn_SendBundle_Done_Format, reference), button.Text);
+                var meta = System.IO.Directory.GetFiles(store, "*.json").Single(m => System.IO.File.ReadAllText(m).Contains(reference));
+                string sent = System.IO.File.ReadAllText(meta.Substring(0, meta.Length - ".json".Length));
+                Assert.Contains("<b>Diagnostika:</b><br/>HPRO karta: " + ExchangeFixture.HproId, sent);
+                Assert.Contains("NCZI online: True", sent);
+                Assert.Contains("<b>Čas protokolu:</b>", sent);
+
+                // náhľad (bez NCZI diagnostiky) → Uložiť do súboru
+                string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ezs-preview-" + Guid.NewGuid().ToString("N") + ".html");
+                OnMessageBox(_ => { }, DialogResult.No);
+                OnDialog(f => f is DiagnosticPreviewDialog && f.Controls.OfType<Panel>().Single().Controls.OfType<Button>().All(b => b.Enabled), preview =>
+                {
+                    OnDialog(f => f.GetType().FullName == "System.Windows.Forms.CommonDialog+DialogForm", save =>
+                    {
+                        All(save).OfType<ComboBox>().Single(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+                        ((Button)save.AcceptButton).PerformClick();
+                        OnDialog(f => f == preview && System.IO.File.Exists(file), f => f.Close());
+                    });
+                    preview.Controls.OfType<Panel>().Single().Controls.OfType<Button>().Single(b => b.Text.StartsWith("Uložiť")).PerformClick();
+                });
+                Action(form, Strings.Info_Action_PreviewBundle);
+                Assert.Contains("<b>Čas protokolu:</b>", System.IO.File.ReadAllText(file));
+                System.IO.File.Delete(file);
+                form.Close();
+            }
+        }
+
+        private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
     }
 }
