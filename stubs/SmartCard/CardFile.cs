@@ -104,7 +104,7 @@ namespace SimulatedCards
         {
             var rsa = new RSACryptoServiceProvider(1024); // simulácii stačí; 2048 bitov sa pod Mono generuje sekundy
             Key = rsa;
-            Subject = string.Format("CN={0} {1}, OU={1}, OU=Zdravotnicky pracovnik, O=NCZI, C=SK", card.Name, card.Id);
+            Subject = string.Format("CN={0} {1}, SERIALNUMBER={1}, OU={1}, OU=Zdravotnicky pracovnik, O=NCZI, C=SK", card.Name, card.Id);
             var from = card.ValidFrom ?? DateTime.Today.AddYears(-1);
             var to = card.ValidTo ?? DateTime.Today.AddYears(4);
             var keyPair = DotNetUtilities.GetRsaKeyPair(rsa);
