@@ -24,6 +24,8 @@ namespace Tests.Tray
     public sealed class TrayFixture : IDisposable
     {
         public const string HproId = "10234567";
+        public const string JruzId = "1000123456";
+        private const string Eid = "{ \"name\": \"REINER SCT cyberJack RFID basis 01 00\", \"card\": { \"type\": \"eid\", \"atr\": \"3B8E80\", \"birthNumber\": \"8001011234\", \"jruzId\": \"" + JruzId + "\", \"bifo\": \"9012345678\", \"pco\": \"0051234567\" } }";
         private const string Hpro = "{ \"type\": \"hpro\", \"atr\": \"3BFF96\", \"id\": \"" + HproId + "\", \"name\": \"Jan Novak\", \"pin\": \"1234\", \"validTo\": \"VALID\" }";
 
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "ezs-tray-" + Guid.NewGuid().ToString("N"));
@@ -34,6 +36,7 @@ namespace Tests.Tray
         public string AppData => Path.Combine(_folder, "config");
         public SysTrayApp App => SysTrayApp.TrayInstance;
         public List<Exception> UiErrors { get; } = new List<Exception>();
+        public bool UiThreadAlive => _ui.IsAlive;
 
         public TrayFixture()
         {
@@ -44,6 +47,8 @@ namespace Tests.Tray
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_folder, "data"));
             Environment.SetEnvironmentVariable("EZS_SIMULATED_CARDS", Path.Combine(_folder, "cards.json"));
             WriteCards(DateTime.Today.AddDays(10));
+            // Feed aktualizácií má verziu programu: kontrola pri štarte nič neponúkne.
+            File.WriteAllText(Path.Combine(DataDir, "update.json"), "{ \"version\": \"" + typeof(SysTrayApp).Assembly.GetName().Version + "\" }");
             Host = Servers.Program.Start(SupportFixture.Port, DataDir);
             Environment.SetEnvironmentVariable("EZDRAVIE_NCZI_ESB_URL", Host.BaseUrl + "/nczi/esb");
             Environment.SetEnvironmentVariable("EZDRAVIE_NCZI_IAM_URL", Host.BaseUrl + "/nczi/iam");
@@ -72,17 +77,18 @@ namespace Tests.Tray
                 catch (Exception ex) { lock (UiErrors) UiErrors.Add(ex); }
             });
             _ui.SetApartmentState(ApartmentState.STA);
+            _ui.IsBackground = true;
             _ui.Start();
             for (int i = 0; i < 600 && !(App != null && App.IsHandleCreated && SysTrayApp.HealthCheckMonitor?.LastResults != null); i++) Thread.Sleep(100);
             Assert.True(SysTrayApp.HealthCheckMonitor?.LastResults != null, string.Join("\n", UiErrors));
         }
 
-        /// <summary>Karta HPRO s certifikátom platným do <paramref name="validTo"/>, alebo bez karty (null).</summary>
+        /// <summary>Karta pacienta (eID) a karta HPRO s certifikátom platným do <paramref name="validTo"/>, alebo bez karty (null).</summary>
         public void WriteCards(DateTime? validTo)
         {
             string path = Path.Combine(_folder, "cards.json");
             File.WriteAllText(path + ".tmp", "{ \"readers\": [ { \"name\": \"Gemalto PC Twin Reader 00 00\", \"card\": " +
-                (validTo == null ? "null" : Hpro.Replace("VALID", validTo.Value.ToString("yyyy-MM-dd"))) + " } ] }");
+                (validTo == null ? "null" : Hpro.Replace("VALID", validTo.Value.ToString("yyyy-MM-dd"))) + " }, " + Eid + " ] }");
             if (File.Exists(path)) File.Replace(path + ".tmp", path, null);
             else File.Move(path + ".tmp", path);
         }
@@ -122,7 +128,8 @@ namespace Tests.Tray
         public Form WaitForm(Func<Form, bool> which, int seconds = 15)
         {
             Form found = null;
-            Wait(() => (found = Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(which))) != null, seconds);
+            for (int i = 0; i < seconds * 10 && (found = Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(which))) == null; i++) Thread.Sleep(100);
+            Assert.True(found != null, "otvorené: " + Ui(() => string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + " " + f.Text))));
             return found;
         }
 
@@ -141,7 +148,7 @@ namespace Tests.Tray
             foreach (var v in new[] { "XDG_CONFIG_HOME", "XDG_DATA_HOME", "EZS_SIMULATED_CARDS", "EZDRAVIE_NCZI_ESB_URL", "EZDRAVIE_NCZI_IAM_URL",
                          "EZDRAVIE_METRICS_CONFIG_URL", "EZDRAVIE_GRAPHITE_SERVER", "EZDRAVIE_GRAPHITE_INTERVAL", "TALVATIX_CMD_DEV_PATH" })
                 Environment.SetEnvironmentVariable(v, null);
-            try { Directory.Delete(_folder, true); } catch { }
+            //try { Directory.Delete(_folder, true); } catch { }
         }
     }
 

@@ -103,6 +103,7 @@ namespace eZdravieServer
         {
             foreach (var loggingRule in LogManager.Configuration.LoggingRules)
             {
+                if (loggingRule.LoggerNamePattern == "WebView2" && _menuWebView2Log?.Checked != true) continue; // interné logovanie len zapnuté v menu
                 loggingRule.SetLoggingLevels(minLevel, LogLevel.Fatal);
             }
             LogManager.ReconfigExistingLoggers();

@@ -515,7 +515,8 @@ namespace eZdravieServer
             }
             _httpServer?.Dispose();
             if (server != null) Utils.StopGrpcServer(server);
-            Metrics.Shutdown();
+            // mimo vlákna UI: posledný Tick plánovača metrík čaká na await, ktorý by sa vracal do blokovaného vlákna UI
+            Task.Run(Metrics.Shutdown).Wait();
         }
 
         // APH: drží okno Windows na zadanie PIN-u navrchu, ukáže nad ním výzvu a zadá známy PIN.
