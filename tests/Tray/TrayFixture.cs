@@ -139,7 +139,7 @@ namespace Tests.Tray
 
         public void Dispose()
         {
-            if (_ui.IsAlive)
+            if (_ui.IsAlive && App.IsHandleCreated)
             {
                 App.BeginInvoke((Action)Application.Exit);
                 _ui.Join(20000);
@@ -148,7 +148,7 @@ namespace Tests.Tray
             foreach (var v in new[] { "XDG_CONFIG_HOME", "XDG_DATA_HOME", "EZS_SIMULATED_CARDS", "EZDRAVIE_NCZI_ESB_URL", "EZDRAVIE_NCZI_IAM_URL",
                          "EZDRAVIE_METRICS_CONFIG_URL", "EZDRAVIE_GRAPHITE_SERVER", "EZDRAVIE_GRAPHITE_INTERVAL", "TALVATIX_CMD_DEV_PATH" })
                 Environment.SetEnvironmentVariable(v, null);
-            //try { Directory.Delete(_folder, true); } catch { }
+            try { Directory.Delete(_folder, true); } catch { }
         }
     }
 

@@ -166,9 +166,11 @@ namespace Tests.Tray
                 {
                     _f.Ui(() => _f.Item(Strings.Menu_PatientConsent, item).PerformClick());
                     Assert.True(_f.Ui(() => _f.Item(Strings.Menu_PatientConsent, item).Checked));
+                    var calls = new FileSystemCallsDataSource();
+                    var before = calls.GetCalls(DateTime.Today, DateTime.Now.AddMinutes(1)).Select(c => c.Id).ToList();
                     Assert.StartsWith("25 ", await exchange._DajZP_PrZS_GW_v2(identity, TrayFixture.JruzId));
-                    var call = new FileSystemCallsDataSource().GetCalls(DateTime.Today, DateTime.Now.AddMinutes(1)).OrderBy(c => c.Id).Last();
-                    Assert.Contains("<PotvrdeniePritomnosti typ=\"" + typ + "\"", new FileSystemCallsDataSource().GetSingleCallFile(call.Id, "00.xml"));
+                    var call = calls.GetCalls(DateTime.Today, DateTime.Now.AddMinutes(1)).Single(c => !before.Contains(c.Id));
+                    Assert.Contains("<PotvrdeniePritomnosti typ=\"" + typ + "\"", calls.GetSingleCallFile(call.Id, "00.xml"));
                 }
 
                 _f.Ui(() => _f.Item(Strings.Menu_PatientConsent, Strings.Menu_PatientConsent_NoPin).PerformClick());
