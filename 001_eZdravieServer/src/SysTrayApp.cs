@@ -107,7 +107,9 @@ namespace eZdravieServer
                         {
                             appSettings.AppSettings.Settings[key].Value = value;
                         }
-                        appSettings.Save(ConfigurationSaveMode.Modified);
+                        string configText = File.ReadAllText(appSettings.FilePath);
+                        try { appSettings.Save(ConfigurationSaveMode.Modified); }
+                        catch { File.WriteAllText(appSettings.FilePath, configText); throw; } // Mono: Save s appSettings file= zlyhá a súbor skráti
                         ConfigurationManager.RefreshSection(appSettings.AppSettings.SectionInformation.Name);
 
                     }

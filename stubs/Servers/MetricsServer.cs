@@ -10,11 +10,13 @@ using Newtonsoft.Json.Linq;
 
 namespace Servers
 {
-    public sealed class MetricsServer : IStandIn
+    public sealed class MetricsServer : IStandIn, IDisposable
     {
         private readonly string _configFile;
         private readonly TcpListener _graphite;
         private readonly object _lock = new object();
+
+        public void Dispose() => _graphite.Stop();
 
         public string Prefix => "/metrics";
         public int GraphitePort { get; }

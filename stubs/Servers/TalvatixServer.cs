@@ -25,7 +25,7 @@ using Org.BouncyCastle.X509;
 
 namespace Servers
 {
-    public sealed class TalvatixServer : IStandIn
+    public sealed class TalvatixServer : IStandIn, IDisposable
     {
         private static readonly SecureRandom Random = new SecureRandom();
         private readonly string _usersFile;
@@ -38,6 +38,8 @@ namespace Servers
         private readonly Lazy<System.Security.Cryptography.X509Certificates.X509Certificate2> _tlsCert;
         private readonly TcpListener _tls;
         private readonly int _httpPort;
+
+        public void Dispose() => _tls.Stop();
 
         public string Prefix => "/talvatix";
         public int TlsPort { get; }
