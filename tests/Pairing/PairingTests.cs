@@ -32,7 +32,7 @@ namespace Tests.Pairing
             Host = Servers.Program.Start(FreePortPair(), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
         }
 
-        private static int FreePortPair()
+        internal static int FreePortPair()
         {
             while (true)
             {

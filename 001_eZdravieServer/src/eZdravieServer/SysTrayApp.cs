@@ -515,7 +515,8 @@ namespace eZdravieServer
             }
             _httpServer?.Dispose();
             if (server != null) Utils.StopGrpcServer(server);
-            Metrics.Shutdown();
+            // mimo vlákna UI: záverečný report metrík čaká na await, ktorý by sa vracal na toto blokované vlákno
+            Task.Run(Metrics.Shutdown).Wait();
         }
 
         // APH: drží okno Windows na zadanie PIN-u navrchu, ukáže nad ním výzvu a zadá známy PIN.
