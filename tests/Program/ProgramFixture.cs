@@ -47,19 +47,26 @@ namespace Tests.Program
             Directory.CreateDirectory(Home);
             File.Copy(Path.Combine(Root, "stubs/SmartCard/simulated-cards.json"), Cards);
             Host = Servers.Program.Start(PairingFixture.FreePortPair(), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
+            try
+            {
+                // appSettings v exe.config ako v start.sh
+                var config = XDocument.Load(Exe + ".config");
+                foreach (var (key, value) in new[] { ("supportUploadUrl", Host.BaseUrl + "/support"), ("doctorLookupUrl", Host.BaseUrl + "/kb/cs/lekar") })
+                    config.Descendants("add").Single(a => (string)a.Attribute("key") == key).SetAttributeValue("value", value);
+                config.Save(Exe + ".config");
 
-            // appSettings v exe.config ako v start.sh
-            var config = XDocument.Load(Exe + ".config");
-            foreach (var (key, value) in new[] { ("supportUploadUrl", Host.BaseUrl + "/support"), ("doctorLookupUrl", Host.BaseUrl + "/kb/cs/lekar") })
-                config.Descendants("add").Single(a => (string)a.Attribute("key") == key).SetAttributeValue("value", value);
-            config.Save(Exe + ".config");
+                // lišta vľavo hore: ikona programu je na 16,16
+                _tray = Process.Start(new ProcessStartInfo("trayer", "--edge top --align left --widthtype pixel --width 32 --heighttype pixel --height 32") { UseShellExecute = false });
+                WaitForWindow("^panel$");
 
-            // lišta vľavo hore: ikona programu je na 16,16
-            _tray = Process.Start(new ProcessStartInfo("trayer", "--edge top --align left --widthtype pixel --width 32 --heighttype pixel --height 32") { UseShellExecute = false });
-            WaitForWindow("^panel$");
-
-            App = Start(Home);
-            WaitFor(() => Listening(GrpcPort) && Listening(RestPort), 240);
+                App = Start(Home);
+                WaitFor(() => Listening(GrpcPort) && Listening(RestPort), 240);
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
             _secondStartExit = new Lazy<int>(PairThroughSecondStart);
         }
 
@@ -173,7 +180,7 @@ namespace Tests.Program
             _relays.ForEach(r => r.Stop());
             foreach (var p in new[] { App, _tray })
             {
-                try { if (!p.HasExited) p.Kill(); } catch (InvalidOperationException) { }
+                try { if (p?.HasExited == false) p.Kill(); } catch (InvalidOperationException) { }
             }
             Host.Dispose();
             try { Directory.Delete(Home, true); } catch (IOException) { }
