@@ -43,7 +43,7 @@ namespace eZdravieServer
         {
             if (string.IsNullOrEmpty(text))
                 return "";
-            return System.Web.HttpUtility.HtmlEncode(text);
+            return System.Net.WebUtility.HtmlEncode(text);
         }
 
         private static string FormatDate(string dateStr)

@@ -10,13 +10,14 @@ using Newtonsoft.Json.Linq;
 
 namespace Servers
 {
-    public sealed class MetricsServer : IStandIn
+    public sealed class MetricsServer : IStandIn, IDisposable
     {
         private readonly string _configFile;
         private readonly TcpListener _graphite;
         private readonly object _lock = new object();
 
         public string Prefix => "/metrics";
+        public void Dispose() => _graphite.Stop();
         public int GraphitePort { get; }
         /// <summary>Súbor s prijatými riadkami Graphite.</summary>
         public string GraphiteFile { get; }

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -92,6 +93,7 @@ namespace Servers
         public void Dispose()
         {
             try { _listener.Stop(); _listener.Close(); } catch { }
+            foreach (var h in _handlers.OfType<IDisposable>()) h.Dispose();
         }
     }
 

@@ -25,7 +25,7 @@ using Org.BouncyCastle.X509;
 
 namespace Servers
 {
-    public sealed class TalvatixServer : IStandIn
+    public sealed class TalvatixServer : IStandIn, IDisposable
     {
         private static readonly SecureRandom Random = new SecureRandom();
         private readonly string _usersFile;
@@ -40,6 +40,7 @@ namespace Servers
         private readonly int _httpPort;
 
         public string Prefix => "/talvatix";
+        public void Dispose() => _tls.Stop();
         public int TlsPort { get; }
 
         public TalvatixServer(StandInHost host)

@@ -64,7 +64,6 @@ namespace Tests.Info
         public InfoFormTests(InfoFormFixture f)
         {
             _f = f;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         }
 
         private static object Private(object o, string name, params object[] args)
@@ -140,6 +139,8 @@ namespace Tests.Info
         /// <summary>Ako InfoForm otvára SysTrayApp.OnInfo.</summary>
         private static InfoForm Open()
         {
+            // vlákno testu je vlákno okna: pokračovania async obslúh idú do jeho fronty správ
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             var form = new InfoForm(null);
             form.Show();
             return form;
@@ -305,5 +306,90 @@ namespace Tests.Info
         }
 
         private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+
+        [Fact]
+        public void CardExplorer_ListsStoreCertificates_WindowsPartsReportTheirFailure()
+        {
+            // certifikát karty HPRO v úložisku používateľa (Windows ho tam dá pri prvom použití karty)
+            var cert = BspConsulting.Security.SmartCards.SmartCardManager.GetManager().GetCard("Gemalto PC Twin Reader 00 00").GetAvailableCertificates()[0];
+            var store = new System.Security.Cryptography.X509Certificates.X509Store(System.Security.Cryptography.X509Certificates.StoreName.My,
+                System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
+            store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadWrite);
+            store.Add(cert);
+            try
+            {
+                string html = null;
+                using (var form = Open())
+                {
+                    OnDialog<CardExplorerForm>(d => { html = (string)Private(d, "BuildCardInfoHtml"); d.Close(); });
+                    Private(form, "BtnCard_Click", form, EventArgs.Empty);
+                    form.Close();
+                }
+                Assert.Contains("<code>" + cert.Thumbprint + "</code>", html);
+                Assert.Contains("<td>10234567, Zdravotnicky pracovnik</td>", html);
+                Assert.Contains("<span class='status-error'>Nedostupná</span>", html); // WMI
+                Assert.Contains("Chyba: ApplicationName=&#39;certutil&#39;", html);
+            }
+            finally
+            {
+                store.Remove(cert);
+                store.Close();
+            }
+        }
+
+        [Fact]
+        public void EzsLinks_FirewallDiagAndFix_TalvatixLoginLogout_ActionItems()
+        {
+            string exe = System.Reflection.Assembly.GetAssembly(typeof(SysTrayApp)).Location;
+            SysTrayApp.FirewallMonitor = new GalsaNia.Firewall.FirewallMonitor(
+                new ValdaTro.Firewall.FirewallDiagnostics(new ValdaTro.Firewall.Adapters.FwPolicyAdapter(), new ValdaTro.Firewall.Adapters.NlmAdapter(),
+                    new ValdaTro.Firewall.Adapters.TcpProbeAdapter(), new ValdaTro.Firewall.Adapters.WmiFwProductDetector(), exe),
+                new GalsaNia.Firewall.FirewallSetup(GalsaNia.Firewall.FirewallSetup.DiscoverTalvatixCmdPath(), exe), null);
+            try
+            {
+                using (var form = Open())
+                {
+                    Action<string> link = url => Private(form, "htmlInfo_Navigating", form, new WebBrowserNavigatingEventArgs(new Uri(url), ""));
+
+                    link("ezs://firewall-diag");
+                    Application.OpenForms.OfType<GalsaNia.FirewallDiagDialog>().Single().Close();
+                    Action(form, Strings.Firewall_Action_Diagnose);
+                    Application.OpenForms.OfType<GalsaNia.FirewallDiagDialog>().Single().Close();
+                    bool logs = false;
+                    OnDialog<LogViewerForm>(d => { logs = true; d.Close(); });
+                    Action(form, Strings.Info_Action_Logs);
+                    Assert.True(logs);
+
+                    string shown = null;
+                    OnMessageBox(text => shown = text);
+                    link("ezs://fw-fix");
+                    Pump(() => shown != null);
+                    Assert.Equal(string.Format(Strings.FwFix_RestartPrompt, 59152), shown);
+
+                    OnDialog<MdLoginDialog>(d =>
+                    {
+                        ((RadioButton)Private(d, "radioCustom")).Checked = true;
+                        ((TextBox)Private(d, "txtUrl")).Text = _f.StandInUrl + "/talvatix";
+                        ((TextBox)Private(d, "txtUsername")).Text = "lekar";
+                        ((TextBox)Private(d, "txtPassword")).Text = "heslo123";
+                        ((Button)Private(d, "btnConnect")).PerformClick();
+                    });
+                    link("ezs://md-login");
+                    var conn = TalvatixMdAuthManager.Instance.Connections.Single();
+                    Assert.Contains("ezs://md-logout?id=" + WebUtility.UrlEncode(conn.Id), (string)Private(form, "RenderTalvatixServersSection"));
+
+                    OnMessageBox(_ => { }, DialogResult.Yes);
+                    link("ezs://md-logout?id=" + WebUtility.UrlEncode(conn.Id));
+                    Pump(() => TalvatixMdAuthManager.Instance.Connections.Count == 0);
+                    form.Close();
+                }
+            }
+            finally
+            {
+                SysTrayApp.FirewallMonitor.Dispose();
+                SysTrayApp.FirewallMonitor = null;
+                TalvatixMdAuthManager.Instance.LogoutAllAsync().Wait();
+            }
+        }
     }
 }
