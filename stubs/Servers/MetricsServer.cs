@@ -16,9 +16,8 @@ namespace Servers
         private readonly TcpListener _graphite;
         private readonly object _lock = new object();
 
-        public void Dispose() => _graphite.Stop();
-
         public string Prefix => "/metrics";
+        public void Dispose() => _graphite.Stop();
         public int GraphitePort { get; }
         /// <summary>Súbor s prijatými riadkami Graphite.</summary>
         public string GraphiteFile { get; }

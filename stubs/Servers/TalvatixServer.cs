@@ -39,9 +39,8 @@ namespace Servers
         private readonly TcpListener _tls;
         private readonly int _httpPort;
 
-        public void Dispose() => _tls.Stop();
-
         public string Prefix => "/talvatix";
+        public void Dispose() => _tls.Stop();
         public int TlsPort { get; }
 
         public TalvatixServer(StandInHost host)
