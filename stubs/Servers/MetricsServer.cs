@@ -10,8 +10,10 @@ using Newtonsoft.Json.Linq;
 
 namespace Servers
 {
-    public sealed class MetricsServer : IStandIn
+    public sealed class MetricsServer : IStandIn, IDisposable
     {
+        public void Dispose() => _graphite.Stop();
+
         private readonly string _configFile;
         private readonly TcpListener _graphite;
         private readonly object _lock = new object();

@@ -92,6 +92,7 @@ namespace Servers
         public void Dispose()
         {
             try { _listener.Stop(); _listener.Close(); } catch { }
+            foreach (var h in _handlers) (h as IDisposable)?.Dispose(); // vlastné porty (Graphite, TLS Talvatix)
         }
     }
 

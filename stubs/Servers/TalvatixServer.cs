@@ -25,8 +25,10 @@ using Org.BouncyCastle.X509;
 
 namespace Servers
 {
-    public sealed class TalvatixServer : IStandIn
+    public sealed class TalvatixServer : IStandIn, IDisposable
     {
+        public void Dispose() => _tls.Stop();
+
         private static readonly SecureRandom Random = new SecureRandom();
         private readonly string _usersFile;
         // RSA kľúče trvajú pod Mono sekundy: CA kľúč a jeden kľúč pre všetky vydané certifikáty sa robia na pozadí hneď pri štarte.

@@ -98,7 +98,7 @@ namespace SimulatedCards
         public byte[] SigningCertificate { get; }
         public byte[] EncryptionCertificate { get; }
 
-        public static CardKeys For(CardEntry card) => Cache.GetOrAdd(card.Key, _ => new CardKeys(card));
+        public static CardKeys For(CardEntry card) => Cache.GetOrAdd(card.Key + "|" + card.ValidFrom + "|" + card.ValidTo, _ => new CardKeys(card)); // obnovená karta = nové certifikáty
 
         private CardKeys(CardEntry card)
         {

@@ -34,6 +34,7 @@ namespace Tests.Tray
                 "<appSettings file=\"./nczi/prod/app.config\"><add key=\"sc_10234567\" value=\"P12345678901|020|všeobecné lekárstvo\" />"));
             var start = new ProcessStartInfo("mono", "eZdravieServer.exe --env preprod --test --updater 0 --aph 0") { WorkingDirectory = bin, UseShellExecute = false };
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = home;
+            start.EnvironmentVariables["TMPDIR"] = home; // vlastná rúra jednej inštancie (tray testov v tomto procese ešte počúva)
             start.EnvironmentVariables["EZS_SIMULATED_CARDS"] = Path.Combine(home, "cards.json");
             start.EnvironmentVariables["EZDRAVIE_NCZI_ESB_URL"] = _f.Host.BaseUrl + "/nczi/esb";
             start.EnvironmentVariables["EZDRAVIE_NCZI_IAM_URL"] = _f.Host.BaseUrl + "/nczi/iam";
@@ -66,7 +67,7 @@ namespace Tests.Tray
             }
             finally
             {
-                program.Kill();
+                if (!program.HasExited) program.Kill();
                 program.WaitForExit();
                 File.WriteAllText(config, original);
                 try { Directory.Delete(home, true); } catch { }

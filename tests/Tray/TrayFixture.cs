@@ -18,7 +18,7 @@ namespace Tests.Tray
 {
     /// <summary>
     /// Program v tomto procese, ako ho spája RunWithOptions: voľby z Parser-a, na vlákne STA služby, monitor kariet,
-    /// Metrics.Init, tray a Application.Run. Stand-iny na porte z tests/App.config,
+    /// Metrics.Init, tray a Application.Run. Stand-iny zo SupportFixture (port z tests/App.config),
     /// %APPDATA% v dočasnom priečinku, simulovaná karta HPRO.
     /// </summary>
     public sealed class TrayFixture : IDisposable
@@ -32,7 +32,8 @@ namespace Tests.Tray
         private readonly Thread _ui;
 
         public StandInHost Host { get; }
-        public string DataDir => Path.Combine(_folder, "standin");
+        public string DataDir => Host.DataDir;
+        private readonly string _feed;
         public string AppData => Path.Combine(_folder, "config");
         public SysTrayApp App => SysTrayApp.TrayInstance;
         public List<Exception> UiErrors { get; } = new List<Exception>();
@@ -40,16 +41,15 @@ namespace Tests.Tray
 
         public TrayFixture()
         {
-            Directory.CreateDirectory(DataDir);
-            foreach (var f in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data")))
-                File.Copy(f, Path.Combine(DataDir, Path.GetFileName(f)));
+            Directory.CreateDirectory(_folder);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_folder, "data"));
             Environment.SetEnvironmentVariable("EZS_SIMULATED_CARDS", Path.Combine(_folder, "cards.json"));
             WriteCards(DateTime.Today.AddDays(10));
-            // Feed aktualizácií má verziu programu: kontrola pri štarte nič neponúkne.
+            Host = new SupportFixture().Host;
+            // Feed aktualizácií má verziu programu: kontrola pri štarte nič neponúkne (Dispose vráti pôvodný).
+            _feed = File.ReadAllText(Path.Combine(DataDir, "update.json"));
             File.WriteAllText(Path.Combine(DataDir, "update.json"), "{ \"version\": \"" + typeof(SysTrayApp).Assembly.GetName().Version + "\" }");
-            Host = Servers.Program.Start(SupportFixture.Port, DataDir);
             Environment.SetEnvironmentVariable("EZDRAVIE_NCZI_ESB_URL", Host.BaseUrl + "/nczi/esb");
             Environment.SetEnvironmentVariable("EZDRAVIE_NCZI_IAM_URL", Host.BaseUrl + "/nczi/iam");
             Environment.SetEnvironmentVariable("EZDRAVIE_METRICS_CONFIG_URL", Host.BaseUrl + "/metrics/cfg.txt");
@@ -144,7 +144,9 @@ namespace Tests.Tray
                 App.BeginInvoke((Action)Application.Exit);
                 _ui.Join(20000);
             }
-            Host.Dispose();
+            File.WriteAllText(Path.Combine(DataDir, "update.json"), _feed);
+            // odberatelia zmien pripojenia z ukončeného tray (proces programu by tu skončil)
+            typeof(TalvatixMdAuthManager).GetField("ConnectionChanged", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(TalvatixMdAuthManager.Instance, null);
             foreach (var v in new[] { "XDG_CONFIG_HOME", "XDG_DATA_HOME", "EZS_SIMULATED_CARDS", "EZDRAVIE_NCZI_ESB_URL", "EZDRAVIE_NCZI_IAM_URL",
                          "EZDRAVIE_METRICS_CONFIG_URL", "EZDRAVIE_GRAPHITE_SERVER", "EZDRAVIE_GRAPHITE_INTERVAL", "TALVATIX_CMD_DEV_PATH" })
                 Environment.SetEnvironmentVariable(v, null);
