@@ -14,10 +14,8 @@ namespace Tests.Support
     public sealed class SupportFixture : IDisposable
     {
         public const int Port = 47210;
-        // Jeden host na proces: Mono po Close ešte drží predponu HttpListener-a a nový host na tom istom porte neodpovedá.
-        private static readonly Lazy<StandInHost> Shared = new Lazy<StandInHost>(() => Servers.Program.Start(Port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data")));
-        public StandInHost Host => Shared.Value;
-        public void Dispose() { }
+        public StandInHost Host { get; } = Servers.Program.Start(Port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
+        public void Dispose() => Host.Dispose();
     }
 
     public class SupportTests : IClassFixture<SupportFixture>

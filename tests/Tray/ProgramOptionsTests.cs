@@ -3,21 +3,17 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Grpc.Core;
-using Tests.Support;
 using ValdaTro;
 using Xunit;
 
 namespace Tests.Tray
 {
     /// <summary>Voľby, ktoré program spracuje pred trayom (RunWithOptions), na spustenom eZdravieServer.exe.</summary>
-    public class ProgramOptionsTests : IClassFixture<SupportFixture>
+    public class ProgramOptionsTests : IDisposable
     {
-        private readonly SupportFixture _f;
+        private readonly Servers.StandInHost _host = TrayFixture.StartStandIns(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
 
-        public ProgramOptionsTests(SupportFixture f)
-        {
-            _f = f;
-        }
+        public void Dispose() => _host.Dispose();
 
         [Fact]
         public void EnvPreprod_SwitchesNcziSettings_AndTestRunsAtStart()
@@ -36,10 +32,10 @@ namespace Tests.Tray
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = home;
             start.EnvironmentVariables["TMPDIR"] = home; // vlastná rúra jednej inštancie (tray testov v tomto procese ešte počúva)
             start.EnvironmentVariables["EZS_SIMULATED_CARDS"] = Path.Combine(home, "cards.json");
-            start.EnvironmentVariables["EZDRAVIE_NCZI_ESB_URL"] = _f.Host.BaseUrl + "/nczi/esb";
-            start.EnvironmentVariables["EZDRAVIE_NCZI_IAM_URL"] = _f.Host.BaseUrl + "/nczi/iam";
+            start.EnvironmentVariables["EZDRAVIE_NCZI_ESB_URL"] = _host.BaseUrl + "/nczi/esb";
+            start.EnvironmentVariables["EZDRAVIE_NCZI_IAM_URL"] = _host.BaseUrl + "/nczi/iam";
             start.EnvironmentVariables["EZDRAVIE_METRICS_CONFIG_URL"] = "OFF";
-            start.EnvironmentVariables["EZDRAVIE_GRAPHITE_SERVER"] = "net.tcp://127.0.0.1:" + (_f.Host.Port + 2);
+            start.EnvironmentVariables["EZDRAVIE_GRAPHITE_SERVER"] = "net.tcp://127.0.0.1:" + (_host.Port + 2);
             var program = Process.Start(start);
             try
             {

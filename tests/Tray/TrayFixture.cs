@@ -9,7 +9,8 @@ using CommandLine;
 using eZdravieServer;
 using Servers;
 using ValdaTro;
-using Tests.Support;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
@@ -18,7 +19,7 @@ namespace Tests.Tray
 {
     /// <summary>
     /// Program v tomto procese, ako ho spája RunWithOptions: voľby z Parser-a, na vlákne STA služby, monitor kariet,
-    /// Metrics.Init, tray a Application.Run. Stand-iny zo SupportFixture (port z tests/App.config),
+    /// Metrics.Init, tray a Application.Run. Stand-iny na voľnom porte,
     /// %APPDATA% v dočasnom priečinku, simulovaná karta HPRO.
     /// </summary>
     public sealed class TrayFixture : IDisposable
@@ -32,8 +33,9 @@ namespace Tests.Tray
         private readonly Thread _ui;
 
         public StandInHost Host { get; }
-        public string DataDir => Host.DataDir;
-        private readonly string _feed;
+        public string DataDir => Path.Combine(_folder, "standin");
+        private static readonly FieldInfo ApiBaseUrl = typeof(SupportUploader).GetField("ApiBaseUrl", BindingFlags.NonPublic | BindingFlags.Static);
+        private readonly object _apiBaseUrl = ApiBaseUrl.GetValue(null);
         public string AppData => Path.Combine(_folder, "config");
         public SysTrayApp App => SysTrayApp.TrayInstance;
         public List<Exception> UiErrors { get; } = new List<Exception>();
@@ -46,9 +48,13 @@ namespace Tests.Tray
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_folder, "data"));
             Environment.SetEnvironmentVariable("EZS_SIMULATED_CARDS", Path.Combine(_folder, "cards.json"));
             WriteCards(DateTime.Today.AddDays(10));
-            Host = new SupportFixture().Host;
-            // Feed aktualizácií má verziu programu: kontrola pri štarte nič neponúkne (Dispose vráti pôvodný).
-            _feed = File.ReadAllText(Path.Combine(DataDir, "update.json"));
+            Directory.CreateDirectory(DataDir);
+            foreach (var f in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data")))
+                File.Copy(f, Path.Combine(DataDir, Path.GetFileName(f)));
+            Host = StartStandIns(DataDir);
+            // podpora (registrácia diagnostiky) na tomto stand-ine
+            ApiBaseUrl.SetValue(null, Host.BaseUrl + "/support");
+            // Feed aktualizácií má verziu programu: kontrola pri štarte nič neponúkne.
             File.WriteAllText(Path.Combine(DataDir, "update.json"), "{ \"version\": \"" + typeof(SysTrayApp).Assembly.GetName().Version + "\" }");
             Environment.SetEnvironmentVariable("EZDRAVIE_NCZI_ESB_URL", Host.BaseUrl + "/nczi/esb");
             Environment.SetEnvironmentVariable("EZDRAVIE_NCZI_IAM_URL", Host.BaseUrl + "/nczi/iam");
@@ -72,7 +78,13 @@ namespace Tests.Tray
                     SysTrayApp.diagImpl = new NcziDiagImpl();
                     SysTrayApp.smartCardMonitor = new ValdaTro.SmartCardMonitoring.SmartCardMonitorService();
                     SysTrayApp.smartCardMonitor.Start();
-                    Application.Run(new SysTrayApp());
+                    var app = new SysTrayApp();
+                    // Mono: WindowsFormsSynchronizationContext posiela cez jeden ovládací prvok procesu, vytvorený na vlákne
+                    // prvého okna (aj iného testu); await a AutoUpdater sa musia vracať do tohto vlákna UI.
+                    WindowsFormsSynchronizationContext.AutoInstall = false;
+                    IntPtr handle = app.Handle;
+                    SynchronizationContext.SetSynchronizationContext(new TrayContext(app));
+                    Application.Run(app);
                 }
                 catch (Exception ex) { lock (UiErrors) UiErrors.Add(ex); }
             });
@@ -91,6 +103,20 @@ namespace Tests.Tray
                 (validTo == null ? "null" : Hpro.Replace("VALID", validTo.Value.ToString("yyyy-MM-dd"))) + " }, " + Eid + " ] }");
             if (File.Exists(path)) File.Replace(path + ".tmp", path, null);
             else File.Move(path + ".tmp", path);
+        }
+
+        /// <summary>Stand-iny na voľnom porte (aj port+1 TLS Talvatix a port+2 Graphite).</summary>
+        public static StandInHost StartStandIns(string dataDir)
+        {
+            while (true)
+            {
+                var l = new TcpListener(IPAddress.Loopback, 0);
+                l.Start();
+                int port = ((IPEndPoint)l.LocalEndpoint).Port;
+                l.Stop();
+                try { return Servers.Program.Start(port, dataDir); }
+                catch (SocketException) { }
+            }
         }
 
         public static void Wait(Func<bool> done, int seconds = 10)
@@ -139,12 +165,14 @@ namespace Tests.Tray
 
         public void Dispose()
         {
+            WindowsFormsSynchronizationContext.AutoInstall = true;
             if (_ui.IsAlive && App.IsHandleCreated)
             {
                 App.BeginInvoke((Action)Application.Exit);
                 _ui.Join(20000);
             }
-            File.WriteAllText(Path.Combine(DataDir, "update.json"), _feed);
+            Host.Dispose();
+            ApiBaseUrl.SetValue(null, _apiBaseUrl);
             // odberatelia zmien pripojenia z ukončeného tray (proces programu by tu skončil)
             typeof(TalvatixMdAuthManager).GetField("ConnectionChanged", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(TalvatixMdAuthManager.Instance, null);
             foreach (var v in new[] { "XDG_CONFIG_HOME", "XDG_DATA_HOME", "EZS_SIMULATED_CARDS", "EZDRAVIE_NCZI_ESB_URL", "EZDRAVIE_NCZI_IAM_URL",
@@ -152,6 +180,15 @@ namespace Tests.Tray
                 Environment.SetEnvironmentVariable(v, null);
             try { Directory.Delete(_folder, true); } catch { }
         }
+    }
+
+    internal sealed class TrayContext : SynchronizationContext
+    {
+        private readonly Control _ui;
+        public TrayContext(Control ui) { _ui = ui; }
+        public override void Post(SendOrPostCallback d, object state) => _ui.BeginInvoke(d, state);
+        public override void Send(SendOrPostCallback d, object state) => _ui.Invoke(d, state);
+        public override SynchronizationContext CreateCopy() => this;
     }
 
     [CollectionDefinition("Tray")]

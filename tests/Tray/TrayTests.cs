@@ -62,9 +62,9 @@ namespace Tests.Tray
         public void Diagnostics_RegisterAtSupport_StateAndPublicKey()
         {
             _f.Click(Strings.Menu_Diagnostics, Strings.Menu_Diag_Register);
-            TrayFixture.Wait(() => Text("menuDiagStatus") == "Stav: registrovaný");
             var manager = TalvatixDiagManager.Instance;
-            Assert.True(_f.Host.Handlers.OfType<DiagServer>().Single().Clients.ContainsKey(manager.GetRegistrationInfo().ClientId));
+            TrayFixture.Wait(() => _f.Host.Handlers.OfType<DiagServer>().Single().Clients.ContainsKey(manager.GetRegistrationInfo().ClientId ?? ""));
+            TrayFixture.Wait(() => Text("menuDiagStatus") == "Stav: registrovaný");
 
             _f.Ui(() => _f.Item(Strings.Menu_Diagnostics, Strings.Menu_Diag_CopyKey).PerformClick());
             Assert.Equal(manager.PublicKey, _f.Ui(() => Clipboard.GetText()));
