@@ -12,12 +12,13 @@ namespace Servers
 {
     public sealed class MetricsServer : IStandIn, IDisposable
     {
+        public void Dispose() => _graphite.Stop();
+
         private readonly string _configFile;
         private readonly TcpListener _graphite;
         private readonly object _lock = new object();
 
         public string Prefix => "/metrics";
-        public void Dispose() => _graphite.Stop();
         public int GraphitePort { get; }
         /// <summary>Súbor s prijatými riadkami Graphite.</summary>
         public string GraphiteFile { get; }

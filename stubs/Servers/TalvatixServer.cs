@@ -27,6 +27,8 @@ namespace Servers
 {
     public sealed class TalvatixServer : IStandIn, IDisposable
     {
+        public void Dispose() => _tls.Stop();
+
         private static readonly SecureRandom Random = new SecureRandom();
         private readonly string _usersFile;
         // RSA kľúče trvajú pod Mono sekundy: CA kľúč a jeden kľúč pre všetky vydané certifikáty sa robia na pozadí hneď pri štarte.
@@ -40,7 +42,6 @@ namespace Servers
         private readonly int _httpPort;
 
         public string Prefix => "/talvatix";
-        public void Dispose() => _tls.Stop();
         public int TlsPort { get; }
 
         public TalvatixServer(StandInHost host)
