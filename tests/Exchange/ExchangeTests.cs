@@ -8,12 +8,21 @@ using Grpc.Core;
 using Servers;
 using ValdaTro;
 using Xunit;
+using Xunit.Abstractions;
 
 // Fixtúry nastavujú premenné celého procesu (XDG_CONFIG_HOME, EZS_SIMULATED_CARDS, …): kolekcie idú po jednej.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// Poradie kolekcií podľa mena, nie podľa cesty zostavenia: okná WinForms v tomto procese (InfoForm, tray) závisia od poradia.
+[assembly: TestCollectionOrderer("Tests.Exchange.ByCollectionName", "Tests")]
 
 namespace Tests.Exchange
 {
+    public class ByCollectionName : ITestCollectionOrderer
+    {
+        public System.Collections.Generic.IEnumerable<ITestCollection> OrderTestCollections(System.Collections.Generic.IEnumerable<ITestCollection> collections) =>
+            collections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
+    }
+
     /// <summary>
     /// NCZI stand-in na voľnom porte (EZDRAVIE_NCZI_ESB_URL/IAM_URL), simulovaná karta HPRO a eID (EZS_SIMULATED_CARDS),
     /// %APPDATA% v dočasnom priečinku (Mono: XDG_CONFIG_HOME) a služby na gRPC serveri z Utils.StartGrpcServer.
