@@ -12,7 +12,8 @@ using Xunit.Abstractions;
 
 // Fixtúry nastavujú premenné celého procesu (XDG_CONFIG_HOME, EZS_SIMULATED_CARDS, …): kolekcie idú po jednej.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
-// Poradie kolekcií podľa mena, nie podľa cesty zostavenia: okná WinForms v tomto procese (InfoForm, tray) závisia od poradia.
+// Pevné poradie kolekcií (nie podľa cesty zostavenia): okná WinForms v tomto procese závisia od poradia pod Mono;
+// okno Informácie ide prvé (po iných formulároch a kontextoch synchronizácie v procese jeho worker nedobehne).
 [assembly: TestCollectionOrderer("Tests.Exchange.ByCollectionName", "Tests")]
 
 namespace Tests.Exchange
@@ -20,7 +21,7 @@ namespace Tests.Exchange
     public class ByCollectionName : ITestCollectionOrderer
     {
         public System.Collections.Generic.IEnumerable<ITestCollection> OrderTestCollections(System.Collections.Generic.IEnumerable<ITestCollection> collections) =>
-            collections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
+            collections.OrderBy(c => c.DisplayName != "InfoForm").ThenBy(c => c.DisplayName, StringComparer.Ordinal);
     }
 
     /// <summary>
