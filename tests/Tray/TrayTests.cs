@@ -105,8 +105,9 @@ namespace Tests.Tray
                 TrayFixture.Wait(() => _f.Ui(() => Btn("btnFix").Enabled));
 
                 _f.Ui(() => Btn("btnFix").PerformClick());
-                TrayFixture.Wait(() => File.Exists(Path.Combine(_f.AppData, "rules.json")), 20);
-                Assert.Contains(exe, File.ReadAllText(Path.Combine(_f.AppData, "rules.json")));
+                string rules = Path.Combine(_f.AppData, "rules.json");
+                TrayFixture.Wait(() => File.Exists(rules) && File.ReadAllText(rules).Contains(exe)
+                    && _f.Ui(() => Btn("btnFix").Text == "Opraviť" && Btn("btnRefresh").Enabled), 20);
 
                 net.Rule = new ValdaTro.Firewall.RuleSnapshot { Name = "Talvatix eZdravieServer (TCP-In)", Profiles = "Domain,Private" };
                 net.FailPort = SysTrayApp.DefaultHttpPort;
