@@ -126,10 +126,13 @@ namespace Tests.Pairing
             Assert.Equal(2, conn.CallCount);
             Assert.Equal("10.0.0.8", conn.LastSeenIp);
 
-            Thread.Sleep(1000);
-            eZdravieServer.Properties.Settings.Default.Reload();
-            var reloaded = new TalvatixMdAuthManager();
-            var saved = reloaded.FindByApiKey(conn.ApiKey);
+            TalvatixMdConnection saved = null;
+            for (int i = 0; i < 100 && saved?.CallCount != 2; i++)
+            {
+                Thread.Sleep(100);
+                eZdravieServer.Properties.Settings.Default.Reload();
+                saved = new TalvatixMdAuthManager().FindByApiKey(conn.ApiKey);
+            }
             Assert.NotNull(saved);
             Assert.Equal(2, saved.CallCount);
             Assert.DoesNotContain(conn.ApiKey, eZdravieServer.Properties.Settings.Default.MdServers);
