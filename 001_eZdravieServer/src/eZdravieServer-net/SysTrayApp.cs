@@ -504,6 +504,7 @@ namespace eZdravieServer
         {
             Application.ApplicationExit += OnApplicationExit;
             Visible = false;
+            BeginInvoke((Action)Hide); // Mono: Visible = false počas OnLoad okno neskryje
 
             if (useAutoUpdater)
             {
