@@ -45,12 +45,6 @@ namespace Tests.Tray
                 Assert.Contains("NCZI test: OK", Log());
                 Assert.Contains("file=\"./nczi/preprod/app.config\"", File.ReadAllText(config));
 
-
-                // Mono: RefreshSection nenačíta nový súbor appSettings v bežiacom procese; platí od ďalšieho štartu
-                program.Kill();
-                program.WaitForExit();
-                start.Arguments = "eZdravieServer.exe --env preprod --updater 0 --aph 0";
-                program = Process.Start(start);
                 var channel = new Channel("127.0.0.1", 50051, ChannelCredentials.Insecure);
                 string connection = null;
                 for (int i = 0; i < 60 && connection == null; i++)

@@ -111,6 +111,9 @@ namespace ValdaTro
 
                     doc.Save(configuration.FilePath);
                     ConfigurationManager.RefreshSection("appSettings");
+                    // Mono: RefreshSection nič nerobí; načítaná konfigurácia sa zahodí, aby sa appSettings čítali zo zvoleného súboru
+                    object configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null);
+                    configSystem?.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance)?.SetValue(configSystem, null);
                 }
             }
             catch (System.Exception ex)
