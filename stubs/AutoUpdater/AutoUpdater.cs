@@ -114,6 +114,8 @@ namespace AutoUpdaterDotNET
             {
                 client.DownloadFile(uri, installer);
             }
+            // Linux: stiahnutý súbor nemá právo spustenia, ktoré má na Windows každý .exe
+            if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start("chmod", $"+x \"{installer}\"").WaitForExit();
 
             var startInfo = new ProcessStartInfo(installer) { UseShellExecute = true };
             if (string.Equals(Path.GetExtension(installer), ".msi", StringComparison.OrdinalIgnoreCase))
