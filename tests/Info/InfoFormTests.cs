@@ -323,6 +323,7 @@ namespace Tests.Info
                 {
                     OnDialog<CardExplorerForm>(d => { html = (string)Private(d, "BuildCardInfoHtml"); d.Close(); });
                     Private(form, "BtnCard_Click", form, EventArgs.Empty);
+                    Assert.Contains("U/MY: Jan Novak 10234567", (string)Private(form, "RenderCertificatesSection"));
                     form.Close();
                 }
                 Assert.Contains("<code>" + cert.Thumbprint + "</code>", html);

@@ -459,7 +459,7 @@ namespace ValdaTro
                 Array.Resize(ref storesNames, storesNames.Length + 1);
                 storesNames[storesNames.Length - 1] = @"My";
 
-                var storesDistinctNames = storesNames.Select(s => s.ToUpperInvariant()).Distinct().ToArray();
+                var storesDistinctNames = storesNames.Distinct(StringComparer.OrdinalIgnoreCase).ToArray(); // Mono: názvy úložísk rozlišujú veľkosť písmen
 
                 foreach (var storeName in storesDistinctNames)
                 {
