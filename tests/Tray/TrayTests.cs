@@ -318,7 +318,8 @@ namespace Tests.Tray
         public void Metrics_HeartbeatReachesGraphite()
         {
             string graphite = _f.Host.Handlers.OfType<MetricsServer>().Single().GraphiteFile;
-            TrayFixture.Wait(() => MetricsControl.IsAllowed && File.Exists(graphite) && File.ReadAllText(graphite).Contains("heartbeat"), 20);
+            string Read() { try { return File.ReadAllText(graphite); } catch (IOException) { return ""; } } // súbor práve dopĺňa prijímač
+            TrayFixture.Wait(() => MetricsControl.IsAllowed && Read().Contains("heartbeat"), 20);
         }
 
         [Fact]
