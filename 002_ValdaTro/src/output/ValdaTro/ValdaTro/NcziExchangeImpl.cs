@@ -212,9 +212,7 @@ namespace ValdaTro {
 		private static void Record(string service, string idMsg, DateTime started, long totalMs, string hpro, bool error,
 				int requestLen, int responseLen, List<string> timings, CallFiles files) {
 			try {
-				string folder = Path.Combine(
-					Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-					"TalvatixEZdravie", "calls",
+				string folder = Path.Combine(FileSystemCallsDataSource.GetCallsPath(),
 					started.ToString("yyyy-MM", CultureInfo.InvariantCulture), started.ToString("dd", CultureInfo.InvariantCulture),
 					SafeName(service) + "_" + started.ToString("HHmmss", CultureInfo.InvariantCulture) + "_" + SafeName(idMsg));
 				Directory.CreateDirectory(folder);
