@@ -28,6 +28,7 @@ namespace Tests.Tray
         }
 
         private string Text(string field) => _f.Ui(() => _f.Field<ToolStripItem>(field).Text);
+        private string IconState() => _f.Ui(() => _f.Field<object>("_currentIconState").ToString());
         private static readonly BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
         private object Call(string method, params object[] args) => typeof(SysTrayApp).GetMethod(method, Private).Invoke(_f.App, args);
         private static Form Dialog(TrayFixture f, string title) => f.WaitForm(x => x.Text == title);
@@ -42,15 +43,26 @@ namespace Tests.Tray
             TrayFixture.Wait(() => Text("menuHproHeader") == string.Format(Strings.Menu_Hpro_Format, TrayFixture.HproId));
             TrayFixture.Wait(() => Text("menuStatusHeader") != Strings.Menu_Status_Initializing);
             Assert.Equal(string.Format(Strings.Tooltip_Format, Text("menuStatusHeader")), _f.Ui(() => _f.Field<NotifyIcon>("trayIcon").Text));
+            Assert.Equal("Hpro", IconState());
 
             // Karta vybratá: čítačka bez karty → HPRO chýba, stav (najhorší výsledok) aspoň upozornenie.
             _f.WriteCards(null);
             try
             {
                 TrayFixture.Wait(() => Text("menuHproHeader") == Strings.Menu_Hpro_None);
+                // v druhej čítačke ostala karta pacienta
+                Assert.Equal("UnknownCard", IconState());
                 SysTrayApp.HealthCheckMonitor.RefreshNowAsync().Wait();
                 TrayFixture.Wait(() => Text("menuStatusHeader") != Strings.Menu_Status_Ok && Text("menuStatusHeader") != Strings.Menu_Status_Info);
                 Assert.Equal(HealthCheckSeverity.Warn, SysTrayApp.HealthCheckMonitor.LastResults.Single(r => r.Label == Strings.Health_HproCard).Severity);
+
+                // žiadna čítačka: ikona chyby, sonda čítačky to povie
+                string cards = Environment.GetEnvironmentVariable("EZS_SIMULATED_CARDS");
+                File.WriteAllText(cards + ".tmp", "{ \"readers\": [] }");
+                File.Replace(cards + ".tmp", cards, null);
+                TrayFixture.Wait(() => IconState() == "Error");
+                SysTrayApp.HealthCheckMonitor.RefreshNowAsync().Wait();
+                Assert.Equal("žiadna čítačka", SysTrayApp.HealthCheckMonitor.LastResults.Single(r => r.Label == Strings.Health_SmartCardReader).Detail);
             }
             finally
             {

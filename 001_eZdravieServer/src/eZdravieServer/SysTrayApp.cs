@@ -215,7 +215,7 @@ namespace eZdravieServer
                 int readers = snap?.Readers?.Count ?? 0;
                 return Task.FromResult(new HealthCheckResult(Strings.Health_SmartCardReader,
                     readers > 0 ? HealthCheckSeverity.Ok : HealthCheckSeverity.Error,
-                    readers > 0 ? string.Join(", ", snap.Readers.Select(x => x.Reader)) : (snap?.Error ?? "žiadna čítačka")));
+                    readers > 0 ? string.Join(", ", snap.Readers.Select(x => x.Reader)) : (string.IsNullOrEmpty(snap?.Error) ? "žiadna čítačka" : snap.Error)));
             };
             yield return ct =>
             {
@@ -427,7 +427,7 @@ namespace eZdravieServer
             menuHproHeader.Text = snap?.HproInserted == true ? string.Format(Strings.Menu_Hpro_Format, snap.HproId) : Strings.Menu_Hpro_None;
 
             CardIconState state = snap == null ? CardIconState.Unknown
-                : snap.Error != null || snap.Readers.Count == 0 ? CardIconState.Error
+                : !string.IsNullOrEmpty(snap.Error) || snap.Readers.Count == 0 ? CardIconState.Error
                 : snap.HproInserted ? CardIconState.Hpro
                 : snap.Readers.Any(r => r.CardPresent) ? CardIconState.UnknownCard
                 : CardIconState.Empty;
