@@ -18,7 +18,7 @@ namespace Tests.Tray
 {
     [Collection("Tray")]
     [TestCaseOrderer("Tests.Tray.ByName", "Tests")]
-    public class TrayTests
+    public partial class TrayTests
     {
         private readonly TrayFixture _f;
 

@@ -155,7 +155,9 @@ namespace eZdravieServer
 
             string exe = Application.ExecutablePath;
             FirewallMonitor = new FirewallMonitor(
-                new FirewallDiagnostics(new FwPolicyAdapter(), new NlmAdapter(), new TcpProbeAdapter(), new WmiFwProductDetector(), exe),
+                new FirewallDiagnostics(new FwPolicyAdapter(), new NlmAdapter(), new TcpProbeAdapter(), new WmiFwProductDetector(), exe,
+                    // HTTPS počúva až po spárovaní s Talvatix Serverom: dovtedy sa jeho port nesonduje
+                    skipReason: port => port == _httpsPort && _httpsServer == null ? "https_off" : null),
                 new FirewallSetup(FirewallSetup.DiscoverTalvatixCmdPath(), exe),
                 this);
             FirewallMonitor.ResultChanged += OnFirewallResultChanged;

@@ -39,7 +39,7 @@ namespace ValdaTro.Firewall
         public IPAddress AttemptedIp { get; set; }
         public int Port { get; set; }
         public ProbeKind Kind { get; set; }
-        // "timeout", "socket_<SocketError>", "exception", "no_lan_ip"
+        // "timeout", "socket_<SocketError>", "exception", "no_lan_ip", "https_off"
         public string FailureReason { get; set; }
         public TimeSpan Duration { get; set; }
     }

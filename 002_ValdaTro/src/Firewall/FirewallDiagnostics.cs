@@ -27,10 +27,13 @@ namespace ValdaTro.Firewall
         private readonly string _ezsExePath;
         private readonly int[] _ports;
         private readonly IPAddress _lanAddress;
+        private readonly Func<int, string> _skipReason;
 
         /// <param name="lanAddress">LAN adresa na sondy; null = vyberie sa z aktivnych rozhrani.</param>
+        /// <param name="skipReason">dovod, preco sa port nesonduje (jeho listener nebezi); null = sonduje sa.</param>
         public FirewallDiagnostics(IFwPolicyAdapter policy, INlmAdapter nlm, IProbeAdapter probe,
-            IFwProductDetector product, string ezsExePath, int[] ports = null, IPAddress lanAddress = null)
+            IFwProductDetector product, string ezsExePath, int[] ports = null, IPAddress lanAddress = null,
+            Func<int, string> skipReason = null)
         {
             _policy = policy;
             _nlm = nlm;
@@ -39,6 +42,7 @@ namespace ValdaTro.Firewall
             _ezsExePath = ezsExePath;
             _ports = ports ?? DefaultPorts;
             _lanAddress = lanAddress;
+            _skipReason = skipReason;
         }
 
         public async Task<DiagnosticsResult> RunAsync(CancellationToken ct)
@@ -55,8 +59,9 @@ namespace ValdaTro.Firewall
             foreach (var port in _ports)
             {
                 ct.ThrowIfCancellationRequested();
-                probes.Add(ip == null
-                    ? new ProbeOutcome { Port = port, Kind = ProbeKind.Skipped, FailureReason = "no_lan_ip" }
+                string skip = ip == null ? "no_lan_ip" : _skipReason?.Invoke(port);
+                probes.Add(skip != null
+                    ? new ProbeOutcome { Port = port, Kind = ProbeKind.Skipped, FailureReason = skip }
                     : await _probe.TcpConnectAsync(ip, port, ProbeTimeout, ct).ConfigureAwait(false));
 
                 var range = default(PortReservation.Range);
