@@ -187,11 +187,11 @@ namespace Tests.Program
         }
     }
 
-    /// <summary>Ukončenie programu ide posledné: ostatné testy skupiny potrebujú bežiaci program.</summary>
+    /// <summary>Ukončenie programu ide posledné, po ňom už len nové spustenie: ostatné testy skupiny potrebujú bežiaci program.</summary>
     public sealed class QuitLastOrderer : ITestCaseOrderer
     {
         public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase =>
-            testCases.OrderBy(t => t.TestMethod.Method.Name.StartsWith("Quit"));
+            testCases.OrderBy(t => t.TestMethod.Method.Name.StartsWith("Quit") ? 1 : t.TestMethod.Method.Name.StartsWith("Restart") ? 2 : 0);
     }
 
     [CollectionDefinition("Program")]

@@ -142,6 +142,11 @@ namespace Tests.Program
         public void Grpc_FromAnotherAddress_NeedsTheApiKeyAfterPairing()
         {
             _f.EnsurePaired();
+            AssertGrpcFromAnotherAddressNeedsTheKey();
+        }
+
+        private void AssertGrpcFromAnotherAddressNeedsTheKey()
+        {
             // API kľúč, ktorý stand-in Talvatix Servera vydal programu pri prihlásení
             var sessions = (ConcurrentDictionary<string, string>)typeof(TalvatixServer)
                 .GetField("_sessions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_f.Talvatix);
@@ -203,6 +208,22 @@ namespace Tests.Program
             var refused = Sign("^&Zru");
             Assert.Equal(403, refused.Status);
             Assert.Equal("E900403", (string)refused.Json["errorCode"]);
+        }
+
+        [Fact]
+        public void Restart_AfterQuit_KeepsThePairing()
+        {
+            _f.EnsurePaired();
+            Assert.True(_f.App.WaitForExit(120000));   // po Quit_…
+            var app = _f.Start(_f.Home);
+            try
+            {
+                WaitFor(() => Listening(GrpcPort) && Listening(HttpsPort), 240);
+                AssertGrpcFromAnotherAddressNeedsTheKey();
+                // úroveň logovania sa nemenila: platí predvolená, hoci Mono uložil nastavenia s prázdnou hodnotou
+                Assert.Contains("Loaded saved log level: Info", _f.Log());
+            }
+            finally { app.Kill(); }
         }
 
         [Fact]

@@ -136,6 +136,8 @@ namespace eZdravieServer
             try
             {
                 string saved = Properties.Settings.Default.LogLevel;
+                // Mono ukladá nezmenenú predvolenú hodnotu ako prázdnu: platí predvolená (Info)
+                if (string.IsNullOrEmpty(saved)) saved = (string)Properties.Settings.Default.Properties["LogLevel"].DefaultValue;
                 if (!string.IsNullOrEmpty(saved))
                 {
                     EnabledMinLevelForAllRules(LogLevel.FromString(saved), persist: false);
