@@ -2,6 +2,8 @@
 # Spustí stand-in servery (stubs/Servers) na 127.0.0.1 a eZdravie Server nasmerovaný na ne.
 # Použitie: ./start.sh [voľby programu, napr. --info --lang en]
 set -euo pipefail
+# bez displeja celý skript pod xvfb-run: displej aj stand-in servery zostanú aj programu, ktorý sa sám reštartuje
+[ -n "${DISPLAY:-}" ] || exec xvfb-run -a "$0" "$@"
 cd "$(dirname "$0")"
 out=001_eZdravieServer/bin/Debug/net48
 [ -f "$out/eZdravieServer.exe" ] && [ -f stubs/Servers/bin/Debug/net48/Servers.exe ] || dotnet build eZdravieServer.sln
@@ -24,8 +26,8 @@ sed -i -e "s#key=\"supportUploadUrl\" value=\"[^\"]*\"#key=\"supportUploadUrl\" 
 
 args=("$@")
 [[ " $* " == *" --updater "* || " $* " == *" -u "* ]] || args+=(--updater "$base/update/versions")
-if [ -n "${DISPLAY:-}" ]; then
-  mono "$out/eZdravieServer.exe" "${args[@]}"
-else
-  xvfb-run -a mono "$out/eZdravieServer.exe" "${args[@]}"
-fi
+EZS_START_SH=$$ mono "$out/eZdravieServer.exe" "${args[@]}" && rc=0 || rc=$?
+# Reštart (Application.Restart) spustí nový proces s tým istým prostredím a starý skončí:
+# stand-in servery bežia, kým beží niektorý program spustený týmto skriptom.
+while grep -qszx "EZS_START_SH=$$" /proc/[0-9]*/environ; do sleep 1; done
+exit $rc
