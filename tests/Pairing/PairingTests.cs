@@ -121,18 +121,15 @@ namespace Tests.Pairing
         {
             await Manager.LoginAsync(_f.Url, "lekar", "heslo123");
             var conn = Manager.Connections.Single();
+            var auditSaved = AuditSaved();
             Manager.RecordCall(conn.Id, "10.0.0.7");
             Manager.RecordCall(conn.Id, "10.0.0.8");
             Assert.Equal(2, conn.CallCount);
             Assert.Equal("10.0.0.8", conn.LastSeenIp);
 
-            TalvatixMdConnection saved = null;
-            for (int i = 0; i < 100 && saved?.CallCount != 2; i++)
-            {
-                Thread.Sleep(100);
-                eZdravieServer.Properties.Settings.Default.Reload();
-                saved = new TalvatixMdAuthManager().FindByApiKey(conn.ApiKey);
-            }
+            Assert.True(auditSaved.Wait(10000));
+            eZdravieServer.Properties.Settings.Default.Reload();
+            var saved = new TalvatixMdAuthManager().FindByApiKey(conn.ApiKey);
             Assert.NotNull(saved);
             Assert.Equal(2, saved.CallCount);
             Assert.DoesNotContain(conn.ApiKey, eZdravieServer.Properties.Settings.Default.MdServers);
@@ -186,9 +183,31 @@ namespace Tests.Pairing
                 Assert.Equal(404, Status("/debug/x", "127.0.0.2", null));                // mimo /api/
                 Assert.Equal(403, Status("/api/v1/crypto/x", "127.0.0.2", null));
                 Assert.Equal(403, Status("/api/v1/crypto/x", "127.0.0.2", "Bearer neznamy"));
+                var auditSaved = AuditSaved();
                 Assert.Equal(404, Status("/api/v1/crypto/x", "127.0.0.2", "bearer " + conn.ApiKey));
                 Assert.Equal(1, conn.CallCount);
+                Assert.True(auditSaved.Wait(10000));
             }
+        }
+
+        /// <summary>
+        /// Audit volaní ukladá časovač (AuditSaveDelay) na inom vlákne. Mono user.config pri súbežnom čítaní či zápise vyprázdni
+        /// (a potom zlyhá každé ďalšie Save v procese): jeho Save sa vykoná celé v SettingsSaving a test čaká na jeho koniec.
+        /// </summary>
+        private static ManualResetEventSlim AuditSaved()
+        {
+            var done = new ManualResetEventSlim();
+            var settings = eZdravieServer.Properties.Settings.Default;
+            System.Configuration.SettingsSavingEventHandler onSaving = null;
+            onSaving = (s, e) =>
+            {
+                settings.SettingsSaving -= onSaving;
+                e.Cancel = true;
+                settings.Save();
+                done.Set();
+            };
+            settings.SettingsSaving += onSaving;
+            return done;
         }
 
         private static bool Allowed(string peer, string authorization)
