@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using EmbedIO;
 using eZdravieServer;
 using Xunit;
@@ -38,6 +40,24 @@ namespace Tests.Rest
                 Assert.Equal("*", pna.Headers["Access-Control-Allow-Origin"]);
                 Assert.Null(Preflight(false).Headers["Access-Control-Allow-Private-Network"]);
             }
+        }
+
+        [Fact]
+        public void ListenerCheck_AnswersWhileTheThreadPoolIsBusy()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            // ako pri štarte: StartServer overuje port na vlákne z poolu, ostatné vlákna poolu sú obsadené
+            var busy = new ManualResetEventSlim();
+            try
+            {
+                for (int i = 0; i < 50; i++) Task.Run(() => busy.Wait());
+                Assert.True(SysTrayApp.IsLocalPortListening(port, 200));
+                listener.Stop();
+                Assert.False(SysTrayApp.IsLocalPortListening(port, 200));
+            }
+            finally { busy.Set(); }
         }
     }
 }

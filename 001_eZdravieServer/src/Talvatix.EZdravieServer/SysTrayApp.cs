@@ -6,6 +6,7 @@ using System.Timers;
 using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -445,9 +446,13 @@ namespace eZdravieServer
         {
             try
             {
-                using (var client = new System.Net.Sockets.TcpClient())
+                // Non-blocking connect + Poll: needs no thread-pool thread (ConnectAsync misses the timeout while the pool is busy).
+                using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { Blocking = false })
                 {
-                    return client.ConnectAsync(IPAddress.Loopback, port).Wait(timeoutMs) && client.Connected;
+                    try { socket.Connect(IPAddress.Loopback, port); }
+                    catch (SocketException ex) when (ex.SocketErrorCode == SocketError.WouldBlock || ex.SocketErrorCode == SocketError.InProgress) { }
+                    return socket.Poll(timeoutMs * 1000, SelectMode.SelectWrite)
+                        && (int)socket.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Error) == 0;
                 }
             }
             catch
