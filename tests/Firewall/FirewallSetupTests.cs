@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using GalsaNia.Firewall;
@@ -62,6 +63,12 @@ namespace Tests.Firewall
             Assert.Contains("missing.exe", failed.RawStderrTail);
 
             Assert.Equal(SetupReason.TalvatixCmdNotFound, Apply("x", Path.Combine(_dir, "talvatix-cmd.exe")).Reason);
+
+            // cancellation stops waiting for a child that does not end
+            string hangs = Path.Combine(_dir, "hangs.sh");
+            File.WriteAllText(hangs, "#!/bin/sh\nexec sleep 20\n");
+            Process.Start("chmod", "+x " + hangs).WaitForExit();
+            Assert.True(new FirewallSetup(hangs, "x", testSkipElevation: true).ApplyResetAsync(new CancellationTokenSource(300).Token).Wait(10000));
         }
     }
 }

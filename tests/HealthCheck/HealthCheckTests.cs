@@ -19,12 +19,14 @@ namespace Tests.HealthCheck
                 ct => Task.FromResult(new HealthCheckResult("NCZI", HealthCheckSeverity.Ok, "ok")),
                 ct => throw new InvalidOperationException("reader gone"),
                 Hangs,
+                ct => { Thread.Sleep(12000); return Task.FromResult(new HealthCheckResult("WMI", HealthCheckSeverity.Ok, "")); },
             });
             var rows = registry.RefreshAsync(CancellationToken.None).Result;
 
             Assert.Equal("NCZI", rows[0].Label);
             Assert.Equal(("(probe error)", HealthCheckSeverity.Error, "reader gone"), (rows[1].Label, rows[1].Severity, rows[1].Detail));
             Assert.Equal(("(probe timeout)", HealthCheckSeverity.Error), (rows[2].Label, rows[2].Severity));
+            Assert.Equal("(probe timeout)", rows[3].Label);   // blokuje ešte pred prvým await
             Assert.Equal(HealthCheckSeverity.Error, HealthCheckResult.Worst(rows));
 
             var cts = new CancellationTokenSource(100);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
@@ -330,6 +331,20 @@ namespace Tests.Info
                 Assert.Contains("<td>10234567, Zdravotnicky pracovnik</td>", html);
                 Assert.Contains("<span class='status-error'>Nedostupná</span>", html); // WMI
                 Assert.Contains("Chyba: ApplicationName=&#39;certutil&#39;", html);
+
+                // certutil, ktorý neskončí (čaká na kartu): po 15 s sa ukončí a jeho doterajší výstup sa zobrazí
+                string bin = Path.Combine(Path.GetTempPath(), "ezs-certutil-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(bin);
+                File.WriteAllText(Path.Combine(bin, "certutil"), "#!/bin/sh\necho '--- Reader: Pomala citacka'\nexec sleep 40\n");
+                Process.Start("chmod", "+x " + Path.Combine(bin, "certutil")).WaitForExit();
+                string path = Environment.GetEnvironmentVariable("PATH");
+                Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+                var watch = Stopwatch.StartNew();
+                using (var explorer = new CardExplorerForm())
+                    html = (string)Private(explorer, "BuildCardCertificatesSection");
+                Environment.SetEnvironmentVariable("PATH", path);
+                Assert.Contains("Pomala citacka", html);
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), watch.Elapsed.ToString());
             }
             finally
             {

@@ -90,6 +90,7 @@ namespace Tests.Logs
 
                 // Export viditeľných volaní
                 var zipPath = Path.Combine(_f.Root, "export.zip");
+                File.WriteAllText(zipPath, "");   // existujúci súbor, prepísanie potvrdené v dialógu
                 Private(form, "ExportToZip", zipPath, rows.Select(r => (CallEntry)r.Tag).ToList());
                 using (var zip = ZipFile.OpenRead(zipPath))
                 {

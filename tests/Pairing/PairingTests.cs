@@ -179,7 +179,7 @@ namespace Tests.Pairing
                 await Manager.LoginAsync(_f.Url, "lekar", "heslo123");
                 var conn = Manager.Connections.Single();
                 Assert.Equal(404, Status("/api/v1/crypto/x", "127.0.0.1", null));        // localhost
-                Assert.Equal(404, Status("/api/v1/diag/state", "127.0.0.2", null));      // diag vždy
+                Assert.Equal(403, Status("/api/v1/diag/state", "127.0.0.2", null));      // diag tiež len s kľúčom
                 Assert.Equal(404, Status("/debug/x", "127.0.0.2", null));                // mimo /api/
                 Assert.Equal(403, Status("/api/v1/crypto/x", "127.0.0.2", null));
                 Assert.Equal(403, Status("/api/v1/crypto/x", "127.0.0.2", "Bearer neznamy"));

@@ -42,6 +42,15 @@ namespace Tests.Support
                 string meta = Directory.GetFiles(store, "*.json").Single(m => (string)JObject.Parse(File.ReadAllText(m))["reference"] == reference);
                 Assert.Equal(content, File.ReadAllBytes(meta.Substring(0, meta.Length - ".json".Length)));
                 Assert.Equal("P1/10234567", (string)JObject.Parse(File.ReadAllText(meta))["identity"]);
+
+                // 500 pri nahrávaní obsahu (úložisko stand-inu chýba) sa skúsi znova
+                Directory.Move(store, store + ".off");
+                File.WriteAllText(store, "");
+                var retried = SupportUploader.UploadAsync("eZdravieServer protokol [P1/10234567]", file, "protocol");
+                Thread.Sleep(1000);
+                File.Delete(store);
+                Directory.Move(store + ".off", store);
+                Assert.StartsWith("EZS-", await retried);
             }
             finally
             {

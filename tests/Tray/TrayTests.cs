@@ -115,6 +115,7 @@ namespace Tests.Tray
                 Button Btn(string name) => (Button)dialog.GetType().GetField(name, Private).GetValue(dialog);
                 _f.Ui(() => Btn("btnRefresh").PerformClick());
                 TrayFixture.Wait(() => _f.Ui(() => Btn("btnFix").Enabled));
+                Assert.Equal(_f.Ui(() => Btn("btnFix").Top), _f.Ui(() => Btn("btnClose").Top));   // pod riadkami sond
 
                 _f.Ui(() => Btn("btnFix").PerformClick());
                 string rules = Path.Combine(_f.AppData, "rules.json");
@@ -277,9 +278,14 @@ namespace Tests.Tray
                 TrayFixture.Wait(() => seen != null);
                 Assert.True(seen.IsUpdateAvailable);
                 Assert.Equal(_f.Host.BaseUrl + "/update/installer/eZdravieServer-99.0.0.0.sh", seen.DownloadURL);
+
+                // vlastný dopyt v adrese aktualizácií zostáva, verzia sa k nemu pridá
+                typeof(SysTrayApp).GetField("autoUpdateUrl", Private).SetValue(_f.App, _f.Host.BaseUrl + "/update/versions?kanal=beta");
+                Assert.StartsWith(_f.Host.BaseUrl + "/update/versions?kanal=beta&ezdravie=", (string)typeof(SysTrayApp).GetProperty("autoUpdateUrlWithInfo", Private).GetValue(_f.App));
             }
             finally
             {
+                typeof(SysTrayApp).GetField("autoUpdateUrl", Private).SetValue(_f.App, _f.Host.BaseUrl + "/update/versions");
                 AutoUpdater.CheckForUpdateEvent -= record;
                 File.WriteAllText(feed, same);
             }

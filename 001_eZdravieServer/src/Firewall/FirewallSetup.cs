@@ -74,9 +74,12 @@ namespace GalsaNia.Firewall
                 {
                     Task<string> stderrTask = null;
                     if (_testSkipElevation)
+                    {
                         stderrTask = p.StandardError.ReadToEndAsync();
+                        _ = p.StandardOutput.ReadToEndAsync(); // drained so a chatty child never blocks on a full pipe
+                    }
 
-                    await Task.Run(() => p.WaitForExit(), ct).ConfigureAwait(false);
+                    await Task.Run(() => { while (!p.WaitForExit(100)) ct.ThrowIfCancellationRequested(); }, ct).ConfigureAwait(false);
                     exit = p.ExitCode;
 
                     if (stderrTask != null)
@@ -165,7 +168,7 @@ namespace GalsaNia.Firewall
                 using (var p = Process.Start(psi))
                 {
                     var outTask = p.StandardOutput.ReadToEndAsync();
-                    await Task.Run(() => p.WaitForExit(), ct).ConfigureAwait(false);
+                    await Task.Run(() => { while (!p.WaitForExit(100)) ct.ThrowIfCancellationRequested(); }, ct).ConfigureAwait(false);
                     var output = await outTask.ConfigureAwait(false);
                     // Take the first token that parses as a Version.
                     foreach (var tok in output.Split(new[] { ' ', '\n', '\r', 'v' }, StringSplitOptions.RemoveEmptyEntries))

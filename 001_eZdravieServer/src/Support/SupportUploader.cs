@@ -218,9 +218,9 @@ namespace eZdravieServer
                         }
                     }
                 }
-                catch (HttpRequestException)
+                catch (HttpRequestException ex) when (ex.Message.StartsWith("Blob upload rejected"))
                 {
-                    throw; // Not transient - caller handles this inside UploadAsync
+                    throw; // 4xx is not transient - caller handles this inside UploadAsync
                 }
                 catch (Exception ex) when (attempt < MaxRetries)
                 {

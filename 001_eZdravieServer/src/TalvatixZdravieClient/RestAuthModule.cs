@@ -37,13 +37,6 @@ namespace eZdravieServer
                 return Task.CompletedTask;
             }
 
-            // Diag endpointy sú vždy povolené (rovnako ako v gRPC bolo localhost vždy povolený,
-            // ale diag API používa interný kanál SysTrayApp — žiadna autentifikácia tu netreba).
-            if (path.StartsWith("/api/v1/diag/"))
-            {
-                return Task.CompletedTask;
-            }
-
             var authManager = TalvatixMdAuthManager.Instance;
             if (!authManager.HasAny)
             {

@@ -230,7 +230,7 @@ namespace eZdravieServer
                 string hpro = lasttHealthProfessionalIdentifier;
                 if (hpro != null) qs += "&x-talvatix-infos=" + hpro;
 
-                builder.Query = qs;
+                builder.Query = builder.Query.TrimStart('?') + qs;
                 return builder.Uri.ToString();
             }
         }

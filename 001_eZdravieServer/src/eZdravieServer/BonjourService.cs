@@ -32,8 +32,7 @@ namespace eZdravieServer
         private string _instanceName;
 
         /// <summary>
-        /// An instance whose SRV and A records are known but whose TXT record
-        /// has not arrived yet.
+        /// An instance whose SRV, A or TXT records have not all arrived yet.
         /// </summary>
         private class PendingInstance
         {
@@ -42,6 +41,8 @@ namespace eZdravieServer
             public string Protocol;
             public int Port;
             public List<IPAddress> Addresses;
+            public DomainName Target;
+            public Dictionary<string, string> Txt;  // null until a TXT record is seen
         }
 
         /// <summary>
@@ -302,6 +303,19 @@ namespace eZdravieServer
             if (addresses.Count == 0 || port == 0)
             {
                 logger.Debug("Discovered {0} but missing addresses={1} port={2}, requesting details", name, addresses.Count, port);
+                lock (_lock)
+                {
+                    _pending[name] = new PendingInstance
+                    {
+                        InstanceName = e.ServiceInstanceName,
+                        Name = name,
+                        Protocol = protocol,
+                        Port = port,
+                        Addresses = addresses,
+                        Target = srvTargetForLookup,
+                        Txt = txtRecords.Count > 0 ? txtRecords : null,
+                    };
+                }
                 _mdns.SendQuery(e.ServiceInstanceName, type: DnsType.SRV);
                 _mdns.SendQuery(e.ServiceInstanceName, type: DnsType.TXT);
                 if (srvTargetForLookup != null)
@@ -322,6 +336,7 @@ namespace eZdravieServer
                         Protocol = protocol,
                         Port = port,
                         Addresses = addresses,
+                        Target = srvTargetForLookup,
                     };
                 }
                 _mdns.SendQuery(e.ServiceInstanceName, type: DnsType.TXT);
@@ -333,44 +348,53 @@ namespace eZdravieServer
         }
 
         /// <summary>
-        /// Late-arriving answers (TXT records separate from SRV/A) come through
-        /// here. Match TXTs to pending partial profiles by instance name.
+        /// Late-arriving answers (SRV, A and TXT records answering the follow-up
+        /// queries) come through here. Match them to pending partial profiles by
+        /// instance name (SRV, TXT) or SRV target (A); a profile complete with all
+        /// three is classified.
         /// </summary>
         private void OnAnswerReceived(object sender, MessageEventArgs e)
         {
-            var allAnswers = e.Message.Answers.Concat(e.Message.AdditionalRecords);
-            foreach (var record in allAnswers)
+            // SRV first, so that an A record for its target in the same message is matched too
+            var allAnswers = e.Message.Answers.Concat(e.Message.AdditionalRecords).OrderBy(r => r is SRVRecord ? 0 : 1);
+            var completed = new List<PendingInstance>();
+            lock (_lock)
             {
-                if (!(record is TXTRecord txt)) continue;
-                PendingInstance pending = null;
-                lock (_lock)
+                foreach (var pending in _pending.Values)
                 {
-                    foreach (var kvp in _pending)
+                    foreach (var record in allAnswers)
                     {
-                        if (kvp.Value.InstanceName.Equals(txt.Name))
+                        if (record is SRVRecord srv && srv.Name.Equals(pending.InstanceName))
                         {
-                            pending = kvp.Value;
-                            _pending.Remove(kvp.Key);
-                            break;
+                            pending.Port = srv.Port;
+                            pending.Target = srv.Target;
+                        }
+                        else if (record is ARecord a && a.Name.Equals(pending.Target) && !pending.Addresses.Contains(a.Address))
+                            pending.Addresses.Add(a.Address);
+                        else if (record is TXTRecord txt && txt.Name.Equals(pending.InstanceName))
+                        {
+                            var dict = pending.Txt ?? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                            foreach (var str in txt.Strings)
+                            {
+                                int idx = str.IndexOf('=');
+                                if (idx > 0)
+                                {
+                                    var key = str.Substring(0, idx);
+                                    var val = str.Substring(idx + 1);
+                                    if (!dict.ContainsKey(key)) dict[key] = val;
+                                }
+                            }
+                            pending.Txt = dict;
                         }
                     }
+                    if (pending.Port > 0 && pending.Addresses.Count > 0 && pending.Txt != null)
+                        completed.Add(pending);
                 }
-                if (pending == null) continue;
-
-                var dict = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                foreach (var str in txt.Strings)
-                {
-                    int idx = str.IndexOf('=');
-                    if (idx > 0)
-                    {
-                        var key = str.Substring(0, idx);
-                        var val = str.Substring(idx + 1);
-                        if (!dict.ContainsKey(key)) dict[key] = val;
-                    }
-                }
-
-                TryClassifyAndAdd(pending.Name, pending.Protocol, pending.Port, pending.Addresses, dict);
+                foreach (var pending in completed) _pending.Remove(pending.Name);
             }
+
+            foreach (var pending in completed)
+                TryClassifyAndAdd(pending.Name, pending.Protocol, pending.Port, pending.Addresses, pending.Txt);
         }
 
         /// <summary>

@@ -548,7 +548,8 @@ namespace eZdravieServer
                         if (pin != null && pin != NcziCryptoImpl.PinErrorNoCard)
                         {
                             autoIt.WinActivate(CLASS_QUERY);
-                            autoIt.Send(pin + "{ENTER}", 1);
+                            autoIt.Send(pin, 1);
+                            autoIt.Send("{ENTER}");
                         }
                     }
                     if (!noOverlay && pinWindow != (overlay != null))

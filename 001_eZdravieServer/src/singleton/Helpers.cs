@@ -17,11 +17,12 @@ namespace eZdravieServer
         /// Workaround za to, že nereagujú v .NETe 2015 a 8.1 vlastnosti VersionMajor a VersionMinor na WinServer 2016.
         /// </summary>
         [DllImport("ntdll.dll", SetLastError = true)]
-        internal static extern UInt32 RtlGetVersion(out OsVersionInfo versionInformation);
+        internal static extern UInt32 RtlGetVersion(ref OsVersionInfo versionInformation);
 
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         internal struct OsVersionInfo
         {
-            private readonly uint OsVersionInfoSize;
+            internal uint OsVersionInfoSize;
             internal readonly uint MajorVersion;
             internal readonly uint MinorVersion;
             internal readonly uint BuildNumber;
@@ -34,8 +35,8 @@ namespace eZdravieServer
         {
             Version minWinVersion = new Version(6, 3);
 
-            OsVersionInfo OsVersionInfo;
-            RtlGetVersion(out OsVersionInfo);
+            OsVersionInfo OsVersionInfo = new OsVersionInfo { OsVersionInfoSize = (uint)Marshal.SizeOf(typeof(OsVersionInfo)) };
+            RtlGetVersion(ref OsVersionInfo);
             Version actualWinVersion = new Version((int)OsVersionInfo.MajorVersion, (int)OsVersionInfo.MinorVersion, (int)OsVersionInfo.BuildNumber);
 
             if (actualWinVersion.CompareTo(minWinVersion) < 0) return minWinVersion.ToString();

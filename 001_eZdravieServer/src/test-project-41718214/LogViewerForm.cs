@@ -966,6 +966,7 @@ function getLastError() {
 
         private void ExportToZip(string zipPath, List<CallEntry> calls)
         {
+            File.Delete(zipPath); // prepísanie súboru potvrdil používateľ v dialógu
             using (var zip = System.IO.Compression.ZipFile.Open(zipPath, System.IO.Compression.ZipArchiveMode.Create))
             {
                 // 0. Pridať info protokol z povinnej pre-service kontroly

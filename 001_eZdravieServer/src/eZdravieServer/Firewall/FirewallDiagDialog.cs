@@ -299,7 +299,7 @@ namespace GalsaNia
                 next = _pnlConclusion.Bottom + 8;
             }
 
-            btnRefresh.Top  = btnSecondary.Top = btnFix.Top = next;
+            btnRefresh.Top  = btnSecondary.Top = btnFix.Top = btnClose.Top = next;
             next = btnFix.Bottom + 8;
 
             if (_progScan != null)

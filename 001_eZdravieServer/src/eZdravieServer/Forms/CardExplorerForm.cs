@@ -308,9 +308,11 @@ body { font-family: 'Segoe UI', sans-serif; text-align: center; padding-top: 100
                 using (var process = new Process { StartInfo = psi })
                 {
                     process.Start();
-                    string output = process.StandardOutput.ReadToEnd();
-                    process.StandardError.ReadToEnd();
+                    var outputTask = process.StandardOutput.ReadToEndAsync();
+                    process.StandardError.ReadToEndAsync();
                     bool exited = process.WaitForExit(15000); // 15s timeout
+                    if (!exited) process.Kill();
+                    string output = outputTask.Result;
 
                     if (exited || !string.IsNullOrEmpty(output))
                     {

@@ -439,7 +439,7 @@ namespace eZdravieServer
 
             return string.Join("", servers.Select(s =>
             {
-                return $"&bull; {WebUtility.HtmlEncode(s.Name)} - {s.Url} (od {s.DiscoveredAt:HH:mm:ss})<br/>";
+                return $"&bull; {WebUtility.HtmlEncode(s.Name)} - {WebUtility.HtmlEncode(s.Url)} (od {s.DiscoveredAt:HH:mm:ss})<br/>";
             }));
         }
 

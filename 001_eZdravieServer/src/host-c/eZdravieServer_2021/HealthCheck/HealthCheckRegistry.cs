@@ -46,7 +46,7 @@ namespace eZdravieServer.HealthCheck
                     // Probes need not be cooperative, so race the probe against a timeout task
                     // that completes when the linked token fires; if the probe wins we await it
                     // for its result, otherwise we synthesise a timeout row and move on.
-                    var probeTask   = probe(probeCts.Token);
+                    var probeTask   = Task.Run(() => probe(probeCts.Token));
                     var timeoutTask = Task.Delay(Timeout.InfiniteTimeSpan, probeCts.Token);
                     var first = await Task.WhenAny(probeTask, timeoutTask).ConfigureAwait(false);
                     if (first == probeTask)
