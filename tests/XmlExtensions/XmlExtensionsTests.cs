@@ -59,6 +59,14 @@ namespace Tests.XmlExtensionsTests
         }
 
         [Fact]
+        public void BlockFromClosingTag_SkipsLongerNamesAndEmptyElements()
+        {
+            const string text = "<r><item><itemList /><item /></item></r>";
+            Assert.Equal(3, XmlElementPositions.GetElementBlockPosition(text, text.IndexOf("</item>"), false).Start);
+            Assert.StartsWith("    <item>", XmlNodes.GetNode("<r>\n  <itemList />\n    <item>x</item>\n</r>", "item"));
+        }
+
+        [Fact]
         public void XPathBuilder_ReadsMultiDigitIndex()
         {
             Assert.Equal("//*[local-name()='root']/descendant::*[12]", XmlElementPositions.XPathBuilder(new[] { "root", "*12" }));

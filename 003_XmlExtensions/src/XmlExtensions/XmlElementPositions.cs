@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
@@ -103,19 +104,17 @@ namespace XmlExtensions
         private static int FindStartElement(string text, string element, int start)
         {
             MatchCollection matchCollection = Regex.Matches(text.Substring(0, start),
-                                                            String.Format(@"</?{0}",
-                                                                          element.Replace("/", "")),
-                                                            RegexOptions.RightToLeft);
+                                                            RegexStrings.GetEndElementRegex(element.Replace("/", "")));
 
             int closingTags = 1;
             int position = 0;
-            foreach (Match match in matchCollection)
+            foreach (Match match in matchCollection.Cast<Match>().Reverse())
             {
-                if (@match.Groups[0].Value.Contains("/"))
+                if (@match.Groups[0].Value.Contains("</"))
                 {
                     closingTags += 1;
                 }
-                else
+                else if (!@match.Groups[0].Value.Contains("/>"))
                 {
                     closingTags -= 1;
                 }
@@ -288,7 +287,7 @@ namespace XmlExtensions
 
         public static int GetLeadingWhitespaceCount(string xml, string nodeName)
         {
-            var regex = new Regex(string.Format(@"([^\S\r\n]+)<{0}[\s\S]+</{0}>", nodeName));
+            var regex = new Regex(string.Format(@"([^\S\r\n]+)<{0}(?=[\s/>])[\s\S]+</{0}>", nodeName));
             var m = regex.Match(xml);
             return m.Groups[1].Length;
         }
