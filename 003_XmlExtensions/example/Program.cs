@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using XmlExtensions;
 
 namespace XmlExtensionsExample
@@ -29,7 +30,8 @@ namespace XmlExtensionsExample
             Console.WriteLine(pretty);
             Console.WriteLine();
 
-            int start = pretty.IndexOf("<" + args[1], StringComparison.Ordinal);
+            Match first = Regex.Match(pretty, "<" + Regex.Escape(args[1]) + @"[\s/>]");
+            int start = first.Success ? first.Index : -1;
             if (start < 0 || !XmlElementPositions.ContainsElement(args[1], pretty))
             {
                 Console.Error.WriteLine("Element '{0}' sa v súbore nenachádza.", args[1]);

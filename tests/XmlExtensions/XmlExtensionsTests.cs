@@ -1,3 +1,6 @@
+using System;
+using System.Diagnostics;
+using System.IO;
 using System.Threading.Tasks;
 using XmlExtensions;
 using Xunit;
@@ -64,6 +67,21 @@ namespace Tests.XmlExtensionsTests
             const string text = "<r><item><itemList /><item /></item></r>";
             Assert.Equal(3, XmlElementPositions.GetElementBlockPosition(text, text.IndexOf("</item>"), false).Start);
             Assert.StartsWith("    <item>", XmlNodes.GetNode("<r>\n  <itemList />\n    <item>x</item>\n</r>", "item"));
+        }
+
+        [Fact]
+        public void Example_CommentsOutAskedElementNotLongerNamedOne()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "<root><itemList/><item>x</item></root>");
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "XmlExtensionsExample.exe");
+            var psi = new ProcessStartInfo("mono", "\"" + exe + "\" \"" + file + "\" item") { UseShellExecute = false, RedirectStandardOutput = true };
+            using (var p = Process.Start(psi))
+            {
+                Assert.Contains("<!--<item>x</item>-->", p.StandardOutput.ReadToEnd());
+                p.WaitForExit();
+            }
+            File.Delete(file);
         }
 
         [Fact]
