@@ -195,8 +195,9 @@ namespace XmlExtensions
         /// <returns></returns>
         public static string EscapeComments(string text)
         {
-            return text.Replace("<!--", @"****")
-                       .Replace("-->", @"***");
+            return text.Replace("*", @"**")
+                       .Replace("<!--", @"*<")
+                       .Replace("-->", @"*>");
         }
 
         /// <summary>
@@ -206,8 +207,8 @@ namespace XmlExtensions
         /// <returns></returns>
         public static string UnEscapeComments(string text)
         {
-            return text.Replace(@"****", "<!--")
-                       .Replace(@"***", "-->");
+            return Regex.Replace(text, @"\*[*<>]",
+                                 m => m.Value == "**" ? "*" : m.Value == "*<" ? "<!--" : "-->");
         }
 
         /// <summary>
