@@ -12,7 +12,12 @@ namespace XmlExtensions
 
             var xmlDoc = new XmlDocument { PreserveWhitespace = true };
             xmlDoc.LoadXml(xml);
-            var nodeLines = Regex.Split(xmlDoc.SelectSingleNode(string.Format("//*[local-name()='{0}']", nodeName)).OuterXml, "\r\n|\r|\n");
+            XmlNode node = xmlDoc.SelectSingleNode(string.Format("//*[local-name()='{0}']", nodeName));
+            if (node == null)
+            {
+                return string.Empty;
+            }
+            var nodeLines = Regex.Split(node.OuterXml, "\r\n|\r|\n");
             nodeLines[0] = nodeLines[0].PadLeft(nodeLines[0].Length + leadingWhitespaceCount, ' ');
             var sb = new StringBuilder();
             foreach (var l in nodeLines)
