@@ -195,9 +195,8 @@ namespace XmlExtensions
         /// <returns></returns>
         public static string EscapeComments(string text)
         {
-            return text.Replace("*", @"**")
-                       .Replace("<!--", @"*<")
-                       .Replace("-->", @"*>");
+            return text.Replace("<!--", @"****")
+                       .Replace("-->", @"***");
         }
 
         /// <summary>
@@ -207,8 +206,8 @@ namespace XmlExtensions
         /// <returns></returns>
         public static string UnEscapeComments(string text)
         {
-            return Regex.Replace(text, @"\*[*<>]",
-                                 m => m.Value == "**" ? "*" : m.Value == "*<" ? "<!--" : "-->");
+            return text.Replace(@"****", "<!--")
+                       .Replace(@"***", "-->");
         }
 
         /// <summary>
