@@ -41,12 +41,12 @@ namespace Tests.Crypto
             Client = new NcziCrypto.NcziCryptoClient(_channel);
         }
 
-        /// <summary>Zapíše čítačky: HPRO, eID a prázdnu; <paramref name="otherHpro"/> = vymenená karta HPRO.</summary>
-        public void Write(bool hpro, bool eid, bool otherHpro = false, bool readers = true, bool extraReader = false)
+        /// <summary>Zapíše čítačky: HPRO, eID a prázdnu; <paramref name="otherHpro"/> = vymenená karta HPRO, <paramref name="hproId"/> = iné ID karty HPRO.</summary>
+        public void Write(bool hpro, bool eid, bool otherHpro = false, bool readers = true, bool extraReader = false, string hproId = HproId)
         {
             var json = !readers ? "{ \"readers\": [] }" :
                 "{ \"readers\": [" +
-                "{ \"name\": \"" + HproReader + "\", \"card\": " + (otherHpro ? OtherHproCard : hpro ? HproCard : "null") + " }," +
+                "{ \"name\": \"" + HproReader + "\", \"card\": " + (otherHpro ? OtherHproCard : hpro ? HproCard.Replace(HproId, hproId) : "null") + " }," +
                 "{ \"name\": \"" + EidReader + "\", \"card\": " + (eid ? EidCard : "null") + " }" +
                 (extraReader ? ", { \"name\": \"Generic USB Smart Card Reader 02 00\" }" : "") +
                 "] }";

@@ -51,5 +51,17 @@ namespace Tests.Crypto
                 Assert.Contains(transitions, t => t.Type == SmartCardTransition.Kind.ReaderRemoved);
             }
         }
+
+        [Fact]
+        public void HproCardWithAHyphenInItsOu_IsRecognized()
+        {
+            _cards.Write(hpro: true, eid: false, hproId: "SK-10234567");
+            using (var monitor = new SmartCardMonitorService())
+            {
+                monitor.Start();
+                WaitFor(() => monitor.GetSnapshot().HproInserted);
+                Assert.Equal(SimulatedCardsFixture.HproId, monitor.GetSnapshot().HproId);
+            }
+        }
     }
 }

@@ -30,7 +30,7 @@ namespace ValdaTro.SmartCardMonitoring
         /// HPrO subjekt — zdravotnícky pracovník.
         /// </summary>
         private static readonly Regex HproSubjectRegex = new Regex(
-            "^.*OU=[a-z,A-Z,0-9,-,_, \"]+,\\sOU=Zdravotnicky\\spracovnik,\\sO=NCZI,\\sC=SK$",
+            "^.*OU=[a-z,A-Z,0-9,\\-,_, \"]+,\\sOU=Zdravotnicky\\spracovnik,\\sO=NCZI,\\sC=SK$",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         private const int CertReadMaxAttempts = 5;
