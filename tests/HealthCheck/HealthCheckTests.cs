@@ -1,7 +1,10 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using eZdravieServer.HealthCheck;
+using ValdaTro;
 using Xunit;
 
 namespace Tests.HealthCheck
@@ -30,6 +33,29 @@ namespace Tests.HealthCheck
             var cts = new CancellationTokenSource(100);
             var ex = Assert.Throws<AggregateException>(() => new HealthCheckRegistry(new[] { Hangs }).RefreshAsync(cts.Token).Wait());
             Assert.IsAssignableFrom<OperationCanceledException>(ex.InnerException);
+        }
+
+        [Fact]
+        public void NcziState_HttpsEndpointSilentInTheHandshake_IsUnreachableWithinTheProbeTimeout()
+        {
+            // spojenie TCP sa prijme (backlog), na TLS handshake nikto neodpovie
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            string url = "https://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/nczi";
+            Environment.SetEnvironmentVariable("EZDRAVIE_NCZI_ESB_URL", url);
+            Environment.SetEnvironmentVariable("EZDRAVIE_NCZI_IAM_URL", url);
+            try
+            {
+                var state = new NcziDiagImpl().State(new None(), null);
+                Assert.True(state.Wait(20000));   // sonda má 5 s (diagProbeTimeoutMs)
+                Assert.False(state.Result.Esb || state.Result.Iam);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("EZDRAVIE_NCZI_ESB_URL", null);
+                Environment.SetEnvironmentVariable("EZDRAVIE_NCZI_IAM_URL", null);
+                silent.Stop();
+            }
         }
 
         [Fact]

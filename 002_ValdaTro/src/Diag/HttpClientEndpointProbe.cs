@@ -48,7 +48,8 @@ namespace ValdaTro.Diag
         // HTTP requestu.
         //
         // Vstupne parametre: `uri` (Host + Port), `ct` parent cancellation.
-        // Sub-timeout `diagProbeTimeoutMs` (default 5s) ohranicuje TCP connect.
+        // Sub-timeout `diagProbeTimeoutMs` (default 5s) ohranicuje TCP connect
+        // a TLS handshake spolu.
         // Kroky:
         //   1. TCP connect (silent timeout) - skip ked firewall drops SYN.
         //   2. TLS handshake - probe = jednoducha reachability; zlyhanie
@@ -90,7 +91,14 @@ namespace ValdaTro.Diag
                         try
                         {
                             // SNI hostname musi byt uri.Host (DNS name).
-                            await ssl.AuthenticateAsClientAsync(uri.Host).ConfigureAwait(false);
+                            var handshake = ssl.AuthenticateAsClientAsync(uri.Host);
+                            if (await Task.WhenAny(handshake, Task.Delay(Timeout.Infinite, linked.Token)).ConfigureAwait(false) != handshake)
+                            {
+                                ct.ThrowIfCancellationRequested();
+                                _log.Debug("probe tls-timeout host={0}", uri.Host);
+                                return false;
+                            }
+                            await handshake.ConfigureAwait(false);
                             return true;
                         }
                         catch (System.Security.Authentication.AuthenticationException ex)
