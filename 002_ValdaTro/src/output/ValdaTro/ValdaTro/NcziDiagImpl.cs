@@ -63,7 +63,7 @@ namespace ValdaTro {
 		public override Task<None> FixSmartCard(None request, ServerCallContext context) {
 			return Run("FixSmartCard", () => {
 				if (!Utils.WinTaskExists(Utils.SMARTCARD_FIX_TASK_NAME)) {
-					Utils.WinTaskImport(Utils.SMARTCARD_FIX_TASK_NAME, Path.Combine(Environment.CurrentDirectory, Utils.SMARTCARD_FIX_TASK_NAME + ".xml"));
+					Utils.WinTaskImport(Utils.SMARTCARD_FIX_TASK_NAME, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Utils.SMARTCARD_FIX_TASK_NAME + ".xml"));
 				}
 				Utils.WinTaskRun(Utils.SMARTCARD_FIX_TASK_NAME);
 			});
