@@ -38,7 +38,7 @@ namespace eZdravieServer
         {
             if (!Utils.WinTaskExists("OtvoreneEzdravieFixSmardCard"))
             {
-                Utils.WinTaskImport("OtvoreneEzdravieFixSmardCard", Path.Combine(Environment.CurrentDirectory, "OtvoreneEzdravieFixSmardCard.xml"));
+                Utils.WinTaskImport("OtvoreneEzdravieFixSmardCard", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OtvoreneEzdravieFixSmardCard.xml"));
             }
             Utils.WinTaskRun("OtvoreneEzdravieFixSmardCard");
         }
