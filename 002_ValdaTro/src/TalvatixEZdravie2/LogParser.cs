@@ -53,8 +53,8 @@ namespace ValdaTro
                             {
                                 if (multilineBuffer != null)
                                 {
+                                    currentEntry.FullText += multilineBuffer.ToString().Substring(currentEntry.Message.Length);
                                     currentEntry.Message = multilineBuffer.ToString();
-                                    currentEntry.FullText = currentEntry.Message;
                                 }
                                 entries.Add(currentEntry);
                             }
@@ -97,8 +97,8 @@ namespace ValdaTro
                     {
                         if (multilineBuffer != null)
                         {
+                            currentEntry.FullText += multilineBuffer.ToString().Substring(currentEntry.Message.Length);
                             currentEntry.Message = multilineBuffer.ToString();
-                            currentEntry.FullText = currentEntry.Message;
                         }
                         entries.Add(currentEntry);
                     }
@@ -151,8 +151,8 @@ namespace ValdaTro
                             {
                                 if (multilineBuffer != null)
                                 {
+                                    currentEntry.FullText += multilineBuffer.ToString().Substring(currentEntry.Message.Length);
                                     currentEntry.Message = multilineBuffer.ToString();
-                                    currentEntry.FullText = currentEntry.Message;
                                 }
                                 entries.Add(currentEntry);
                             }
@@ -207,8 +207,8 @@ namespace ValdaTro
                     {
                         if (multilineBuffer != null)
                         {
+                            currentEntry.FullText += multilineBuffer.ToString().Substring(currentEntry.Message.Length);
                             currentEntry.Message = multilineBuffer.ToString();
-                            currentEntry.FullText = currentEntry.Message;
                         }
                         entries.Add(currentEntry);
                     }
