@@ -106,8 +106,8 @@ namespace ValdaTro
                 // Add jitter: 0 to 60 seconds random offset to spread load
                 int jitterMs = _random.Next(0, 60000);
                 
-                // Total delay = interval (minutes) * 60 * 1000 ms + jitter
-                int delayMs = (currentInterval * DefaultIntervalMinutes * 1000) + jitterMs;
+                // Total delay = interval (minutes) * 60 * 1000 ms + jitter, at most what Task.Delay takes (~24.8 days)
+                int delayMs = (int)Math.Min(int.MaxValue, ((long)currentInterval * DefaultIntervalMinutes * 1000) + jitterMs);
                 
                 logger.Debug($"MetricsControl: Next check in {delayMs/1000} seconds.");
 
