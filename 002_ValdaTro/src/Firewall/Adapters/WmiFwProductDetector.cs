@@ -41,6 +41,10 @@ namespace ValdaTro.Firewall.Adapters
                         return SelectBest(all);
                     }
                 }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
+                {
+                    throw;
+                }
                 catch (Exception ex)
                 {
                     _log.Warn(ex, "WmiFwProductDetector failed");
