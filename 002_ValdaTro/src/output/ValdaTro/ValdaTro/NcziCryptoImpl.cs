@@ -176,6 +176,7 @@ namespace ValdaTro {
 			var idZdravotnehoPracovnika = "";
 			try {
 				idZdravotnehoPracovnika = SafeGetHealthProfessionalIdentifier();
+				if (idZdravotnehoPracovnika == null) throw new Exception("SafeGetHealthProfessionalIdentifier returned null");
 			} catch (Exception e) {
 				_logger.Error(e);
 				throw new RpcException(new Status(StatusCode.Cancelled, e.Message));
