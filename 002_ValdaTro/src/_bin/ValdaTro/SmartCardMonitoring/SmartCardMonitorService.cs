@@ -384,8 +384,8 @@ namespace ValdaTro.SmartCardMonitoring
         {
             var reader = args.ReaderName ?? "(unknown)";
             BumpSeq(reader);   // in-flight resolve pre tento slot dostane superseded
-            ClearCardInReader(reader);
-            EmitTransition(SmartCardTransition.Kind.CardRemoved, reader, null, null, "card removed");
+            if (ClearCardInReader(reader))
+                EmitTransition(SmartCardTransition.Kind.CardRemoved, reader, null, null, "card removed");
         }
 
         /// <summary>
@@ -404,15 +404,16 @@ namespace ValdaTro.SmartCardMonitoring
             }
         }
 
-        private void ClearCardInReader(string reader)
+        private bool ClearCardInReader(string reader)
         {
             bool wasCard;
             lock (_gate)
             {
-                wasCard = _byReader.ContainsKey(reader);
-                _byReader[reader] = EmptyReaderState(reader);   // reader ostáva, karta ide
+                wasCard = _byReader.TryGetValue(reader, out var state) && state.CardPresent;
+                if (state != null) _byReader[reader] = EmptyReaderState(reader);   // reader ostáva, karta ide; odpojená čítačka sa nevracia
             }
             if (wasCard) Log.Info("smartcard removed: reader='{0}'", reader);
+            return wasCard;
         }
 
         /// <summary>
@@ -472,6 +473,7 @@ namespace ValdaTro.SmartCardMonitoring
                                         }
                                     }
                                 }
+                                probeError = "";
                                 Log.Info("cert read ok on attempt {0}/{1}: reader='{2}' introduced={3} certs={4}",
                                     attempt, CertReadMaxAttempts, reader, introduced,
                                     certs.Length);
@@ -479,6 +481,7 @@ namespace ValdaTro.SmartCardMonitoring
                             }
                             else
                             {
+                                probeError = certReadError ?? "no certificates read";
                                 Log.Info("cert read attempt {0}/{1} empty: reader='{2}' card={3} introduced={4} certs={5} err='{6}'",
                                     attempt, CertReadMaxAttempts, reader,
                                     card != null, introduced,
@@ -498,6 +501,7 @@ namespace ValdaTro.SmartCardMonitoring
                     }
                     catch (Exception ex)
                     {
+                        probeError = ex.Message;
                         Log.Info("cert read attempt {0}/{1} threw: reader='{2}' ex={3}",
                             attempt, CertReadMaxAttempts, reader, ex.GetType().Name + ": " + ex.Message);
                     }
