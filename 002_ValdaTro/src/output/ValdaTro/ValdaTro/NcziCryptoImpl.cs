@@ -132,7 +132,7 @@ namespace ValdaTro {
 					var smartCardChanged = false;
 					if (_token != null) {
 						using(var perf = new PerfTimeLogger("TokenValidation", MetricsRegistry.Ecc.Performance)) {
-							if ((_token.ValidTo - DateTime.Now).TotalMinutes < 5) {
+							if ((_token.ValidTo - DateTime.UtcNow).TotalMinutes < 5) {
 								_logger.Debug("token expires and so will be renewed");
 								_token = null;
 							} else if (!_ecc.IsTokenRelationshipToSmartCardValid(_token)) {
