@@ -387,7 +387,7 @@ namespace ValdaTro
 
         public static void RestartService(string serviceName, int timeoutMilliseconds = 5000)
         {
-            ServiceController service = new ServiceController(serviceName);
+            using ServiceController service = new ServiceController(serviceName);
             int millisec1 = Environment.TickCount;
             TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
             if (service.Status == ServiceControllerStatus.Running)
