@@ -949,6 +949,7 @@ namespace eZdravieServer
             catch (Exception ex)
             {
                 logger.Error(ex, "Error in backgroundWorker_DoWork");
+                throw; // RunWorkerCompleted ukáže chybu v e.Error
             }
         }
 
