@@ -124,6 +124,14 @@ namespace eZdravieServer
                         ["clientVersion"] = typeof(TalvatixDiagManager).Assembly.GetName().Version.ToString(),
                     }).ConfigureAwait(false);
                 }
+                catch (HttpRequestException ex) when (ex.Data["StatusCode"] is System.Net.HttpStatusCode.NotFound)
+                {
+                    // Platforma klienta nepozná: registrácia neplatí, heartbeat končí.
+                    Logger.Warn(ex, "Diagnostika už nie je zaregistrovaná");
+                    _state.ClientId = null;
+                    _state.RegisteredAt = null;
+                    Save();
+                }
                 catch (Exception ex)
                 {
                     Logger.Warn(ex, "Heartbeat diagnostiky zlyhal");
@@ -139,7 +147,7 @@ namespace eZdravieServer
             {
                 string text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
-                    throw new HttpRequestException("POST " + path + " vrátil " + (int)response.StatusCode + ": " + text);
+                    throw new HttpRequestException("POST " + path + " vrátil " + (int)response.StatusCode + ": " + text) { Data = { ["StatusCode"] = response.StatusCode } };
                 return JObject.Parse(text);
             }
         }
