@@ -761,7 +761,9 @@ function getLastError() {
                     return; // Volanie ešte nie je načítané
                 }
 
-                string fileName = safeFileName.Replace("-", ".");
+                // Bezpečné ID späť na názov súboru volania (názov môže obsahovať aj pomlčky)
+                string fileName = _callsDataSource.GetCallFileInfos(_currentCallId).Select(f => f.FileName)
+                    .FirstOrDefault(n => n.Replace(".", "-") == safeFileName) ?? safeFileName.Replace("-", ".");
                 logger.Debug("Konvertovaný názov súboru: " + fileName);
 
                 // Kontrola cache
