@@ -902,11 +902,12 @@ function getLastError() {
                 Cursor = Cursors.WaitCursor;
 
                 // Vytvoriť ZIP do temp
-                string tempZip = Path.GetTempFileName() + ".zip";
-                ExportToZip(tempZip, selectedCalls);
+                string tempZip = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");
 
                 try
                 {
+                    ExportToZip(tempZip, selectedCalls);
+
                     // Identity label attached to the upload and its comment.
                     string upId = Metrics.GetLastIdentityLabel();
                     string upComment = upId != null
