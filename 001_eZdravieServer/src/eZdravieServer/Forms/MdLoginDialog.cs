@@ -16,6 +16,7 @@ namespace eZdravieServer
         private readonly string _prefilledUrl;
         private readonly bool _pinningMode;
         private EventHandler _serversChangedHandler;
+        private bool _busy;
 
         public MdLoginDialog(string mdUrl = null, bool pinningMode = false)
         {
@@ -232,7 +233,10 @@ namespace eZdravieServer
                 cmbServers.SelectedIndex = reselectIndex >= 0 ? reselectIndex : 0;
             }
             UpdateServerTooltip();
-            UpdateControlState();
+            if (!_busy)
+            {
+                UpdateControlState();
+            }
         }
 
         private void UpdateControlState()
@@ -352,6 +356,7 @@ namespace eZdravieServer
 
         private void SetBusy(bool busy)
         {
+            _busy = busy;
             btnConnect.Enabled = !busy;
             btnConnect.Text = busy ? Strings.MdLogin_BtnConnecting : Strings.MdLogin_BtnConnect;
             txtUsername.Enabled = !busy;
