@@ -75,8 +75,9 @@ namespace eZdravieServer
         private void OnBonjourServersChanged(object sender, EventArgs e)
         {
             // Discovery callbacks may arrive on a background thread; UI
-            // work must marshal to the form's thread.
-            if (this.IsDisposed || this.Disposing)
+            // work must marshal to the form's thread. Without a window handle
+            // there is no thread to marshal to: OnHandleCreated renders the list.
+            if (this.IsDisposed || this.Disposing || !this.IsHandleCreated)
             {
                 return;
             }
@@ -95,6 +96,12 @@ namespace eZdravieServer
             {
                 // Form closed between the check above and Invoke; nothing to do.
             }
+        }
+
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            RefreshBonjourServers();
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)
