@@ -598,9 +598,10 @@ namespace eZdravieServer
                             ShowMdLoginDialog(url, false);
                         }));
                     }
-                    catch
+                    catch (Exception ex)
                     {
                         // toleranciu voči vypadnutiu pipe
+                        logger.Warn(ex, "Named pipe listener failed");
                         await Task.Delay(200);
                     }
                 }
