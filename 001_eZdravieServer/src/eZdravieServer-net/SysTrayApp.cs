@@ -366,9 +366,10 @@ namespace eZdravieServer
 
             menuSettings = new ToolStripMenuItem(Strings.Menu_Settings);
 
+            using var runKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", false);
             menuAutoStart = new ToolStripMenuItem(Strings.Menu_Settings_Autostart, null, OnAutoStart)
             {
-                Checked = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", false)?.GetValue(Assembly.GetExecutingAssembly().GetName().Name) != null
+                Checked = runKey?.GetValue(Assembly.GetExecutingAssembly().GetName().Name) != null
             };
 
             menuNoOverlay = new ToolStripMenuItem(Strings.Menu_Settings_NoOverlay, null, OnNoOverlay)
