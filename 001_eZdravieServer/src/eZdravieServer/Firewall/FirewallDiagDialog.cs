@@ -124,7 +124,8 @@ namespace GalsaNia
 
         private void BuildTooltips()
         {
-            _tooltips = new ToolTip
+            components = new Container(); // Dispose uvoľní tooltip s dialógom
+            _tooltips = new ToolTip(components)
             {
                 AutoPopDelay  = 20000,
                 InitialDelay  = 400,
