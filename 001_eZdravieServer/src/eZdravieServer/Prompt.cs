@@ -4,7 +4,7 @@ namespace eZdravieServer
     {
         public static string? ShowDialog(string text, string caption, string defaultValue = "")
         {
-            System.Windows.Forms.Form prompt = new()
+            using System.Windows.Forms.Form prompt = new()
             {
                 Width = 500,
                 Height = 150,
