@@ -216,8 +216,9 @@ namespace eZdravieServer
             var devices = new List<string>();
             try
             {
-                ManagementObjectSearcher mos = new ManagementObjectSearcher(new SelectQuery("Win32_PnPEntity") { Condition = "ClassGuid = '{50DD5230-BA8A-11D1-BF5D-0000F805F530}'" });
-                foreach (ManagementObject caption in mos.Get())
+                using ManagementObjectSearcher mos = new ManagementObjectSearcher(new SelectQuery("Win32_PnPEntity") { Condition = "ClassGuid = '{50DD5230-BA8A-11D1-BF5D-0000F805F530}'" });
+                using ManagementObjectCollection found = mos.Get();
+                foreach (ManagementObject caption in found)
                 {
                     devices.Add(String.Format("{0} ({1})", caption["Caption"], caption["Status"]));
                 }
@@ -232,8 +233,9 @@ namespace eZdravieServer
             List<string> drivers = new List<string>();
             try
             {
-                ManagementObjectSearcher mos = new ManagementObjectSearcher(new SelectQuery("Win32_PnPSignedDriver") { Condition = "ClassGuid = '{50DD5230-BA8A-11D1-BF5D-0000F805F530}'" });
-                foreach (ManagementObject driver in mos.Get())
+                using ManagementObjectSearcher mos = new ManagementObjectSearcher(new SelectQuery("Win32_PnPSignedDriver") { Condition = "ClassGuid = '{50DD5230-BA8A-11D1-BF5D-0000F805F530}'" });
+                using ManagementObjectCollection found = mos.Get();
+                foreach (ManagementObject driver in found)
                 {
                     try
                     {
@@ -264,7 +266,7 @@ namespace eZdravieServer
             string jeAdmin = ValdaTro.Utils.IsAdministrator() ? "áno" : "nie";
             string envName = SysTrayApp.cmdOptions.EnvironmentName;
             string bits = Environment.Is64BitOperatingSystem ? "64" : "32";
-            object osName = null; try { osName = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem").Get().Cast<ManagementObject>().Select(x => x.GetPropertyValue("Caption")).FirstOrDefault(); } catch { }
+            object osName = null; try { using var osSearcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem"); using var osFound = osSearcher.Get(); osName = osFound.Cast<ManagementObject>().Select(x => x.GetPropertyValue("Caption")).FirstOrDefault(); } catch { }
             osName = osName != null ? osName.ToString() : "neznáme";
 
             OperatingSystem osInfo = Environment.OSVersion;
@@ -1433,12 +1435,13 @@ namespace eZdravieServer
             var devices = new List<string>();
             try
             {
-                ManagementObjectSearcher mos = new ManagementObjectSearcher(
+                using ManagementObjectSearcher mos = new ManagementObjectSearcher(
                     new SelectQuery("Win32_PnPEntity")
                     {
                         Condition = "ClassGuid = '{50DD5230-BA8A-11D1-BF5D-0000F805F530}'"
                     });
-                foreach (ManagementObject d in mos.Get())
+                using ManagementObjectCollection found = mos.Get();
+                foreach (ManagementObject d in found)
                     devices.Add($"{d["Caption"]} ({d["Status"]})");
             }
             catch (Exception ex) { logger.Debug(ex, "Failed to query smart card devices"); }
@@ -1448,12 +1451,13 @@ namespace eZdravieServer
             var drivers = new List<string>();
             try
             {
-                ManagementObjectSearcher mos = new ManagementObjectSearcher(
+                using ManagementObjectSearcher mos = new ManagementObjectSearcher(
                     new SelectQuery("Win32_PnPSignedDriver")
                     {
                         Condition = "ClassGuid = '{50DD5230-BA8A-11D1-BF5D-0000F805F530}'"
                     });
-                foreach (ManagementObject d in mos.Get())
+                using ManagementObjectCollection found = mos.Get();
+                foreach (ManagementObject d in found)
                 {
                     try
                     {
@@ -1503,8 +1507,9 @@ namespace eZdravieServer
             string osName = "neznáme";
             try
             {
-                osName = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem")
-                    .Get().Cast<ManagementObject>()
+                using var osSearcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem");
+                using var osFound = osSearcher.Get();
+                osName = osFound.Cast<ManagementObject>()
                     .Select(x => x.GetPropertyValue("Caption"))
                     .FirstOrDefault()?.ToString() ?? "neznáme";
             }
