@@ -290,9 +290,11 @@ namespace eZdravieServer
                 hproInfo += " ... " + remoteLekarInfo + "<br/>";
             }
 
-            string autorun = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
+            string autorun;
+            using (var runKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
               @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", false
-            )?.GetValue(Assembly.GetExecutingAssembly().GetName().Name, "nie").ToString() ?? "nie";
+            ))
+                autorun = runKey?.GetValue(Assembly.GetExecutingAssembly().GetName().Name, "nie").ToString() ?? "nie";
 
             string autoUnpin = "nie";
             if (SysTrayApp.enableUnpin)
@@ -1519,9 +1521,10 @@ namespace eZdravieServer
             string autorun;
             try
             {
-                autorun = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
+                using (var runKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
                     @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", false
-                ).GetValue(Assembly.GetExecutingAssembly().GetName().Name, "nie").ToString();
+                ))
+                    autorun = runKey.GetValue(Assembly.GetExecutingAssembly().GetName().Name, "nie").ToString();
             }
             catch (Exception ex) { autorun = "chyba: " + ex.Message; }
 
