@@ -761,7 +761,9 @@ function getLastError() {
                     return; // Volanie ešte nie je načítané
                 }
 
-                string fileName = safeFileName.Replace("-", ".");
+                // Bezpečné ID späť na názov súboru volania (názov môže obsahovať aj pomlčky)
+                string fileName = _callsDataSource.GetCallFileInfos(_currentCallId).Select(f => f.FileName)
+                    .FirstOrDefault(n => n.Replace(".", "-") == safeFileName) ?? safeFileName.Replace("-", ".");
                 logger.Debug("Konvertovaný názov súboru: " + fileName);
 
                 // Kontrola cache
@@ -900,11 +902,12 @@ function getLastError() {
                 Cursor = Cursors.WaitCursor;
 
                 // Vytvoriť ZIP do temp
-                string tempZip = Path.GetTempFileName() + ".zip";
-                ExportToZip(tempZip, selectedCalls);
+                string tempZip = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");
 
                 try
                 {
+                    ExportToZip(tempZip, selectedCalls);
+
                     // Identity label attached to the upload and its comment.
                     string upId = Metrics.GetLastIdentityLabel();
                     string upComment = upId != null

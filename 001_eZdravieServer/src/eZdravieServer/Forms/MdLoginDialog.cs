@@ -16,6 +16,7 @@ namespace eZdravieServer
         private readonly string _prefilledUrl;
         private readonly bool _pinningMode;
         private EventHandler _serversChangedHandler;
+        private bool _busy;
 
         public MdLoginDialog(string mdUrl = null, bool pinningMode = false)
         {
@@ -74,8 +75,9 @@ namespace eZdravieServer
         private void OnBonjourServersChanged(object sender, EventArgs e)
         {
             // Discovery callbacks may arrive on a background thread; UI
-            // work must marshal to the form's thread.
-            if (this.IsDisposed || this.Disposing)
+            // work must marshal to the form's thread. Without a window handle
+            // there is no thread to marshal to: OnHandleCreated renders the list.
+            if (this.IsDisposed || this.Disposing || !this.IsHandleCreated)
             {
                 return;
             }
@@ -94,6 +96,12 @@ namespace eZdravieServer
             {
                 // Form closed between the check above and Invoke; nothing to do.
             }
+        }
+
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            RefreshBonjourServers();
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)
@@ -232,7 +240,10 @@ namespace eZdravieServer
                 cmbServers.SelectedIndex = reselectIndex >= 0 ? reselectIndex : 0;
             }
             UpdateServerTooltip();
-            UpdateControlState();
+            if (!_busy)
+            {
+                UpdateControlState();
+            }
         }
 
         private void UpdateControlState()
@@ -352,6 +363,7 @@ namespace eZdravieServer
 
         private void SetBusy(bool busy)
         {
+            _busy = busy;
             btnConnect.Enabled = !busy;
             btnConnect.Text = busy ? Strings.MdLogin_BtnConnecting : Strings.MdLogin_BtnConnect;
             txtUsername.Enabled = !busy;
