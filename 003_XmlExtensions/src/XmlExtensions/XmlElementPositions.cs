@@ -301,8 +301,8 @@ namespace XmlExtensions
         public static bool IsComment(string xml, int position)
         {
             bool matchFound = false;
-            List<Position> popsitions = GetCommentPositions(xml);
-            foreach (Position pos in popsitions)
+            List<Position> positions = GetCommentPositions(xml);
+            foreach (Position pos in positions)
             {
                 if (position >= pos.Start && position < pos.End)
                 {

@@ -261,8 +261,8 @@ namespace XmlExtensions
         {
             int startPosit = xml.LastIndexOf("<!--", start);
             int endPosit = xml.IndexOf("-->", start) + "-->".Length;
-            string strToun = UnEscapeComments(RemoveCommentTags(xml.Substring(startPosit, endPosit - startPosit)));
-            return xml.Remove(startPosit, endPosit - startPosit).Insert(startPosit, strToun);
+            string uncommented = UnEscapeComments(RemoveCommentTags(xml.Substring(startPosit, endPosit - startPosit)));
+            return xml.Remove(startPosit, endPosit - startPosit).Insert(startPosit, uncommented);
         }
         #endregion
     }
