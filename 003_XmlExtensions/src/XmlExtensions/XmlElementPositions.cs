@@ -110,11 +110,11 @@ namespace XmlExtensions
             int position = 0;
             foreach (Match match in matchCollection.Cast<Match>().Reverse())
             {
-                if (@match.Groups[0].Value.Contains("</"))
+                if (match.Groups[0].Value.Contains("</"))
                 {
                     closingTags += 1;
                 }
-                else if (!@match.Groups[0].Value.Contains("/>"))
+                else if (!match.Groups[0].Value.Contains("/>"))
                 {
                     closingTags -= 1;
                 }

@@ -185,7 +185,7 @@ namespace XmlExtensions
         public static string RemoveAttributes(string element)
         {
             var m = Regex.Match(element, @"([^\s<>]+)");
-            return string.Format("{0}", m.Groups[0].Value);
+            return m.Groups[0].Value;
         }
 
         /// <summary>
