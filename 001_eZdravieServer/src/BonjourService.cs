@@ -90,7 +90,7 @@ namespace eZdravieServer
         /// </summary>
         /// <param name="grpcPort">The port the gRPC server is listening on</param>
         /// <param name="restPort">The port the REST API server is listening on</param>
-        public void Start(int grpcPort, int restPort = 59152, int restPortHttps = 0, string instanceNameOverride = null)
+        public void Start(int grpcPort, int restPort = SysTrayApp.DefaultHttpPort, int restPortHttps = 0, string instanceNameOverride = null)
         {
             try
             {
