@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using NLog;
 using Makaretu.Dns;
@@ -101,7 +100,7 @@ namespace eZdravieServer
                     _restPortHttps = restPortHttps;
                 }
                 // Initialize mDNS - IPv6 disabled
-                _mdns = new MulticastService((Func<IEnumerable<NetworkInterface>, IEnumerable<NetworkInterface>>)null) { UseIpv6 = false };
+                _mdns = new MulticastService(null) { UseIpv6 = false };
 
                 // Log when new network interfaces are discovered
                 _mdns.NetworkInterfaceDiscovered += (s, e) =>
