@@ -30,8 +30,7 @@ namespace eZdravieServer.HealthCheck
             {
                 tasks.Add(RunOneAsync(probe, ct));
             }
-            var results = await Task.WhenAll(tasks);
-            return results;
+            return await Task.WhenAll(tasks);
         }
 
         private static async Task<HealthCheckResult> RunOneAsync(
