@@ -10,7 +10,7 @@ using System.Text;
 namespace eZdravieServer
 {
     /// <summary>
-    /// Stores and loads the server's HTTPS certificate in %LOCALAPPDATA%\Curo\ezdravie\cert.
+    /// Stores and loads the server's HTTPS certificate in %LOCALAPPDATA%\Talvatix\ezdravie\cert.
     /// PFX password is protected with DPAPI (CurrentUser scope) so it stays
     /// tied to the current Windows user account.
     /// </summary>
