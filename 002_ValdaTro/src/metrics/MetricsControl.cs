@@ -16,7 +16,7 @@ namespace ValdaTro
         private static string? _configUrl;
         
         // Default interval in minutes
-        private static int _nextCheckIntervalMinutes = 60; 
+        private static int _nextCheckIntervalMinutes = DefaultIntervalMinutes; 
         private const int DefaultIntervalMinutes = 60;
         private const int MinIntervalMinutes = 1;
         private const int RetryIntervalMinutes = 5;
