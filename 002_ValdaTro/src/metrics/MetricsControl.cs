@@ -107,7 +107,7 @@ namespace ValdaTro
                 int jitterMs = _random.Next(0, 60000);
                 
                 // Total delay = interval (minutes) * 60 * 1000 ms + jitter, at most what Task.Delay takes (~24.8 days)
-                int delayMs = (int)Math.Min(int.MaxValue, ((long)currentInterval * DefaultIntervalMinutes * 1000) + jitterMs);
+                int delayMs = (int)Math.Min(int.MaxValue, ((long)currentInterval * 60 * 1000) + jitterMs);
                 
                 logger.Debug($"MetricsControl: Next check in {delayMs/1000} seconds.");
 
