@@ -29,7 +29,7 @@ namespace CertificatesDll
 			X509Certificate2Collection suitableCertificates = new X509Certificate2Collection();
 
 			string certificatePurposeOid = string.Empty;
-			switch ((CertificatePurpose)certificatePurspose)
+			switch (certificatePurspose)
 			{
 				case CertificatePurpose.Authentication:	
 					certificatePurposeOid = "1.3.6.1.5.5.7.3.2";
