@@ -11,7 +11,7 @@ namespace CertificatesDll
     public static class CertificatesHelper
     {
         public static X509Certificate2Collection FindSuitableCertificate(string certificateSubjectPattern, 
-            CertificatePurpose certificatePurspose, CertificateStoreType storeType)
+            CertificatePurpose certificatePurpose, CertificateStoreType storeType)
         {
             X509Certificate2[] allCertificates = null;
 			switch(storeType)
@@ -29,7 +29,7 @@ namespace CertificatesDll
 			X509Certificate2Collection suitableCertificates = new X509Certificate2Collection();
 
 			string certificatePurposeOid = string.Empty;
-			switch (certificatePurspose)
+			switch (certificatePurpose)
 			{
 				case CertificatePurpose.Authentication:	
 					certificatePurposeOid = "1.3.6.1.5.5.7.3.2";
