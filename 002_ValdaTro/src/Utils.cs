@@ -297,17 +297,17 @@ namespace ValdaTro
             bool elevated = IsProcessElevated();
 
             // event source
-            bool anyError;
+            bool sourceExists;
             try
             {
-                anyError = EventLog.SourceExists("EhealthCryptoController");
+                sourceExists = EventLog.SourceExists("EhealthCryptoController");
             }
             catch
             {
-                anyError = false;
+                sourceExists = false;
             }
 
-            if (!anyError)
+            if (!sourceExists)
             {
                 msg = "NCZI vyžaduje registráciu svojho EventSource.";
                 if (!elevated)
