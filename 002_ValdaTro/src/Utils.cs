@@ -25,7 +25,6 @@ using System.ComponentModel;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceProcess;
-using invoke = System.Collections.Generic;
 using static ValdaTro.NativeMethods;
 using System.Collections.Generic;
 
