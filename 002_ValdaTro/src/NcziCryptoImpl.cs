@@ -376,12 +376,12 @@ namespace ValdaTro {
 		public string SafeSignXmlDocumentByHealthProfessional(string xml)
 			=> SafeSignXmlDocumentByHealthProfessionalAsync(xml).GetAwaiter().GetResult();
 
-		private async Task<byte[]> SafeSignByHealthProfessional(byte[] getBytes) {
+		private async Task<byte[]> SafeSignByHealthProfessional(byte[] data) {
 			if (!await MutexSignByHealthProfessional.WaitAsync(SmartCardTimeout).ConfigureAwait(false))
 				throw new TimeoutException("Smartcard operation timed out waiting for semaphore");
 			try {
 				using (var perf = new PerfTimeLogger("SignByHealthProfessional", MetricsRegistry.Ecc.Performance)) {
-					return _ecc.SignByProfessional(getBytes);
+					return _ecc.SignByProfessional(data);
 				}
 			} finally {
 				MutexSignByHealthProfessional.Release();
