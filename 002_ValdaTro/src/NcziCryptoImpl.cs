@@ -449,10 +449,10 @@ namespace ValdaTro {
 			}
 		}
 		public void SafeExtractPatientIdentifierFromEsid(string base64EncodedEsid, out string patientIdentifier, out CompositionHashCollection compositionsHashList, out EsidSignatureStatus signatureStatus) {
-			var cardHolding = SafeExtractPatientIdentifierFromEsidAsync(base64EncodedEsid).GetAwaiter().GetResult();
-			patientIdentifier = cardHolding.patientIdentifier;
-			compositionsHashList = cardHolding.compositionsHashList;
-			signatureStatus = cardHolding.signatureStatus;
+			var extracted = SafeExtractPatientIdentifierFromEsidAsync(base64EncodedEsid).GetAwaiter().GetResult();
+			patientIdentifier = extracted.patientIdentifier;
+			compositionsHashList = extracted.compositionsHashList;
+			signatureStatus = extracted.signatureStatus;
 		}
 
 		public string SafeGetPatientData(PatientData personData, PresenceConfirmationLevel confirmationLevel = PresenceConfirmationLevel.None, string challenge = null) {
