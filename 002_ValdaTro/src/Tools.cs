@@ -21,8 +21,7 @@ namespace ValdaTro
             var id = t.Substring(t.Length - 10, 10).PadLeft(10, '0');
             x = LuhnCislo(id);
 
-            var result = id + id + Convert.ToString(x);
-            return result;
+            return id + id + Convert.ToString(x);
         }
 
         /// <summary>

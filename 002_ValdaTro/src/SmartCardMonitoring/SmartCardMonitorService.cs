@@ -644,8 +644,7 @@ namespace ValdaTro.SmartCardMonitoring
                 if (cardName == null)
                 {
                     // Meno karty = prvá časť subjektu bez prefixu „CN=".
-                    var cn = ou.StartsWith("CN=", StringComparison.OrdinalIgnoreCase) ? ou.Substring(3).Trim() : ou.Trim();
-                    cardName = cn;
+                    cardName = ou.StartsWith("CN=", StringComparison.OrdinalIgnoreCase) ? ou.Substring(3).Trim() : ou.Trim();
                 }
 
                 Log.Info("X509Store fallback: resolved hproId={0} from Personal store", hproId);
