@@ -376,12 +376,12 @@ namespace ValdaTro {
 		public string SafeSignXmlDocumentByHealthProfessional(string xml)
 			=> SafeSignXmlDocumentByHealthProfessionalAsync(xml).GetAwaiter().GetResult();
 
-		private async Task<byte[]> SafeSignByHealthProfessional(byte[] getBytes) {
+		private async Task<byte[]> SafeSignByHealthProfessional(byte[] data) {
 			if (!await MutexSignByHealthProfessional.WaitAsync(SmartCardTimeout).ConfigureAwait(false))
 				throw new TimeoutException("Smartcard operation timed out waiting for semaphore");
 			try {
 				using (var perf = new PerfTimeLogger("SignByHealthProfessional", MetricsRegistry.Ecc.Performance)) {
-					return _ecc.SignByProfessional(getBytes);
+					return _ecc.SignByProfessional(data);
 				}
 			} finally {
 				MutexSignByHealthProfessional.Release();
@@ -449,10 +449,10 @@ namespace ValdaTro {
 			}
 		}
 		public void SafeExtractPatientIdentifierFromEsid(string base64EncodedEsid, out string patientIdentifier, out CompositionHashCollection compositionsHashList, out EsidSignatureStatus signatureStatus) {
-			var cardHolding = SafeExtractPatientIdentifierFromEsidAsync(base64EncodedEsid).GetAwaiter().GetResult();
-			patientIdentifier = cardHolding.patientIdentifier;
-			compositionsHashList = cardHolding.compositionsHashList;
-			signatureStatus = cardHolding.signatureStatus;
+			var extracted = SafeExtractPatientIdentifierFromEsidAsync(base64EncodedEsid).GetAwaiter().GetResult();
+			patientIdentifier = extracted.patientIdentifier;
+			compositionsHashList = extracted.compositionsHashList;
+			signatureStatus = extracted.signatureStatus;
 		}
 
 		public string SafeGetPatientData(PatientData personData, PresenceConfirmationLevel confirmationLevel = PresenceConfirmationLevel.None, string challenge = null) {

@@ -25,7 +25,6 @@ using System.ComponentModel;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceProcess;
-using invoke = System.Collections.Generic;
 using static ValdaTro.NativeMethods;
 using System.Collections.Generic;
 
@@ -297,17 +296,17 @@ namespace ValdaTro
             bool elevated = IsProcessElevated();
 
             // event source
-            bool anyError;
+            bool sourceExists;
             try
             {
-                anyError = EventLog.SourceExists("EhealthCryptoController");
+                sourceExists = EventLog.SourceExists("EhealthCryptoController");
             }
             catch
             {
-                anyError = false;
+                sourceExists = false;
             }
 
-            if (!anyError)
+            if (!sourceExists)
             {
                 msg = "NCZI vyžaduje registráciu svojho EventSource.";
                 if (!elevated)
