@@ -48,7 +48,7 @@ namespace eZdravieServer
         // The running tray form instance.
         internal static SysTrayApp TrayInstance;
 
-        private const string AUTOUDATE_URL = "https://www.vendor.example/api/versions";
+        private const string AUTOUPDATE_URL = "https://www.vendor.example/api/versions";
 
         private WebServer _httpsServer; // HTTPS REST server; null while torn down
         private WebServer _httpServer;

@@ -35,7 +35,7 @@ namespace eZdravieServer
         public const string registryPathSc = registryPath + @"\sc";
         internal const string registryPathConfirmations = registryPath + @"\confirmations";
 
-        private string autoUpdateUrl = AUTOUDATE_URL;
+        private string autoUpdateUrl = AUTOUPDATE_URL;
 
         public static bool enableUnpin;
         private static bool enableSecWinOnTop;
