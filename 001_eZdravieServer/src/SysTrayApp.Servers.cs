@@ -77,7 +77,7 @@ namespace eZdravieServer
         ToolStripMenuItem menuNoOverlay;
         ToolStripMenuItem menuLogLevel;
         ToolStripMenuItem menuLanguage;
-        private Thread thxMonitor;
+        private Thread unpinThread;
         private bool useAutoUpdater;
         private System.Timers.Timer autoUpdateTimer;
         private Bitmap overlayBitmap;

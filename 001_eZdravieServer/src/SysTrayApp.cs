@@ -534,12 +534,12 @@ namespace eZdravieServer
             // keep unpin secure window running
             if (enableUnpin || enableSecWinOnTop)
             {
-                thxMonitor = new Thread(() => {
+                unpinThread = new Thread(() => {
                     runUnpin(enableUnpin);
                 });
 
-                thxMonitor.IsBackground = true;
-                thxMonitor.Start(); 
+                unpinThread.IsBackground = true;
+                unpinThread.Start(); 
             } 
 
             // start gRPC server — UI ostáva responzívna, server beží na pozadí
