@@ -203,7 +203,7 @@ namespace eZdravieServer
 
         private int serverPort = 50051;
 
-        public string lasttHealthProfessionalIdentifier
+        public string lastHealthProfessionalIdentifier
         {
             get
             {
@@ -227,7 +227,7 @@ namespace eZdravieServer
                 UriBuilder builder = new UriBuilder(autoUpdateUrl);
                 string qs = ((builder.Query.Length > 0) ? "&" : "")
                             + "ezdravie=" + Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                string hpro = lasttHealthProfessionalIdentifier;
+                string hpro = lastHealthProfessionalIdentifier;
                 if (hpro != null) qs += "&x-talvatix-infos=" + hpro;
 
                 builder.Query = builder.Query.TrimStart('?') + qs;
