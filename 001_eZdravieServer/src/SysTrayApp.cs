@@ -198,10 +198,10 @@ namespace eZdravieServer
         private ToolStripMenuItem[] menuLanguageItems = new ToolStripMenuItem[4];
         private bool keepUnpinRunning = true;
 
-        private int _httpsPort = 59153;
+        private int _httpsPort = DefaultHttpsPort;
         private readonly object _httpsLock = new object();
 
-        private int serverPort = 50051;
+        private int serverPort = DefaultGrpcPort;
 
         public string lastHealthProfessionalIdentifier
         {

@@ -343,7 +343,7 @@ namespace eZdravieServer
                 + "<b>Verzia NZIS CryptoControllera:</b> " + ccVersion + "<br>"
                 + "<b>Prostredie:</b> " + envName + "<br/>"
                 + "<b>GRPC:</b> " + System.Configuration.ConfigurationManager.AppSettings["serverPort"] + "<br>"
-                + "<b>HTTP REST:</b> 59152<br>"
+                + "<b>HTTP REST:</b> " + SysTrayApp.DefaultHttpPort + "<br>"
                 + "<b>HTTPS REST:</b> " + BuildHttpsInfoHtml() + "<br>"
                 + FirewallStatusRowHtml(SysTrayApp.FirewallMonitor?.LastResult)
                 + "<b>Užívateľ:</b> " + Environment.UserName + "@" + Environment.MachineName + " / " + osName + " (" + osInfo + "), " + bits + "bit, .NET " + Environment.Version + "<br>"
@@ -805,11 +805,11 @@ namespace eZdravieServer
                 // an app restart if the HTTP REST listener is not running.
                 await Task.Run(() => SysTrayApp.RestartHttpsListener());
                 await monitor.RefreshAsync(CancellationToken.None);
-                if (!IsDisposed && !SysTrayApp.IsLocalPortListening(59152, 200))
+                if (!IsDisposed && !SysTrayApp.IsLocalPortListening(SysTrayApp.DefaultHttpPort, 200))
                 {
                     // HTTP REST listener down → offer restart so the rest-server picks up the new firewall state.
                     DialogResult restart = MessageBox.Show(this,
-                        string.Format(eZdravieServer.Resources.Strings.FwFix_RestartPrompt, 59152),
+                        string.Format(eZdravieServer.Resources.Strings.FwFix_RestartPrompt, SysTrayApp.DefaultHttpPort),
                         eZdravieServer.Resources.Strings.FwFix_Title,
                         MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                     if (restart == DialogResult.Yes)
@@ -1404,7 +1404,7 @@ namespace eZdravieServer
             sb.Append(KvRow("Firewall", fwHtml));
             sb.Append(KvText("Prostredie", envName));
             sb.Append(KvText("GRPC port", System.Configuration.ConfigurationManager.AppSettings["serverPort"] ?? "?"));
-            sb.Append(KvText("HTTP REST", "59152"));
+            sb.Append(KvText("HTTP REST", SysTrayApp.DefaultHttpPort.ToString()));
             sb.Append(KvRow("HTTPS REST", BuildHttpsInfoHtml()));
             sb.Append(KvText("IP adresy", ipsStr));
             sb.Append(KvText("Verejná IP", externalIp));
