@@ -82,7 +82,7 @@ namespace eZdravieServer
                 jruzId => LoadSumarForPatient(jruzId)
             );
 
-            // Localized strings — moved out of Designer so UX-REV-1 can rewrite labels without designer regen.
+            // Localized strings — moved out of Designer so labels can be rewritten without designer regen.
             Text = eZdravieServer.Resources.Strings.Info_Title;
             btnSendBundle.Text = eZdravieServer.Resources.Strings.Info_Btn_SendBundle;
             btnActions.Text = eZdravieServer.Resources.Strings.Info_Btn_Actions;
@@ -99,7 +99,7 @@ namespace eZdravieServer
 
             BuildActionsMenu();
 
-            // Sidebar — fixed categories per NEW_INFO_GUI.md.
+            // Sidebar — fixed categories.
             listSidebar.Items.Clear();
             listSidebar.Items.AddRange(new object[] {
                 eZdravieServer.Resources.Strings.Info_Section_HealthChecks,
@@ -369,7 +369,6 @@ namespace eZdravieServer
 
         /// Build the HTTPS status snippet for the protokol.
         /// Line 1: status (bound / inactive). Then cert status and optional cert identity.
-        /// NEW_INFO_GUI.md § Section 1.
         private string BuildHttpsInfoHtml()
         {
             using (HttpsCertInfo info = CertificateStorage.GetHttpsCertInfo())
@@ -1312,7 +1311,7 @@ namespace eZdravieServer
         }
 
         // ---------------------------------------------------------------
-        // NEW_INFO_GUI.md sectioned page — render helpers
+        // Sectioned page — render helpers
         // ---------------------------------------------------------------
 
         /// <summary>Begin a key/value table and reset the per-render row counter.</summary>
@@ -1714,7 +1713,7 @@ namespace eZdravieServer
                     break;
             }
 
-            // UX-REV-3 — hover tooltip with the failing rows so the user
+            // Hover tooltip with the failing rows so the user
             // doesn't have to open the Health rule sidebar section to see
             // why the app reports a non-OK badge.
             string tooltip = null;
