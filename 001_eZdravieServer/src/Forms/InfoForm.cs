@@ -251,9 +251,9 @@ namespace eZdravieServer
                     }
                 }
             }
-            catch (Exception e15)
+            catch (Exception ex)
             {
-                drivers.Add(e15.ToString());
+                drivers.Add(ex.ToString());
             }
             string fastModeStr = "[zrýchlený mód]";
             string driversStr = drivers.Count > 0 ? String.Join(", ", drivers) : "nenájdené";
