@@ -198,12 +198,12 @@ namespace eZdravieServer
         private ToolStripMenuItem[] menuLanguageItems = new ToolStripMenuItem[4];
         private bool keepUnpinRunning = true;
 
-        private int _httpsPort = 59153;
+        private int _httpsPort = DefaultHttpsPort;
         private readonly object _httpsLock = new object();
 
-        private int serverPort = 50051;
+        private int serverPort = DefaultGrpcPort;
 
-        public string lasttHealthProfessionalIdentifier
+        public string lastHealthProfessionalIdentifier
         {
             get
             {
@@ -227,7 +227,7 @@ namespace eZdravieServer
                 UriBuilder builder = new UriBuilder(autoUpdateUrl);
                 string qs = ((builder.Query.Length > 0) ? "&" : "")
                             + "ezdravie=" + Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                string hpro = lasttHealthProfessionalIdentifier;
+                string hpro = lastHealthProfessionalIdentifier;
                 if (hpro != null) qs += "&x-talvatix-infos=" + hpro;
 
                 builder.Query = builder.Query.TrimStart('?') + qs;
@@ -534,12 +534,12 @@ namespace eZdravieServer
             // keep unpin secure window running
             if (enableUnpin || enableSecWinOnTop)
             {
-                thxMonitor = new Thread(() => {
+                unpinThread = new Thread(() => {
                     runUnpin(enableUnpin);
                 });
 
-                thxMonitor.IsBackground = true;
-                thxMonitor.Start(); 
+                unpinThread.IsBackground = true;
+                unpinThread.Start(); 
             } 
 
             // start gRPC server — UI ostáva responzívna, server beží na pozadí

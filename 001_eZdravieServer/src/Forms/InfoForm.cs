@@ -82,7 +82,7 @@ namespace eZdravieServer
                 jruzId => LoadSumarForPatient(jruzId)
             );
 
-            // Localized strings — moved out of Designer so UX-REV-1 can rewrite labels without designer regen.
+            // Localized strings — moved out of Designer so labels can be rewritten without designer regen.
             Text = eZdravieServer.Resources.Strings.Info_Title;
             btnSendBundle.Text = eZdravieServer.Resources.Strings.Info_Btn_SendBundle;
             btnActions.Text = eZdravieServer.Resources.Strings.Info_Btn_Actions;
@@ -99,7 +99,7 @@ namespace eZdravieServer
 
             BuildActionsMenu();
 
-            // Sidebar — fixed categories per NEW_INFO_GUI.md.
+            // Sidebar — fixed categories.
             listSidebar.Items.Clear();
             listSidebar.Items.AddRange(new object[] {
                 eZdravieServer.Resources.Strings.Info_Section_HealthChecks,
@@ -251,9 +251,9 @@ namespace eZdravieServer
                     }
                 }
             }
-            catch (Exception e15)
+            catch (Exception ex)
             {
-                drivers.Add(e15.ToString());
+                drivers.Add(ex.ToString());
             }
             string fastModeStr = "[zrýchlený mód]";
             string driversStr = drivers.Count > 0 ? String.Join(", ", drivers) : "nenájdené";
@@ -343,7 +343,7 @@ namespace eZdravieServer
                 + "<b>Verzia NZIS CryptoControllera:</b> " + ccVersion + "<br>"
                 + "<b>Prostredie:</b> " + envName + "<br/>"
                 + "<b>GRPC:</b> " + System.Configuration.ConfigurationManager.AppSettings["serverPort"] + "<br>"
-                + "<b>HTTP REST:</b> 59152<br>"
+                + "<b>HTTP REST:</b> " + SysTrayApp.DefaultHttpPort + "<br>"
                 + "<b>HTTPS REST:</b> " + BuildHttpsInfoHtml() + "<br>"
                 + FirewallStatusRowHtml(SysTrayApp.FirewallMonitor?.LastResult)
                 + "<b>Užívateľ:</b> " + Environment.UserName + "@" + Environment.MachineName + " / " + osName + " (" + osInfo + "), " + bits + "bit, .NET " + Environment.Version + "<br>"
@@ -369,7 +369,6 @@ namespace eZdravieServer
 
         /// Build the HTTPS status snippet for the protokol.
         /// Line 1: status (bound / inactive). Then cert status and optional cert identity.
-        /// NEW_INFO_GUI.md § Section 1.
         private string BuildHttpsInfoHtml()
         {
             using (HttpsCertInfo info = CertificateStorage.GetHttpsCertInfo())
@@ -805,11 +804,11 @@ namespace eZdravieServer
                 // an app restart if the HTTP REST listener is not running.
                 await Task.Run(() => SysTrayApp.RestartHttpsListener());
                 await monitor.RefreshAsync(CancellationToken.None);
-                if (!IsDisposed && !SysTrayApp.IsLocalPortListening(59152, 200))
+                if (!IsDisposed && !SysTrayApp.IsLocalPortListening(SysTrayApp.DefaultHttpPort, 200))
                 {
                     // HTTP REST listener down → offer restart so the rest-server picks up the new firewall state.
                     DialogResult restart = MessageBox.Show(this,
-                        string.Format(eZdravieServer.Resources.Strings.FwFix_RestartPrompt, 59152),
+                        string.Format(eZdravieServer.Resources.Strings.FwFix_RestartPrompt, SysTrayApp.DefaultHttpPort),
                         eZdravieServer.Resources.Strings.FwFix_Title,
                         MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                     if (restart == DialogResult.Yes)
@@ -1312,7 +1311,7 @@ namespace eZdravieServer
         }
 
         // ---------------------------------------------------------------
-        // NEW_INFO_GUI.md sectioned page — render helpers
+        // Sectioned page — render helpers
         // ---------------------------------------------------------------
 
         /// <summary>Begin a key/value table and reset the per-render row counter.</summary>
@@ -1404,7 +1403,7 @@ namespace eZdravieServer
             sb.Append(KvRow("Firewall", fwHtml));
             sb.Append(KvText("Prostredie", envName));
             sb.Append(KvText("GRPC port", System.Configuration.ConfigurationManager.AppSettings["serverPort"] ?? "?"));
-            sb.Append(KvText("HTTP REST", "59152"));
+            sb.Append(KvText("HTTP REST", SysTrayApp.DefaultHttpPort.ToString()));
             sb.Append(KvRow("HTTPS REST", BuildHttpsInfoHtml()));
             sb.Append(KvText("IP adresy", ipsStr));
             sb.Append(KvText("Verejná IP", externalIp));
@@ -1714,7 +1713,7 @@ namespace eZdravieServer
                     break;
             }
 
-            // UX-REV-3 — hover tooltip with the failing rows so the user
+            // Hover tooltip with the failing rows so the user
             // doesn't have to open the Health rule sidebar section to see
             // why the app reports a non-OK badge.
             string tooltip = null;
