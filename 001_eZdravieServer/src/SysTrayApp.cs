@@ -611,7 +611,7 @@ namespace eZdravieServer
 
         private static void SendToRunningInstance(string message)
         {
-            using var client = new NamedPipeClientStream(".", "TalvatixEzServer", PipeDirection.Out);
+            using var client = new NamedPipeClientStream(".", PipeName, PipeDirection.Out);
             client.Connect(3000);
 
             using var writer = new StreamWriter(client, Encoding.UTF8);
